@@ -1,0 +1,219 @@
+using R2API.Networking.Interfaces;
+using RoR2;
+using RoR2.Items;
+using RoR2.Networking;
+using RoR2.Projectile;
+using System.Collections.Generic;
+using UnityEngine;
+using UnityEngine.Networking;
+
+namespace DotaHero.DrowRanger {
+    public sealed class DrowFrostArrows : MonoBehaviour {
+        private CharacterBody body, lastApplier;
+        private float frostUntil, hypothermiaUntil, lastDamage;
+        private TeamIndex lastTeam;
+        private bool exploded, hypothermiaArcana;
+
+        private void Awake() { body = GetComponent<CharacterBody>(); }
+        private void FixedUpdate() {
+            if (!NetworkServer.active || !body) return;
+            // When a timer lapses, every stack is removed at once. Frost lasts 3 s and hypothermia
+            // 7 s after the last application.
+            if (Time.time >= frostUntil && body.HasBuff(DrowRangerBuffs.FrostArrows)) body.SetBuffCount(DrowRangerBuffs.FrostArrows.buffIndex, 0);
+            if (Time.time >= hypothermiaUntil && body.HasBuff(DrowRangerBuffs.Hypothermia)) body.SetBuffCount(DrowRangerBuffs.Hypothermia.buffIndex, 0);
+        }
+
+        internal static DrowFrostArrows Tracker(CharacterBody body) {
+            DrowFrostArrows tracker = body.GetComponent<DrowFrostArrows>();
+            return tracker ? tracker : body.gameObject.AddComponent<DrowFrostArrows>();
+        }
+
+        public static void Apply(HealthComponent victim, CharacterBody attacker, bool? hypothermia = null, int count = 1) {
+            if (!attacker) return;
+            // A null hypothermia lets the attacker's loadout decide, while an explicit value
+            // overrides it.
+            ApplySource(victim, attacker, hypothermia ?? DrowLoadout.Of(attacker)?.Hypothermia == true, count, attacker.damage, attacker.teamComponent.teamIndex, attacker.skinIndex == 1u);
+        }
+
+        internal static void ApplySource(HealthComponent victim, CharacterBody attacker, bool hyp, int count, float damage, TeamIndex team, bool sourceArcana) {
+            // Only the server applies stacks. Dead or bodiless victims, or victims on the source
+            // team, are ignored.
+            if (!NetworkServer.active || !victim || !victim.alive || !victim.body || !victim.body.teamComponent || victim.body.teamComponent.teamIndex == team)
+                return;
+            BuffDef buff = hyp ? DrowRangerBuffs.Hypothermia : DrowRangerBuffs.FrostArrows;
+            // Debuff immunity returns before a tracker is added to the victim.
+            if (ImmuneToDebuffBehavior.OverrideDebuff(buff, victim.body)) return;
+            DrowFrostArrows tracker = Tracker(victim.body);
+            // The count is set rather than added, so the value from DrowBalance.Stacks becomes the
+            // whole total.
+            victim.body.SetBuffCount(buff.buffIndex, DrowBalance.Stacks(victim.body.GetBuffCount(buff) + count));
+            // Only hypothermia stores a source snapshot, because only hypothermia bursts on death.
+            // Frost just refreshes its timer.
+            if (hyp) { tracker.hypothermiaUntil = Time.time + 7f; tracker.lastApplier = attacker; tracker.lastDamage = damage; tracker.lastTeam = team; tracker.hypothermiaArcana = sourceArcana; }
+            else tracker.frostUntil = Time.time + 3f;
+        }
+
+        public static void ExplodeOnDeath(DamageReport report) {
+            if (!NetworkServer.active || report == null || !report.victimBody) return;
+            CharacterBody victim = report.victimBody;
+            int stacks = victim.GetBuffCount(DrowRangerBuffs.Hypothermia);
+            DrowCombat.PendingHit pending;
+            // Hypothermia stacks from a hit still pending on this victim count toward the burst,
+            // unless the victim is immune.
+            if (DrowCombat.Pending.TryGetValue(report.victim, out pending) && pending.hypothermia &&
+                !ImmuneToDebuffBehavior.OverrideDebuff(DrowRangerBuffs.Hypothermia, victim)) stacks = DrowBalance.Stacks(stacks + pending.stacks);
+            if (stacks <= 0) return;
+            DrowFrostArrows tracker = Tracker(victim);
+            // The flag keeps a second death report for the same body from bursting again.
+            if (tracker.exploded) return;
+            tracker.exploded = true;
+            // Priority order: the killer, then no owner if the pending hit carried hypothermia,
+            // then the last applier. Snapshot values stand in when there is no owner.
+            CharacterBody owner = report.attackerBody ? report.attackerBody
+                : pending != null && pending.hypothermia ? null : tracker.lastApplier;
+            DrowExplosionQueue.Enqueue(victim.corePosition, stacks, owner,
+                owner ? owner.damage : pending != null && pending.hypothermia ? pending.sourceDamage : tracker.lastDamage,
+                owner && owner.teamComponent ? owner.teamComponent.teamIndex
+                    : pending != null && pending.hypothermia ? pending.sourceTeam : tracker.lastTeam,
+                pending != null && pending.hypothermia ? pending.sourceArcana : tracker.hypothermiaArcana);
+            // Stacks are cleared only after the burst has been queued with its count.
+            victim.SetBuffCount(DrowRangerBuffs.Hypothermia.buffIndex, 0);
+        }
+    }
+
+    /// <summary>Server queue for area bursts, resolved in FIFO order, at most 64 per tick.</summary>
+    public sealed class DrowExplosionQueue : MonoBehaviour {
+        private static DrowExplosionQueue instance;
+        private struct Entry { public Vector3 point; public int stacks; public CharacterBody owner; public float damage; public TeamIndex team; public bool arcana; }
+        private readonly Queue<Entry> queue = new Queue<Entry>();
+        internal static void Enqueue(Vector3 point, int stacks, CharacterBody owner, float damage, TeamIndex team, bool sourceArcana) {
+            // The queue is created lazily and recreated after it has been destroyed.
+            if (!instance) instance = new GameObject("DrowExplosionQueue").AddComponent<DrowExplosionQueue>();
+            instance.queue.Enqueue(new Entry { point = point, stacks = stacks, owner = owner, damage = damage, team = team, arcana = sourceArcana });
+        }
+
+        private void FixedUpdate() {
+            // The queue destroys itself on a non-server, and any queued entries go with it.
+            if (!NetworkServer.active) { Destroy(gameObject); return; }
+            // At most 64 bursts resolve per tick. Bursts that kill more targets queue their own
+            // bursts behind the rest.
+            for (int i = 0; i < 64 && queue.Count > 0; ++i) Explode(queue.Dequeue());
+        }
+        private void OnDestroy() { if (instance == this) instance = null; }
+
+        private static void Explode(Entry e) {
+            float radius = DrowBalance.ExplosionRadius(e.stacks);
+            // The effect scales with the radius, so a radius of 12 draws at 12 / 8 = 1.5.
+            DrowPresentation.Spawn(e.arcana ? DrowPresentation.ArcanaExplosion : DrowPresentation.Explosion, e.point, radius / 8f);
+            HashSet<HealthComponent> hits = new HashSet<HealthComponent>();
+            foreach (Collider collider in Physics.OverlapSphere(e.point, radius, (int)LayerIndex.entityPrecise.mask, QueryTriggerInteraction.Collide)) {
+                HurtBox hurtBox = collider.GetComponent<HurtBox>();
+                HealthComponent health = hurtBox ? hurtBox.healthComponent : null;
+                // The set stops a body with several hurtboxes from taking the burst more than
+                // once.
+                if (!health || !health.alive || !health.body || !hits.Add(health) || !health.body.teamComponent || health.body.teamComponent.teamIndex == e.team) continue;
+                // World geometry between the burst and the hurtbox blocks the hit.
+                if (Physics.Linecast(e.point, hurtBox.transform.position, LayerIndex.world.mask, QueryTriggerInteraction.Ignore)) continue;
+                // Damage is the source damage times ExplosionDamage(stacks). It never crits and
+                // carries an empty proc chain.
+                DrowCombat.Hit(health, e.owner, e.owner ? e.owner.gameObject : null, hurtBox.transform.position, e.damage * DrowBalance.ExplosionDamage(e.stacks),
+                    false, 0f, true, 1, false, default(ProcChainMask), DamageSource.NoneSpecified,
+                    e.damage, e.team, HurtBox.DamageModifier.Normal, e.arcana);
+            }
+        }
+    }
+
+    public sealed class DrowFrostVisual : MonoBehaviour {
+        private static Material source;
+        private CharacterBody body;
+        private TemporaryOverlayInstance overlay;
+        /// <summary>
+        /// -1 makes the first visible frame apply the appearance.
+        /// </summary>
+        private int shownStacks = -1;
+
+        internal static void Init() {
+            Material frost = DotaHeroPlugin.bundle.LoadAsset<Material>("DrowFrostOverlay");
+            if (!frost) { Log.Error("Missing frost overlay material"); return; }
+            // The material is copied so that the edits below leave the bundle asset unchanged.
+            source = new Material(frost);
+            Material inherited = RoR2.LegacyResourcesAPI.Load<Material>("Materials/matIsFrozen");
+            if (inherited) {
+                source.SetColor("_Color", inherited.GetColor("_Color"));
+                if (inherited.GetTexture("_MainTex")) source.SetTexture("_MainTex", inherited.GetTexture("_MainTex"));
+                // The frozen material's _NormalTex is fed into this material's _BumpMap slot.
+                if (inherited.GetTexture("_NormalTex")) source.SetTexture("_BumpMap", inherited.GetTexture("_NormalTex"));
+            }
+            CharacterBody.onBodyStartGlobal += Attach;
+            // Bodies that already exist are covered here, since onBodyStartGlobal only reports
+            // later ones.
+            foreach (CharacterBody existing in CharacterBody.readOnlyInstancesList) Attach(existing);
+        }
+
+        private static void Attach(CharacterBody target) {
+            if (!target.GetComponent<DrowFrostVisual>()) target.gameObject.AddComponent<DrowFrostVisual>();
+        }
+        private void Awake() { body = GetComponent<CharacterBody>(); }
+
+        private void LateUpdate() {
+            // The overlay shows the larger of the two stack counts. A dead body counts as zero.
+            int stacks = body && body.healthComponent && body.healthComponent.alive ? Mathf.Max(body.GetBuffCount(DrowRangerBuffs.FrostArrows), body.GetBuffCount(DrowRangerBuffs.Hypothermia)) : 0;
+            CharacterModel model = body && body.modelLocator && body.modelLocator.modelTransform ? body.modelLocator.modelTransform.GetComponent<CharacterModel>() : null;
+            // If the model changes, the overlay is dropped and rebuilt on the new model.
+            if (stacks <= 0 || !model || (overlay != null && overlay.assignedCharacterModel != model)) Clear();
+            if (stacks <= 0 || !model || !source) return;
+            if (overlay == null) { overlay = TemporaryOverlayManager.AddOverlay(gameObject); overlay.originalMaterial = source; overlay.animateShaderAlpha = false; overlay.AddToCharacterModel(model); }
+            // The material instance is updated only when the stack count changes.
+            if (stacks != shownStacks) { DrowFrostAppearance.Apply(overlay.materialInstance, stacks); shownStacks = stacks; }
+        }
+
+        private void Clear() {
+            // An overlay registered with the manager is removed by its index; otherwise it is
+            // destroyed directly.
+            if (overlay != null) { if (overlay.managerIndex >= 0) TemporaryOverlayManager.RemoveOverlay(overlay.managerIndex); else overlay.Destroy(); overlay = null; }
+            shownStacks = -1;
+        }
+        private void OnDisable() { Clear(); }
+        private void OnDestroy() { Clear(); }
+    }
+
+    /// <summary>When the parent projectile is destroyed, world-space child particles and trails stop
+    /// emitting, detach, and are destroyed after their own lifetimes.</summary>
+    public sealed class DrowGhostTrail : MonoBehaviour {
+        private TrailRenderer[] trails;
+        private ParticleSystem[] particles;
+        private DrowWinterHelix winterHelix;
+        private bool released;
+
+        private void Awake() {
+            trails = GetComponentsInChildren<TrailRenderer>(true);
+            particles = GetComponentsInChildren<ParticleSystem>(true);
+            winterHelix = GetComponent<DrowWinterHelix>();
+            GetComponent<ProjectileGhostController>().ParentProjectileDestroyedEvent.AddListener(Release);
+        }
+
+        private void Release() {
+            // Release runs once, whichever comes first: the destroy event or OnDestroy.
+            if (released) return;
+            released = true;
+            if (winterHelix) winterHelix.StopSampling();
+            if (particles != null) foreach (ParticleSystem ps in particles) if (ps) {
+                ParticleSystem.MainModule main = ps.main;
+                // Local-space particles are left to disappear with the ghost.
+                if (main.simulationSpace != ParticleSystemSimulationSpace.World) continue;
+                ps.transform.SetParent(null, true);
+                ps.Stop(true, ParticleSystemStopBehavior.StopEmitting);
+                // The extra 0.1 s lets the last emitted particles live out their full lifetime.
+                Destroy(ps.gameObject, main.startLifetime.constantMax + .1f);
+            }
+            if (trails == null) return;
+            foreach (TrailRenderer trail in trails) if (trail) {
+                trail.transform.SetParent(null, true);
+                trail.emitting = false;
+                Destroy(trail.gameObject, trail.time + .1f);
+            }
+        }
+
+        private void OnDestroy() { Release(); }
+    }
+}
