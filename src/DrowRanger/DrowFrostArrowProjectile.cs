@@ -63,9 +63,8 @@ namespace DotaHero.DrowRanger {
             float remaining = 1000f - travelled;
             if (remaining <= 0f) { Destroy(gameObject); return; }
             float length = Mathf.Min(frameLength, remaining);
-            float inset = kind == DrowArrowKind.Winter ? 1f : kind == DrowArrowKind.Multishot ? .5f : .2f;
-            foreach (DrowSweepHit sweepHit in DrowSweepGeometry.Query(previous, travel / frameLength, length, inset,
-                (int)LayerIndex.entityPrecise.mask, (int)LayerIndex.world.mask)) {
+            foreach (DrowSweepHit sweepHit in DrowSweepGeometry.Query(previous, travel / frameLength, length,
+                (int)LayerIndex.entityPrecise.mask | (int)LayerIndex.world.mask)) {
                 HurtBox hurtBox = sweepHit.collider.GetComponent<HurtBox>();
                 HealthComponent health = hurtBox ? hurtBox.healthComponent : null;
                 // A world collider ends the arrow at the contact point. Other colliders without a
@@ -77,15 +76,15 @@ namespace DotaHero.DrowRanger {
                 // by the rest of that wave.
                 if (waveHits != null && !waveHits.Add(health)) continue;
                 float effectDamage = projectileDamage.damage;
-                if (kind == DrowArrowKind.Normal) {
+                if (kind == DrowArrowKind.Primary) {
                     // Falloff uses the distance at the contact point, not the distance at the
                     // start of the frame.
                     effectDamage *= DrowBalance.Falloff(travelled + sweepHit.distance, pike);
                 }
                 if (DrowCombat.Hit(health, owner, gameObject, sweepHit.point, effectDamage, projectileDamage.crit, kind == DrowArrowKind.Winter ? 2f : piercing ? 1.5f : 1f, hypothermia,
                     kind == DrowArrowKind.Winter ? 10 : 1, piercing || kind == DrowArrowKind.Winter, controller.procChainMask,
-                    kind == DrowArrowKind.Normal ? DamageSource.Primary : kind == DrowArrowKind.Multishot ? DamageSource.Secondary : DamageSource.Special,
-                    sourceDamage, sourceTeam, hurtBox.damageModifier, arcana) && kind == DrowArrowKind.Normal && pike && owner) {
+                    kind == DrowArrowKind.Primary ? DamageSource.Primary : kind == DrowArrowKind.Multishot ? DamageSource.Secondary : DamageSource.Special,
+                    sourceDamage, sourceTeam, hurtBox.damageModifier, arcana) && kind == DrowArrowKind.Primary && pike && owner) {
                     Vector3 direction = health.body.corePosition - owner.corePosition;
                     // The Pike push only applies within 12 units, since 12² = 144.
                     if ((owner.corePosition - health.body.corePosition).sqrMagnitude <= 144f) DrowCombat.Push(health, direction, 6f);
@@ -93,7 +92,7 @@ namespace DotaHero.DrowRanger {
                 Impact(sweepHit.point); ++hitCount;
                 // Normal arrows end on the first hit and Winter arrows on the fifth. Other kinds
                 // fly until their range runs out.
-                if (kind == DrowArrowKind.Normal || (kind == DrowArrowKind.Winter && hitCount >= 5)) { Destroy(gameObject); return; }
+                if (kind == DrowArrowKind.Primary || (kind == DrowArrowKind.Winter && hitCount >= 5)) { Destroy(gameObject); return; }
             }
             travelled += length;
             previous = end;

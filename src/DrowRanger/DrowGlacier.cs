@@ -82,16 +82,4 @@ namespace DotaHero.DrowRanger {
         /// </summary>
         private void OnDestroy() { if (!ReferenceEquals(owner, null) && owned.TryGetValue(owner, out DrowGlacier stored) && stored == this) owned.Remove(owner); }
     }
-    public sealed class DrowGlacierState : BaseSkillState {
-        public override void OnEnter() {
-            base.OnEnter();
-            // A failed placement marks the skill for refund; this only happens on the server.
-            if (NetworkServer.active && !DrowGlacier.TryPlace(characterBody))
-                DrowLoadout.Of(characterBody).refundGlacier = true;
-        }
-        /// <summary>
-        /// The state hands back to main after 0.1 s, only on authority.
-        /// </summary>
-        public override void FixedUpdate() { base.FixedUpdate(); if (isAuthority && fixedAge >= .1f) outer.SetNextStateToMain(); }
-    }
 }

@@ -27,7 +27,7 @@ internal static class DrowRangerHooks
         var c = new ILCursor(il);
         // Each pattern that isn't found throws. A changed TakeDamageProcess then stops loading
         // instead of running without the patch.
-        if (!c.TryGotoNext(MoveType.AfterLabel, i => i.OpCode == OpCodes.Ldfld && i.Operand is Mono.Cecil.FieldReference f && f.Name == "bear"))
+        if (!c.TryGotoNext(MoveType.After, i => i.OpCode == OpCodes.Ldfld && i.Operand is Mono.Cecil.FieldReference f && f.Name == "bear"))
             throw new InvalidOperationException("Drow: native bear gate not found");
         c.Emit(OpCodes.Ldarg_0);
         c.EmitDelegate<Func<int, HealthComponent, int>>((count, h) => count > 0 || Butterfly(h) ? 1 : 0);
@@ -42,7 +42,7 @@ internal static class DrowRangerHooks
         // Rewind to the start, because the armor sum may come before the bear code and a search
         // from the current position could miss it.
         c.Index = 0;
-        if (!c.TryGotoNext(MoveType.AfterLabel, i => i.MatchLdfld<HealthComponent>("adaptiveArmorValue"), i => i.OpCode == OpCodes.Add))
+        if (!c.TryGotoNext(MoveType.After, i => i.MatchLdfld<HealthComponent>("adaptiveArmorValue"), i => i.OpCode == OpCodes.Add))
             throw new InvalidOperationException("Drow: armor calculation not found");
         c.Emit(OpCodes.Ldarg_1);
         // Positive armor drops to zero and negative armor is kept: 50 becomes 0, while -20 stays

@@ -55,8 +55,8 @@ namespace DotaHero.DrowRanger
                 "Fire <style=cIsDamage>3 waves</style> of piercing arrows for <style=cIsDamage>3x360% damage</style>. Each wave applies your selected arrow effect. Attack speed shortens the channel at half efficiency.",
                 "连续射出<style=cIsDamage>3波</style>贯穿箭矢，合计造成<style=cIsDamage>3x360%的伤害</style>。每波施加所选箭矢的效果。攻击速度对引导速度的提升效果减半。");
             Pair("UTILITY", "Gust", "狂风",
-                "<style=cIsDamage>Stunning</style>. Release a gust that <style=cIsUtility>knocks enemies back</style> and applies <style=cIsUtility>3 stacks</style> of your arrow effect. Gain <style=cIsUtility>50% movement speed</style> for <style=cIsUtility>4s</style>, and leap backwards if not sprinting.",
-                "<style=cIsDamage>眩晕</style>。释放狂风，<style=cIsUtility>击退</style>前方敌人并施加<style=cIsUtility>3层</style>所选箭矢的效果。移动速度提高<style=cIsUtility>50%</style>，持续<style=cIsUtility>4秒</style>；非疾跑状态下施放时，自身向后跃起。");
+                "<style=cIsDamage>Stunning</style>. Release a gust that <style=cIsUtility>knocks enemies back</style> and applies <style=cIsUtility>3 stacks</style> of your arrow effect. Leap backwards and gain <style=cIsUtility>50% movement speed</style> for <style=cIsUtility>4s</style>.",
+                "<style=cIsDamage>眩晕</style>。释放狂风，<style=cIsUtility>击退</style>前方敌人并施加<style=cIsUtility>3层</style>所选箭矢的效果。自身向后跃起，移动速度提高<style=cIsUtility>50%</style>，持续<style=cIsUtility>4秒</style>。");
             Pair("GLACIER", "Glacier", "冰川",
                 "Raise a towering <style=cIsUtility>glacier</style> beneath you for <style=cIsUtility>8s</style>, lifting you to its summit and <style=cIsUtility>knocking nearby enemies back</style>.",
                 "在脚下升起一座高耸的<style=cIsUtility>冰川</style>，将自身抬至顶部并<style=cIsUtility>击退</style>附近敌人。冰川持续<style=cIsUtility>8秒</style>。");
