@@ -1,0 +1,285 @@
+// Stand-in for the Unity engine's ParticleSystem (plain): module values are stored on the system, Play/Stop/Clear
+// set its state, Emit/GetParticles/SetParticles work over a plain particle list, nothing is simulated or drawn.
+using System;
+using System.Collections.Generic;
+
+namespace UnityEngine
+{
+    public enum ParticleSystemSimulationSpace { Local, World, Custom }
+    public enum ParticleSystemScalingMode { Hierarchy, Local, Shape }
+    public enum ParticleSystemStopBehavior { StopEmittingAndClear, StopEmitting }
+    public enum ParticleSystemStopAction { None, Disable, Destroy, Callback }
+    public enum ParticleSystemShapeType { Sphere = 0, Hemisphere = 2, Cone = 4, Box = 5, Mesh = 6, ConeVolume = 7, Circle = 10, SingleSidedEdge = 12, MeshRenderer = 13, SkinnedMeshRenderer = 14, BoxShell = 15, BoxEdge = 16, Donut = 17, Rectangle = 18, Sprite = 19, SpriteRenderer = 20 }
+    public enum ParticleSystemCurveMode { Constant, Curve, TwoCurves, TwoConstants }
+    public enum ParticleSystemGradientMode { Color, Gradient, TwoColors, TwoGradients, RandomColor }
+    public enum ParticleSystemRenderMode { Billboard, Stretch, HorizontalBillboard, VerticalBillboard, Mesh, None }
+    public enum ParticleSystemRenderSpace { View, World, Local, Facing, Velocity }
+    public enum ParticleSystemCollisionType { Planes, World }
+    public enum ParticleSystemCollisionMode { Collision3D, Collision2D }
+    public enum ParticleSystemCollisionQuality { High, Medium, Low }
+
+    public partial class ParticleSystem : Component
+    {
+        [Serializable]
+        public partial struct MinMaxCurve
+        {
+            public ParticleSystemCurveMode mode;
+            public float constantMin, constantMax, curveMultiplier;
+            public AnimationCurve curveMin, curveMax;
+            public MinMaxCurve(float constant) : this() { mode = ParticleSystemCurveMode.Constant; constantMin = constantMax = constant; curveMultiplier = 1; }
+            public MinMaxCurve(float min, float max) : this() { mode = ParticleSystemCurveMode.TwoConstants; constantMin = min; constantMax = max; curveMultiplier = 1; }
+            public MinMaxCurve(float multiplier, AnimationCurve curve) : this() { mode = ParticleSystemCurveMode.Curve; curveMultiplier = multiplier; curveMax = curve; constantMax = multiplier; }
+            public MinMaxCurve(float multiplier, AnimationCurve min, AnimationCurve max) : this() { mode = ParticleSystemCurveMode.TwoCurves; curveMultiplier = multiplier; curveMin = min; curveMax = max; constantMax = multiplier; }
+            public float constant { get => constantMax; set { constantMax = value; constantMin = value; } }
+            public AnimationCurve curve { get => curveMax; set => curveMax = value; }
+            public float Evaluate(float t) => Evaluate(t, 1f);
+            public float Evaluate(float t, float lerp)
+            {
+                switch (mode)
+                {
+                    case ParticleSystemCurveMode.Constant: return constantMax;
+                    case ParticleSystemCurveMode.TwoConstants: return Mathf.Lerp(constantMin, constantMax, lerp);
+                    case ParticleSystemCurveMode.Curve: return (curveMax?.Evaluate(t) ?? 0f) * curveMultiplier;
+                    default: return Mathf.Lerp(curveMin?.Evaluate(t) ?? 0f, curveMax?.Evaluate(t) ?? 0f, lerp) * curveMultiplier;
+                }
+            }
+            public static implicit operator MinMaxCurve(float c) => new MinMaxCurve(c);
+        }
+
+        [Serializable]
+        public partial struct MinMaxGradient
+        {
+            public ParticleSystemGradientMode mode;
+            public Color colorMin, colorMax;
+            public Gradient gradientMin, gradientMax;
+            public MinMaxGradient(Color c) : this() { mode = ParticleSystemGradientMode.Color; colorMin = colorMax = c; }
+            public MinMaxGradient(Color min, Color max) : this() { mode = ParticleSystemGradientMode.TwoColors; colorMin = min; colorMax = max; }
+            public MinMaxGradient(Gradient g) : this() { mode = ParticleSystemGradientMode.Gradient; gradientMax = g; }
+            public MinMaxGradient(Gradient min, Gradient max) : this() { mode = ParticleSystemGradientMode.TwoGradients; gradientMin = min; gradientMax = max; }
+            public Color color { get => colorMax; set { colorMax = value; colorMin = value; } }
+            public Gradient gradient { get => gradientMax; set => gradientMax = value; }
+            public Color Evaluate(float t) => mode == ParticleSystemGradientMode.Gradient || mode == ParticleSystemGradientMode.TwoGradients ? gradientMax?.Evaluate(t) ?? Color.white : colorMax;
+            public static implicit operator MinMaxGradient(Color c) => new MinMaxGradient(c);
+            public static implicit operator MinMaxGradient(Gradient g) => new MinMaxGradient(g);
+        }
+
+        [Serializable]
+        public partial struct Burst
+        {
+            public float time, probability, repeatInterval;
+            public MinMaxCurve count;
+            public int cycleCount;
+            public Burst(float time, short count) : this(time, new MinMaxCurve(count)) { }
+            public Burst(float time, short min, short max) : this(time, new MinMaxCurve(min, max)) { }
+            public Burst(float time, float count) : this(time, new MinMaxCurve(count)) { }
+            public Burst(float time, MinMaxCurve count) { this.time = time; this.count = count; cycleCount = 1; repeatInterval = 0.01f; probability = 1f; }
+            public Burst(float time, MinMaxCurve count, int cycleCount, float repeatInterval) { this.time = time; this.count = count; this.cycleCount = cycleCount; this.repeatInterval = repeatInterval; probability = 1f; }
+        }
+
+        public partial struct Particle
+        {
+            public Vector3 position, velocity, axisOfRotation, angularVelocity3D, rotation3D, startSize3D;
+            public float remainingLifetime, startLifetime, rotation, angularVelocity, startSize;
+            public Color32 startColor;
+            public uint randomSeed;
+        }
+
+        public partial struct EmitParams
+        {
+            internal bool hasPos, hasVel, hasSize, hasLife, hasColor, hasSeed;
+            internal uint seed;
+            public uint randomSeed { get => seed; set { seed = value; hasSeed = true; } }
+            internal Vector3 pos, vel; internal float size, life; internal Color32 col;
+            public Vector3 position { get => pos; set { pos = value; hasPos = true; } }
+            public Vector3 velocity { get => vel; set { vel = value; hasVel = true; } }
+            public float startSize { get => size; set { size = value; hasSize = true; } }
+            public float startLifetime { get => life; set { life = value; hasLife = true; } }
+            public Color32 startColor { get => col; set { col = value; hasColor = true; } }
+            public float rotation { get; set; }
+            public Vector3 rotation3D { get; set; }
+        }
+
+        // All module values of one system (copied by Instantiate).
+        [Serializable]
+        internal class Data
+        {
+            public float duration = 5f, gravity, simulationSpeed = 1f, rateMul = 1f, shapeRadius = 1f, shapeAngle = 25f, shapeArc = 360f, radiusThickness = 1f, lengthScale = 2f, velocityScale, cameraVelocityScale, normalDirection = 1f, minKillSpeed;
+            public bool loop = true, playOnAwake = true, prewarm, useUnscaledTime, emissionOn = true, shapeOn = true, colOn, sizeOn, velOn, forceOn, noiseOn, collisionOn, rotOn, trailsOn, limitOn, textureSheetOn, alignToDirection, randomizeDirection;
+            public int maxParticles = 1000, emitterVelocityMode;
+            public MinMaxCurve startDelay = 0f, startLifetime = 5f, startSpeed = 5f, startSize = 1f, startRotation = 0f, rateOverTime = 10f, rateOverDistance = 0f;
+            public MinMaxCurve sizeOverLifetime = 1f, velX = 0f, velY = 0f, velZ = 0f, velOrbitalX = 0f, velOrbitalY = 0f, velOrbitalZ = 0f, velRadial = 0f, speedModifier = 1f, forceX = 0f, forceY = 0f, forceZ = 0f, rotZ = 0f;
+            public MinMaxCurve noiseStrength = 1f, noiseFrequency = 0.5f, noiseScrollSpeed = 0f, limitSpeed = 1f;
+            public MinMaxGradient startColor = Color.white, colorOverLifetime = Color.white, trailColor = Color.white;
+            public ParticleSystemSimulationSpace simulationSpace;
+            public ParticleSystemScalingMode scalingMode = ParticleSystemScalingMode.Local;
+            public ParticleSystemStopAction stopAction;
+            public ParticleSystemShapeType shapeType = ParticleSystemShapeType.Cone;
+            public ParticleSystemSimulationSpace velSpace, forceSpace;
+            public ParticleSystemCollisionType collisionType;
+            public ParticleSystemCollisionMode collisionMode;
+            public ParticleSystemCollisionQuality collisionQuality;
+            public float dampen, bounce = 1f, lifetimeLoss, collisionRadiusScale = 1f, trailRatio = 1f, trailLifetime = 1f, trailMinVertexDistance = 0.2f, limitDampen = 1f;
+            public LayerMask collidesWith = -1;
+            public Vector3 shapePosition, shapeRotation, shapeScale = Vector3.one;
+            public Burst[] bursts = new Burst[0];
+            public Transform customSimulationSpace;
+            public bool sendCollisionMessages, separateAxes;
+        }
+        internal Data d = new Data();
+        [NonSerialized] readonly List<Particle> particles = new List<Particle>();
+        [NonSerialized] bool playing, emitting, started;
+        [NonSerialized] float t;
+
+        internal override void OnEngineLive(bool live) { if (live) { if (d.playOnAwake && !playing) Play(false); } else { playing = false; emitting = false; particles.Clear(); } }
+        public bool isPlaying => playing;
+        public float time { get => t; set => t = value; }
+        public bool useAutoRandomSeed { get; set; } = true;
+        public uint randomSeed { get; set; }
+
+        public void Play() => Play(true);
+        public void Play(bool withChildren) { playing = true; emitting = true; started = true; if (withChildren) foreach (var c in Children()) c.Play(false); }
+        public void Stop() => Stop(true, ParticleSystemStopBehavior.StopEmitting);
+        public void Stop(bool withChildren) => Stop(withChildren, ParticleSystemStopBehavior.StopEmitting);
+        public void Stop(bool withChildren, ParticleSystemStopBehavior stopBehavior)
+        {
+            emitting = false; playing = false;
+            if (stopBehavior == ParticleSystemStopBehavior.StopEmittingAndClear) particles.Clear();
+            if (withChildren) foreach (var c in Children()) c.Stop(false, stopBehavior);
+        }
+        public void Clear() => Clear(true);
+        public void Clear(bool withChildren) { particles.Clear(); if (withChildren) foreach (var c in Children()) c.Clear(false); }
+        public void Simulate(float t, bool withChildren = true, bool restart = true, bool fixedTimeStep = true) { if (restart) this.t = 0; this.t += t; }
+        IEnumerable<ParticleSystem> Children() { foreach (var c in GetComponentsInChildren<ParticleSystem>(true)) if (c != this) yield return c; }
+
+        public void Emit(int count)
+        {
+            for (int i = 0; i < count && particles.Count < d.maxParticles; i++)
+                particles.Add(new Particle { randomSeed = (uint)Random.Range(1, int.MaxValue), position = d.simulationSpace == ParticleSystemSimulationSpace.World ? transform.position : Vector3.zero, startLifetime = d.startLifetime.constantMax, remainingLifetime = d.startLifetime.constantMax, startSize = d.startSize.constantMax, startColor = d.startColor.colorMax, velocity = transform.forward * d.startSpeed.constantMax });
+        }
+        public void Emit(EmitParams p, int count)
+        {
+            for (int i = 0; i < count && particles.Count < d.maxParticles; i++)
+            {
+                Emit(1); var x = particles[particles.Count - 1];
+                if (p.hasPos) x.position = p.pos; if (p.hasVel) x.velocity = p.vel; if (p.hasSize) x.startSize = p.size;
+                if (p.hasLife) { x.startLifetime = p.life; x.remainingLifetime = p.life; }
+                if (p.hasColor) x.startColor = p.col;
+                if (p.hasSeed) x.randomSeed = p.seed;
+                particles[particles.Count - 1] = x;
+            }
+        }
+        public int GetParticles(Particle[] buffer) { int n = Math.Min(buffer.Length, particles.Count); particles.CopyTo(0, buffer, 0, n); return n; }
+        public int GetParticles(Particle[] buffer, int size) { int n = Math.Min(Math.Min(buffer.Length, size), particles.Count); particles.CopyTo(0, buffer, 0, n); return n; }
+        public void SetParticles(Particle[] buffer) => SetParticles(buffer, buffer.Length);
+        public void SetParticles(Particle[] buffer, int size) { particles.Clear(); for (int i = 0; i < Math.Min(size, buffer.Length); i++) particles.Add(buffer[i]); }
+
+        public MainModule main => new MainModule(this);
+        public EmissionModule emission => new EmissionModule(this);
+        public ShapeModule shape => new ShapeModule(this);
+        public ColorOverLifetimeModule colorOverLifetime => new ColorOverLifetimeModule(this);
+        public SizeOverLifetimeModule sizeOverLifetime => new SizeOverLifetimeModule(this);
+        public VelocityOverLifetimeModule velocityOverLifetime => new VelocityOverLifetimeModule(this);
+        public ForceOverLifetimeModule forceOverLifetime => new ForceOverLifetimeModule(this);
+        public CollisionModule collision => new CollisionModule(this);
+
+        public partial struct MainModule
+        {
+            readonly Data d; internal MainModule(ParticleSystem s) { d = s.d; }
+            public float duration { get => d.duration; set => d.duration = value; }
+            public bool loop { get => d.loop; set => d.loop = value; }
+            public bool prewarm { get => d.prewarm; set => d.prewarm = value; }
+            public bool playOnAwake { get => d.playOnAwake; set => d.playOnAwake = value; }
+            public MinMaxCurve startDelay { get => d.startDelay; set => d.startDelay = value; }
+            public MinMaxCurve startLifetime { get => d.startLifetime; set => d.startLifetime = value; }
+            public MinMaxCurve startSpeed { get => d.startSpeed; set => d.startSpeed = value; }
+            public MinMaxCurve startSize { get => d.startSize; set => d.startSize = value; }
+            public MinMaxCurve startRotation { get => d.startRotation; set => d.startRotation = value; }
+            public MinMaxGradient startColor { get => d.startColor; set => d.startColor = value; }
+            public MinMaxCurve gravityModifier { get => d.gravity; set => d.gravity = value.constantMax; }
+            public ParticleSystemSimulationSpace simulationSpace { get => d.simulationSpace; set => d.simulationSpace = value; }
+            public Transform customSimulationSpace { get => d.customSimulationSpace; set => d.customSimulationSpace = value; }
+            public float simulationSpeed { get => d.simulationSpeed; set => d.simulationSpeed = value; }
+            public bool useUnscaledTime { get => d.useUnscaledTime; set => d.useUnscaledTime = value; }
+            public ParticleSystemScalingMode scalingMode { get => d.scalingMode; set => d.scalingMode = value; }
+            public int maxParticles { get => d.maxParticles; set => d.maxParticles = value; }
+            public ParticleSystemStopAction stopAction { get => d.stopAction; set => d.stopAction = value; }
+        }
+        public partial struct EmissionModule
+        {
+            readonly Data d; internal EmissionModule(ParticleSystem s) { d = s.d; }
+            public bool enabled { get => d.emissionOn; set => d.emissionOn = value; }
+            public MinMaxCurve rateOverTime { get => d.rateOverTime; set => d.rateOverTime = value; }
+            public MinMaxCurve rateOverDistance { get => d.rateOverDistance; set => d.rateOverDistance = value; }
+            public int burstCount { get => d.bursts.Length; set => Array.Resize(ref d.bursts, Math.Max(0, value)); }
+            public void SetBursts(Burst[] bursts) => d.bursts = (Burst[])bursts.Clone();
+            public void SetBursts(Burst[] bursts, int size) { d.bursts = new Burst[size]; Array.Copy(bursts, d.bursts, size); }
+        }
+        public partial struct ShapeModule
+        {
+            readonly Data d; internal ShapeModule(ParticleSystem s) { d = s.d; }
+            public bool enabled { get => d.shapeOn; set => d.shapeOn = value; }
+            public ParticleSystemShapeType shapeType { get => d.shapeType; set => d.shapeType = value; }
+            public float radius { get => d.shapeRadius; set => d.shapeRadius = value; }
+            public float radiusThickness { get => d.radiusThickness; set => d.radiusThickness = value; }
+            public float angle { get => d.shapeAngle; set => d.shapeAngle = value; }
+            public Vector3 position { get => d.shapePosition; set => d.shapePosition = value; }
+            public Vector3 rotation { get => d.shapeRotation; set => d.shapeRotation = value; }
+            public Vector3 scale { get => d.shapeScale; set => d.shapeScale = value; }
+            public bool alignToDirection { get => d.alignToDirection; set => d.alignToDirection = value; }
+        }
+        public partial struct ColorOverLifetimeModule
+        {
+            readonly Data d; internal ColorOverLifetimeModule(ParticleSystem s) { d = s.d; }
+            public bool enabled { get => d.colOn; set => d.colOn = value; }
+            public MinMaxGradient color { get => d.colorOverLifetime; set => d.colorOverLifetime = value; }
+        }
+        public partial struct SizeOverLifetimeModule
+        {
+            readonly Data d; internal SizeOverLifetimeModule(ParticleSystem s) { d = s.d; }
+            public bool enabled { get => d.sizeOn; set => d.sizeOn = value; }
+            public MinMaxCurve size { get => d.sizeOverLifetime; set => d.sizeOverLifetime = value; }
+            public bool separateAxes { get => d.separateAxes; set => d.separateAxes = value; }
+        }
+        public partial struct VelocityOverLifetimeModule
+        {
+            readonly Data d; internal VelocityOverLifetimeModule(ParticleSystem s) { d = s.d; }
+            public bool enabled { get => d.velOn; set => d.velOn = value; }
+            public MinMaxCurve x { get => d.velX; set => d.velX = value; }
+            public MinMaxCurve y { get => d.velY; set => d.velY = value; }
+            public MinMaxCurve z { get => d.velZ; set => d.velZ = value; }
+            public MinMaxCurve speedModifier { get => d.speedModifier; set => d.speedModifier = value; }
+            public ParticleSystemSimulationSpace space { get => d.velSpace; set => d.velSpace = value; }
+        }
+        public partial struct ForceOverLifetimeModule
+        {
+            readonly Data d; internal ForceOverLifetimeModule(ParticleSystem s) { d = s.d; }
+            public bool enabled { get => d.forceOn; set => d.forceOn = value; }
+            public MinMaxCurve x { get => d.forceX; set => d.forceX = value; }
+            public MinMaxCurve y { get => d.forceY; set => d.forceY = value; }
+            public MinMaxCurve z { get => d.forceZ; set => d.forceZ = value; }
+            public ParticleSystemSimulationSpace space { get => d.forceSpace; set => d.forceSpace = value; }
+        }
+        public partial struct CollisionModule
+        {
+            readonly Data d; internal CollisionModule(ParticleSystem s) { d = s.d; }
+            public bool enabled { get => d.collisionOn; set => d.collisionOn = value; }
+            public ParticleSystemCollisionType type { get => d.collisionType; set => d.collisionType = value; }
+            public ParticleSystemCollisionMode mode { get => d.collisionMode; set => d.collisionMode = value; }
+            public LayerMask collidesWith { get => d.collidesWith; set => d.collidesWith = value; }
+            public MinMaxCurve dampen { get => d.dampen; set => d.dampen = value.constantMax; }
+            public MinMaxCurve bounce { get => d.bounce; set => d.bounce = value.constantMax; }
+            public MinMaxCurve lifetimeLoss { get => d.lifetimeLoss; set => d.lifetimeLoss = value.constantMax; }
+            public bool sendCollisionMessages { get => d.sendCollisionMessages; set => d.sendCollisionMessages = value; }
+        }
+    }
+
+    public partial class ParticleSystemRenderer : Renderer
+    {
+        public ParticleSystemRenderMode renderMode { get; set; }
+        public ParticleSystemRenderSpace alignment { get; set; }
+        public float lengthScale { get; set; } = 2f;
+        public float velocityScale { get; set; }
+        public float cameraVelocityScale { get; set; }
+        public Mesh mesh { get; set; }
+    }
+}

@@ -1,0 +1,291 @@
+// Stand-in for the Unity engine's rendering types (plain: values stored, nothing drawn): Renderer and subclasses,
+// Mesh, Material, Shader, Texture/Texture2D, Sprite, LineRenderer, TrailRenderer, Camera, MaterialPropertyBlock.
+using System;
+using System.Collections.Generic;
+using UnityEngine.Rendering;
+
+namespace UnityEngine.Rendering
+{
+    public enum ShadowCastingMode { Off, On, TwoSided, ShadowsOnly }
+    public enum BlendMode { Zero, One, DstColor, SrcColor, OneMinusDstColor, SrcAlpha, OneMinusSrcColor, DstAlpha, OneMinusDstAlpha, SrcAlphaSaturate, OneMinusSrcAlpha }
+}
+
+namespace UnityEngine
+{
+    public enum LineAlignment { View, TransformZ }
+
+    public partial class Renderer : Component
+    {
+        public bool enabled { get; set; } = true;
+        public ShadowCastingMode shadowCastingMode { get; set; } = ShadowCastingMode.On;
+        public bool receiveShadows { get; set; } = true;
+        public Bounds bounds => new Bounds(transform.position, Vector3.one);
+        Material[] mats = new Material[0];
+        [NonSerialized] bool instanced;
+        public Material sharedMaterial { get => mats.Length > 0 ? mats[0] : null; set { if (mats.Length == 0) mats = new Material[1]; else mats = (Material[])mats.Clone(); mats[0] = value; } }
+        public Material[] sharedMaterials { get => (Material[])mats.Clone(); set => mats = value != null ? (Material[])value.Clone() : new Material[0]; }
+        // Instance materials: the first access copies the shared ones for this renderer only.
+        public Material material
+        {
+            get { Instance(); return sharedMaterial; }
+            set { sharedMaterial = value; instanced = true; }
+        }
+        public Material[] materials { get { Instance(); return sharedMaterials; } set { sharedMaterials = value; instanced = true; } }
+        void Instance()
+        {
+            if (instanced) return; instanced = true;
+            var n = new Material[mats.Length];
+            for (int i = 0; i < n.Length; i++) n[i] = mats[i] != null ? new Material(mats[i]) { name = mats[i].name + " (Instance)" } : null;
+            mats = n;
+        }
+        [NonSerialized] MaterialPropertyBlock block;
+        public void SetPropertyBlock(MaterialPropertyBlock properties) => block = properties?.Copy();
+        public void SetPropertyBlock(MaterialPropertyBlock properties, int materialIndex) => block = properties?.Copy();
+        public void GetPropertyBlock(MaterialPropertyBlock dest) { dest.Clear(); if (block != null) dest.CopyFrom(block); }
+    }
+    public partial class MeshRenderer : Renderer { }
+    public partial class MeshFilter : Component
+    {
+        public Mesh sharedMesh { get; set; }
+        public Mesh mesh { get => sharedMesh; set => sharedMesh = value; }
+    }
+    public partial class SkinnedMeshRenderer : Renderer
+    {
+        public Mesh sharedMesh { get; set; }
+        public Transform[] bones { get; set; } = new Transform[0];
+        public Transform rootBone { get; set; }
+    }
+
+    public partial class LineRenderer : Renderer
+    {
+        Vector3[] points = new Vector3[0];
+        public bool useWorldSpace { get; set; } = true;
+        public bool loop { get; set; }
+        public float startWidth { get; set; } = 1f;
+        public float endWidth { get; set; } = 1f;
+        public float widthMultiplier { get; set; } = 1f;
+        public AnimationCurve widthCurve { get; set; } = new AnimationCurve(new Keyframe(0, 1));
+        public Color startColor { get; set; } = Color.white;
+        public Color endColor { get; set; } = Color.white;
+        public Gradient colorGradient { get; set; } = new Gradient();
+        public int numCapVertices { get; set; }
+        public int numCornerVertices { get; set; }
+        public LineAlignment alignment { get; set; }
+        public int positionCount { get => points.Length; set => Array.Resize(ref points, Math.Max(0, value)); }
+        public void SetPosition(int index, Vector3 p) => points[index] = p;
+        public Vector3 GetPosition(int index) => points[index];
+        public int GetPositions(Vector3[] ps) { int n = Math.Min(ps.Length, points.Length); Array.Copy(points, ps, n); return n; }
+    }
+
+    public partial class TrailRenderer : Renderer
+    {
+        public float time { get; set; } = 5f;
+        public float startWidth { get; set; } = 1f;
+        public float endWidth { get; set; } = 1f;
+        public float widthMultiplier { get; set; } = 1f;
+        public AnimationCurve widthCurve { get; set; } = new AnimationCurve(new Keyframe(0, 1));
+        public Color startColor { get; set; } = Color.white;
+        public Color endColor { get; set; } = Color.white;
+        public Gradient colorGradient { get; set; } = new Gradient();
+        public float minVertexDistance { get; set; } = 0.1f;
+        public bool emitting { get; set; } = true;
+        public int numCapVertices { get; set; }
+        public int numCornerVertices { get; set; }
+        public LineAlignment alignment { get; set; }
+        // Points added by AddPosition (or sampled nowhere else); they expire after `time` seconds.
+        [NonSerialized] readonly List<(Vector3 p, float t)> pts = new List<(Vector3, float)>();
+        void Prune() { pts.RemoveAll(x => Time.time - x.t > time); }
+        public int positionCount { get { Prune(); return pts.Count; } }
+        public Vector3 GetPosition(int index) { Prune(); return pts[index].p; }
+        public int GetPositions(Vector3[] ps) { Prune(); int n = Math.Min(ps.Length, pts.Count); for (int i = 0; i < n; i++) ps[i] = pts[i].p; return n; }
+        public void Clear() => pts.Clear();
+        public void AddPosition(Vector3 p) => pts.Add((p, Time.time));
+    }
+
+
+    public partial class Camera : Behaviour
+    {
+        static Camera mainCam;
+        public static Camera main { get { if (mainCam == null) foreach (var c in World.FindAll(typeof(Camera), false)) if (((Camera)c).go.CompareTag("MainCamera")) return mainCam = (Camera)c; return mainCam; } set => mainCam = value; }
+        public float fieldOfView { get; set; } = 60f;
+        public float aspect { get; set; } = 16f / 9f;
+        public int cullingMask { get; set; } = -1;
+        public float depth { get; set; }
+        public Vector3 WorldToViewportPoint(Vector3 p)
+        {
+            Vector3 l = transform.InverseTransformPoint(p);
+            float t = (float)Math.Tan(fieldOfView * 0.5f * Mathf.Deg2Rad);
+            if (Math.Abs(l.z) < 1e-6f) return new Vector3(0.5f, 0.5f, l.z);
+            return new Vector3(0.5f + l.x / (l.z * t * aspect) * 0.5f, 0.5f + l.y / (l.z * t) * 0.5f, l.z);
+        }
+        public Ray ViewportPointToRay(Vector3 v)
+        {
+            float t = (float)Math.Tan(fieldOfView * 0.5f * Mathf.Deg2Rad);
+            Vector3 d = new Vector3((v.x - 0.5f) * 2f * t * aspect, (v.y - 0.5f) * 2f * t, 1f);
+            return new Ray(transform.position, transform.TransformDirection(d));
+        }
+    }
+
+    public partial class Mesh : Object
+    {
+        public Mesh() { name = ""; }
+        public Vector3[] vertices { get; set; } = new Vector3[0];
+        public Vector3[] normals { get; set; } = new Vector3[0];
+        public Vector2[] uv { get; set; } = new Vector2[0];
+        public Color[] colors { get; set; } = new Color[0];
+        public int[] triangles { get; set; } = new int[0];
+        public Matrix4x4[] bindposes { get; set; } = new Matrix4x4[0];
+        public BoneWeight[] boneWeights { get; set; } = new BoneWeight[0];
+        Bounds? b;
+        public Bounds bounds { get { if (b.HasValue) return b.Value; return Calc(); } set => b = value; }
+        Bounds Calc() { if (vertices.Length == 0) return new Bounds(); var r = new Bounds(vertices[0], Vector3.zero); foreach (var v in vertices) r.Encapsulate(v); return r; }
+        public void SetTriangles(int[] t, int submesh) => triangles = t;
+        public void SetTriangles(List<int> t, int submesh) => triangles = t.ToArray();
+    }
+    public partial struct BoneWeight { public int boneIndex0, boneIndex1, boneIndex2, boneIndex3; public float weight0, weight1, weight2, weight3; }
+
+    public partial class Shader : Object
+    {
+        static readonly Dictionary<string, Shader> shaders = new Dictionary<string, Shader>(StringComparer.OrdinalIgnoreCase);
+        static readonly Dictionary<string, int> ids = new Dictionary<string, int>();
+        public Shader() { }
+        public Shader(string name) { this.name = name; }
+        // Shaders are found by name; a name never seen before gives a new shader of that name.
+        public static Shader Find(string name)
+        {
+            if (string.IsNullOrEmpty(name)) return null;
+            lock (shaders) { if (!shaders.TryGetValue(name, out var s) || !s) shaders[name] = s = new Shader(name); return s; }
+        }
+        public static void Register(Shader s) { lock (shaders) shaders[s.name] = s; }
+        public static int PropertyToID(string name) { lock (ids) { if (!ids.TryGetValue(name, out int id)) ids[name] = id = ids.Count + 1; return id; } }
+        internal static string IDToName(int id) { lock (ids) foreach (var kv in ids) if (kv.Value == id) return kv.Key; return "#" + id; }
+        public static void EnableKeyword(string k) { }
+        public static void DisableKeyword(string k) { }
+        public int renderQueue { get; set; } = 2000;
+    }
+
+    public partial class Texture : Object
+    {
+        public virtual int width { get; set; } = 4;
+        public virtual int height { get; set; } = 4;
+    }
+    public partial class Texture2D : Texture
+    {
+                public Texture2D(int width, int height) { this.width = width; this.height = height; }
+        public void Apply() { }
+        public void Apply(bool updateMipmaps, bool makeNoLongerReadable = false) { }
+    }
+    public partial struct Rect
+    {
+        public float x, y, width, height;
+        public Rect(float x, float y, float width, float height) { this.x = x; this.y = y; this.width = width; this.height = height; }
+        public Vector2 position => new Vector2(x, y);
+        public Vector2 size => new Vector2(width, height);
+        public Vector2 center => new Vector2(x + width / 2, y + height / 2);
+        public bool Contains(Vector2 p) => p.x >= x && p.y >= y && p.x < x + width && p.y < y + height;
+    }
+    public partial class Sprite : Object
+    {
+        public Texture2D texture { get; private set; }
+        public Rect rect { get; private set; }
+        public Vector2 pivot { get; private set; }
+        public float pixelsPerUnit { get; private set; } = 100f;
+        public Bounds bounds => new Bounds(Vector3.zero, new Vector3(rect.width / pixelsPerUnit, rect.height / pixelsPerUnit, 0));
+        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => Create(texture, rect, pivot, 100f);
+        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit)
+            => new Sprite { texture = texture, rect = rect, pivot = pivot, pixelsPerUnit = pixelsPerUnit, name = texture != null ? texture.name : "" };
+    }
+
+    // A material's named properties (floats, colours/vectors, textures, ints), keywords and render queue.
+    public partial class Material : Object
+    {
+        [Serializable] internal class Props
+        {
+            public Dictionary<string, float> floats = new Dictionary<string, float>();
+            public Dictionary<string, Vector4> vectors = new Dictionary<string, Vector4>();
+            public Dictionary<string, Texture> textures = new Dictionary<string, Texture>();
+            public HashSet<string> keywords = new HashSet<string>();
+            public Props Copy()
+            {
+                var p = new Props
+                {
+                    floats = new Dictionary<string, float>(floats), vectors = new Dictionary<string, Vector4>(vectors),
+                    keywords = new HashSet<string>(keywords)
+                };
+                return p;
+            }
+        }
+        internal Props p = new Props();
+        Shader sh; int queue = -1;
+        public Material(Shader shader) { sh = shader; name = ""; }
+        public Material(Material source) { CopyPropertiesFromMaterial(source); sh = source.sh; queue = source.queue; name = source.name; }
+        internal override Object CloneAsset() { var m = new Material(this); return m; }
+        public Shader shader { get => sh; set => sh = value; }
+        public int renderQueue { get => queue >= 0 ? queue : sh != null ? sh.renderQueue : 2000; set => queue = value; }
+        public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
+        public Texture mainTexture { get => GetTexture("_MainTex"); set => SetTexture("_MainTex", value); }
+        public string[] shaderKeywords { get { var a = new string[p.keywords.Count]; p.keywords.CopyTo(a); return a; } set { p.keywords = new HashSet<string>(value ?? new string[0]); } }
+        static string N(int id) => Shader.IDToName(id);
+
+        public bool HasProperty(string n) => p.floats.ContainsKey(n) || p.vectors.ContainsKey(n) || p.textures.ContainsKey(n);
+        public bool HasProperty(int id) => HasProperty(N(id));
+        public float GetFloat(string n) => p.floats.TryGetValue(n, out var v) ? v : 0f;
+        public float GetFloat(int id) => GetFloat(N(id));
+        public void SetFloat(string n, float v) => p.floats[n] = v;
+        public void SetFloat(int id, float v) => SetFloat(N(id), v);
+        public int GetInt(string n) => (int)GetFloat(n);
+        public int GetInt(int id) => (int)GetFloat(id);
+        public void SetInt(string n, int v) => SetFloat(n, v);
+        public void SetInt(int id, int v) => SetFloat(id, v);
+        public int GetInteger(string n) => GetInt(n);
+        public void SetInteger(string n, int v) => SetInt(n, v);
+        public Color GetColor(string n) => p.vectors.TryGetValue(n, out var v) ? (Color)v : Color.clear;
+        public Color GetColor(int id) => GetColor(N(id));
+        public void SetColor(string n, Color c) => p.vectors[n] = c;
+        public void SetColor(int id, Color c) => SetColor(N(id), c);
+        public Vector4 GetVector(string n) => p.vectors.TryGetValue(n, out var v) ? v : Vector4.zero;
+        public Vector4 GetVector(int id) => GetVector(N(id));
+        public void SetVector(string n, Vector4 v) => p.vectors[n] = v;
+        public void SetVector(int id, Vector4 v) => SetVector(N(id), v);
+        public Texture GetTexture(string n) => p.textures.TryGetValue(n, out var t) ? t : null;
+        public Texture GetTexture(int id) => GetTexture(N(id));
+        public void SetTexture(string n, Texture t) => p.textures[n] = t;
+        public void SetTexture(int id, Texture t) => SetTexture(N(id), t);
+        public void EnableKeyword(string k) => p.keywords.Add(k);
+        public void DisableKeyword(string k) => p.keywords.Remove(k);
+        public bool IsKeywordEnabled(string k) => p.keywords.Contains(k);
+        public void CopyPropertiesFromMaterial(Material m) { p = m.p.Copy(); }
+        public void Lerp(Material a, Material b, float t)
+        {
+            foreach (var kv in a.p.floats) if (b.p.floats.TryGetValue(kv.Key, out var v)) p.floats[kv.Key] = Mathf.Lerp(kv.Value, v, t);
+            foreach (var kv in a.p.vectors) if (b.p.vectors.TryGetValue(kv.Key, out var v)) p.vectors[kv.Key] = Vector4.Lerp(kv.Value, v, t);
+        }
+    }
+
+    public sealed partial class MaterialPropertyBlock
+    {
+        readonly Material.Props p = new Material.Props();
+        public void Clear() { p.floats.Clear(); p.vectors.Clear(); p.textures.Clear(); }
+        internal MaterialPropertyBlock Copy() { var b = new MaterialPropertyBlock(); b.CopyFrom(this); return b; }
+        internal void CopyFrom(MaterialPropertyBlock o)
+        {
+            foreach (var kv in o.p.floats) p.floats[kv.Key] = kv.Value;
+            foreach (var kv in o.p.vectors) p.vectors[kv.Key] = kv.Value;
+            foreach (var kv in o.p.textures) p.textures[kv.Key] = kv.Value;
+        }
+        public void SetFloat(string n, float v) => p.floats[n] = v;
+        public void SetFloat(int id, float v) => p.floats[Shader.IDToName(id)] = v;
+        public float GetFloat(string n) => p.floats.TryGetValue(n, out var v) ? v : 0f;
+        public float GetFloat(int id) => GetFloat(Shader.IDToName(id));
+        public void SetColor(string n, Color c) => p.vectors[n] = c;
+        public void SetColor(int id, Color c) => p.vectors[Shader.IDToName(id)] = c;
+        public Color GetColor(string n) => p.vectors.TryGetValue(n, out var v) ? (Color)v : Color.clear;
+        public Color GetColor(int id) => GetColor(Shader.IDToName(id));
+        public void SetVector(string n, Vector4 v) => p.vectors[n] = v;
+        public void SetVector(int id, Vector4 v) => p.vectors[Shader.IDToName(id)] = v;
+        public Vector4 GetVector(string n) => p.vectors.TryGetValue(n, out var v) ? v : Vector4.zero;
+        public void SetTexture(string n, Texture t) => p.textures[n] = t;
+        public void SetTexture(int id, Texture t) => p.textures[Shader.IDToName(id)] = t;
+        public Texture GetTexture(string n) => p.textures.TryGetValue(n, out var t) ? t : null;
+    }
+}

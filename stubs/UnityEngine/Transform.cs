@@ -1,0 +1,151 @@
+// Stand-in for the Unity engine's Transform: parent/children, local and world position/rotation/scale and the matrices.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+
+namespace UnityEngine
+{
+    public partial class Transform : Component, IEnumerable
+    {
+        [NonSerialized] internal Transform parentT;
+        [NonSerialized] internal readonly List<Transform> children = new List<Transform>();
+        Vector3 lp; Quaternion lr = Quaternion.identity; Vector3 ls = Vector3.one;
+        internal Transform() { }
+        public bool hasChanged { get; set; }
+
+        public Vector3 localPosition { get => lp; set { lp = value; hasChanged = true; } }
+        public Quaternion localRotation { get => lr; set { lr = Quaternion.Normalize(value); hasChanged = true; } }
+        public Vector3 localScale { get => ls; set { ls = value; hasChanged = true; } }
+        public Vector3 localEulerAngles { get => lr.eulerAngles; set => localRotation = Quaternion.Euler(value); }
+
+        public Vector3 position
+        {
+            get => parentT == null ? lp : parentT.TransformPoint(lp);
+            set => localPosition = parentT == null ? value : parentT.InverseTransformPoint(value);
+        }
+        public Quaternion rotation
+        {
+            get => parentT == null ? lr : parentT.rotation * lr;
+            set => localRotation = parentT == null ? value : Quaternion.Inverse(parentT.rotation) * value;
+        }
+        public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
+        public Vector3 lossyScale => parentT == null ? ls : Vector3.Scale(parentT.lossyScale, ls);
+        public Matrix4x4 localToWorldMatrix => parentT == null ? Matrix4x4.TRS(lp, lr, ls) : parentT.localToWorldMatrix * Matrix4x4.TRS(lp, lr, ls);
+        public Matrix4x4 worldToLocalMatrix => localToWorldMatrix.inverse;
+        public void SetPositionAndRotation(Vector3 p, Quaternion r) { position = p; rotation = r; }
+        public void GetPositionAndRotation(out Vector3 p, out Quaternion r) { p = position; r = rotation; }
+        public void SetLocalPositionAndRotation(Vector3 p, Quaternion r) { localPosition = p; localRotation = r; }
+
+        public Vector3 TransformPoint(Vector3 p)
+        {
+            for (var t = this; t != null; t = t.parentT) p = t.lr * Vector3.Scale(p, t.ls) + t.lp;
+            return p;
+        }
+        public Vector3 TransformPoint(float x, float y, float z) => TransformPoint(new Vector3(x, y, z));
+        public Vector3 InverseTransformPoint(Vector3 p)
+        {
+            if (parentT != null) p = parentT.InverseTransformPoint(p);
+            return Div(Quaternion.Inverse(lr) * (p - lp), ls);
+        }
+        public Vector3 TransformDirection(Vector3 d) => rotation * d;
+        public Vector3 TransformDirection(float x, float y, float z) => rotation * new Vector3(x, y, z);
+        public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
+        public Vector3 TransformVector(Vector3 v) => TransformPoint(v) - TransformPoint(Vector3.zero);
+        public Vector3 InverseTransformVector(Vector3 v) => InverseTransformPoint(v) - InverseTransformPoint(Vector3.zero);
+        static Vector3 Div(Vector3 a, Vector3 b) => new Vector3(b.x != 0 ? a.x / b.x : 0, b.y != 0 ? a.y / b.y : 0, b.z != 0 ? a.z / b.z : 0);
+
+        public Vector3 forward { get => rotation * Vector3.forward; set => rotation = Quaternion.LookRotation(value); }
+        public Vector3 right { get => rotation * Vector3.right; set => rotation = Quaternion.FromToRotation(Vector3.right, value); }
+        public Vector3 up { get => rotation * Vector3.up; set => rotation = Quaternion.FromToRotation(Vector3.up, value); }
+        public void Translate(Vector3 t) => position += rotation * t;
+        public void Translate(Vector3 t, Space space) => position += space == Space.World ? t : rotation * t;
+        public void Translate(float x, float y, float z) => Translate(new Vector3(x, y, z));
+        public void Rotate(Vector3 euler) => Rotate(euler, Space.Self);
+        public void Rotate(Vector3 euler, Space space)
+        {
+            var q = Quaternion.Euler(euler);
+            if (space == Space.Self) localRotation = lr * q; else rotation = q * rotation;
+        }
+        public void Rotate(float x, float y, float z) => Rotate(new Vector3(x, y, z));
+        public void Rotate(Vector3 axis, float angle) => localRotation = lr * Quaternion.AngleAxis(angle, axis);
+        public void Rotate(Vector3 axis, float angle, Space space) { if (space == Space.Self) Rotate(axis, angle); else rotation = Quaternion.AngleAxis(angle, axis) * rotation; }
+        public void RotateAround(Vector3 point, Vector3 axis, float angle)
+        {
+            var q = Quaternion.AngleAxis(angle, axis);
+            position = point + q * (position - point); rotation = q * rotation;
+        }
+        public void LookAt(Transform target) => LookAt(target.position, Vector3.up);
+        public void LookAt(Transform target, Vector3 worldUp) => LookAt(target.position, worldUp);
+        public void LookAt(Vector3 worldPosition) => LookAt(worldPosition, Vector3.up);
+        public void LookAt(Vector3 worldPosition, Vector3 worldUp)
+        {
+            var d = worldPosition - position;
+            if (d.sqrMagnitude > 1e-12f) rotation = Quaternion.LookRotation(d, worldUp);
+        }
+
+        public Transform parent { get => parentT; set => SetParent(value, true); }
+        public void SetParent(Transform p) => SetParent(p, true);
+        public void SetParent(Transform p, bool worldPositionStays)
+        {
+            if (p == parentT || destroyed) return;
+            if (p != null && (p == this || p.IsChildOf(this))) { Debug.LogError("SetParent: cannot parent a transform under itself"); return; }
+            Vector3 wp = position; Quaternion wr = rotation; Vector3 wsc = lossyScale;
+            SetParentInternal(p);
+            if (worldPositionStays)
+            {
+                position = wp; rotation = wr;
+                localScale = p == null ? wsc : Div(wsc, p.lossyScale);
+            }
+            World.Refresh(go);
+        }
+        internal void SetParentInternal(Transform p) { Detach(); AttachTo(p); }
+        internal void Detach()
+        {
+            if (parentT != null) { parentT.children.Remove(this); parentT = null; }
+            else World.roots.Remove(go);
+        }
+        internal void AttachTo(Transform p)
+        {
+            if (p == null)
+            {
+                parentT = null; go.asset = World.assetScope > 0;
+                if (!go.asset && !World.roots.Contains(go)) World.roots.Add(go);
+            }
+            else
+            {
+                if (parentT == null) World.roots.Remove(go);
+                parentT = p; p.children.Add(this);
+            }
+        }
+
+        public Transform root { get { var t = this; while (t.parentT != null) t = t.parentT; return t; } }
+        public int childCount => children.Count;
+        public Transform GetChild(int index) => children[index];
+        public bool IsChildOf(Transform p) { for (var t = this; t != null; t = t.parentT) if (t == p) return true; return false; }
+        public int GetSiblingIndex() => parentT != null ? parentT.children.IndexOf(this) : World.roots.IndexOf(go);
+        public void SetSiblingIndex(int i)
+        {
+            if (parentT == null) return;
+            parentT.children.Remove(this); parentT.children.Insert(Math.Max(0, Math.Min(i, parentT.children.Count)), this);
+        }
+        public void SetAsFirstSibling() => SetSiblingIndex(0);
+        public void SetAsLastSibling() => SetSiblingIndex(int.MaxValue);
+        public void DetachChildren() { foreach (var c in children.ToArray()) c.SetParent(null, true); }
+        public Transform Find(string n)
+        {
+            Transform cur = this;
+            foreach (var part in n.Split('/'))
+            {
+                Transform next = null;
+                foreach (var c in cur.children) if (c.go.name == part && !c.destroyed) { next = c; break; }
+                if (next == null) return null;
+                cur = next;
+            }
+            return cur;
+        }
+        public Transform FindChild(string n) => Find(n);
+        public IEnumerator GetEnumerator() => children.ToArray().GetEnumerator();
+    }
+
+    public enum Space { World, Self }
+}
