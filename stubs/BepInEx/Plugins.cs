@@ -100,7 +100,7 @@ namespace BepInEx.Bootstrap
                 foreach (var t in types)
                 {
                     if (t.IsAbstract || !typeof(BaseUnityPlugin).IsAssignableFrom(t)) continue;
-                    var info = PluginInfo.Of(t, asm.Location);
+                    var info = PluginInfo.Of(t, Path.GetFullPath(path));
                     if (info == null) continue;
                     if (found.ContainsKey(info.Metadata.GUID) || PluginInfos.ContainsKey(info.Metadata.GUID))
                         log.LogWarning($"Skipping [{info}]: a plug-in with GUID {info.Metadata.GUID} is already loaded");
