@@ -1,0 +1,65 @@
+using System.IO;
+using System.Linq;
+using RoR2;
+using RoR2.ContentManagement;
+using Xunit;
+
+namespace DotaHero.Tests;
+
+[Collection("game")]
+public class LoadTests
+{
+    static ReadOnlyContentPack Pack => ContentManager.allLoadedContentPacks.First(p => p.identifier == Host.PluginGuid);
+
+    [Fact]
+    public void TheLoadedPlugInRegistersTheSurvivorWithItsContent()
+    {
+        var survivor = Host.Survivor;
+        Assert.Equal("DrowRangerBody", survivor.bodyPrefab.name);
+        Assert.Equal(101f, survivor.desiredSortPosition);
+        Assert.Equal("Drow Ranger", Language.GetString(survivor.displayNameToken, "en"));
+        Assert.Equal("卓尔游侠", Language.GetString(survivor.displayNameToken, "zh-CN"));
+
+        var families = survivor.bodyPrefab.GetComponents<GenericSkill>()
+            .Select(s => string.Join(",", s.skillFamily.variants.Select(v => v.skillDef.skillName))).ToArray();
+        Assert.Equal(new[] { "DrowFrostArrow,DrowHypothermia", "DrowMultishot", "DrowGust,DrowGlacier",
+            "DrowMarksmanship,DrowWinterStrike", "DrowPike,DrowButterfly,DrowDaedalus" }, families);
+        Assert.Equal(8, Pack.projectilePrefabs.Count());
+        Assert.Equal(5, Pack.buffDefs.Count());
+        Assert.Contains(Pack.networkedObjectPrefabs, p => p.name == "DrowGlacierNetwork" && p.GetComponent<UnityEngine.Networking.NetworkIdentity>());
+        Assert.All(Pack.buffDefs, b => Assert.True(b.buffIndex != BuffIndex.None));
+    }
+
+    [Fact]
+    public void ItemDisplayRulesPointAtItemDisplayAnchorsOfTheBodysModel()
+    {
+        var model = Host.Survivor.bodyPrefab.GetComponent<ModelLocator>().modelTransform.GetComponent<CharacterModel>();
+        var locator = model.GetComponent<ChildLocator>();
+        var names = model.itemDisplayRuleSet.keyAssetRuleGroups.SelectMany(g => g.displayRuleGroup.rules)
+            .Select(r => r.childName).Where(n => !string.IsNullOrEmpty(n)).Distinct().ToArray();
+        Assert.Contains("ItemDisplay_Head", names);
+        Assert.All(names, n => { Assert.StartsWith("ItemDisplay_", n); Assert.NotNull(locator.FindChild(n)); });
+    }
+
+    [Fact]
+    public void AMissingBundleLeavesNothingRegistered()
+    {
+        string output = GameFixture.RunExample("", GameFixture.NewGameDir(), "--no-bundle");
+        Assert.Contains("Could not load asset bundle", output);
+        Assert.Contains("no survivor registered", output);
+    }
+
+    [Fact]
+    public void ConfigKeepsSavedValuesAndClampsRanges()
+    {
+        string game = GameFixture.NewGameDir();
+        string config = Path.Combine(game, "BepInEx", "config", "DrowRanger.cfg");
+        Directory.CreateDirectory(Path.GetDirectoryName(config));
+        File.WriteAllText(config, "[Visual]\nModelScale = 9\n\n[DesignV05.Skills]\nPrimaryDamage = 3.5\n");
+        GameFixture.RunExample("", game);
+        string saved = File.ReadAllText(config);
+        Assert.Contains("ModelScale = 1.5", saved);
+        Assert.Contains("PrimaryDamage = 3.5", saved);
+        Assert.Contains("SoundVolume = 0.75", saved);
+    }
+}
