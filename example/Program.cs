@@ -1,6 +1,7 @@
 // The example: starts the game with the plug-in, prints what it registered, then reads typed
 // lines from standard input (see the README).
 using System;
+using System.Globalization;
 using System.IO;
 using RoR2;
 
@@ -19,6 +20,32 @@ while ((input = System.Console.ReadLine()) != null)
             Language.SetCurrentLanguage(words[1]);
             var survivor = Host.Survivor;
             System.Console.WriteLine("name: " + (survivor ? Language.GetString(survivor.displayNameToken) : "no survivor registered"));
+            break;
+        case "loadout" when words.Length > 2:
+            System.Console.WriteLine(Host.Choose(words[1], string.Join(" ", words, 2, words.Length - 2)));
+            break;
+        case "skin" when words.Length > 1:
+            Host.Skin = uint.Parse(words[1]);
+            System.Console.WriteLine("skin " + Host.Skin);
+            break;
+        case "spawn":
+            System.Console.WriteLine("spawned " + Host.Spawn().name);
+            break;
+        case "enemy" when words.Length > 1:
+            var monster = Host.Enemy(float.Parse(words[1], CultureInfo.InvariantCulture), words.Length > 2 ? float.Parse(words[2], CultureInfo.InvariantCulture) : 0f);
+            System.Console.WriteLine("enemy " + monster.name + " at " + words[1] + " m");
+            break;
+        case "press" when words.Length > 1:
+            Host.Hold(words[1], 0f);
+            break;
+        case "hold" when words.Length > 2:
+            Host.Hold(words[1], float.Parse(words[2], CultureInfo.InvariantCulture));
+            break;
+        case "wait" when words.Length > 1:
+            Host.Wait(float.Parse(words[1], CultureInfo.InvariantCulture));
+            break;
+        case "status":
+            foreach (var line in Host.Status()) System.Console.WriteLine(line);
             break;
         default:
             System.Console.WriteLine("unknown command: " + input);
