@@ -73,12 +73,25 @@ public static class Host
     static readonly bool[] held = new bool[5];
     static GameObject floor;
     public static Camera Camera;
+    public static GameObject Display;
 
-    /// <summary>Removes the run's bodies and goes back to the default loadout and skin.</summary>
+    /// <summary>Shows the survivor's display model as character select does, with the given skin; returns the active visual.</summary>
+    public static string ShowDisplay(int skin)
+    {
+        if (Display) UnityEngine.Object.Destroy(Display);
+        Display = UnityEngine.Object.Instantiate(Survivor.displayPrefab, new Vector3(0f, 0f, -100f), Quaternion.identity);
+        Wait(Time.fixedDeltaTime);
+        Display.GetComponent<ModelSkinController>().ApplySkin(skin);
+        return Display.transform.Find("Arcana").gameObject.activeSelf ? "Arcana" : "Default";
+    }
+
+    /// <summary>Removes the run's bodies and arrows and goes back to the default loadout and skin.</summary>
     public static void Reset()
     {
         if (Player) UnityEngine.Object.Destroy(Player.gameObject);
+        if (Display) UnityEngine.Object.Destroy(Display);
         foreach (var monster in Monsters) if (monster) UnityEngine.Object.Destroy(monster.gameObject);
+        foreach (var arrow in UnityEngine.Object.FindObjectsOfType<RoR2.Projectile.ProjectileController>()) UnityEngine.Object.Destroy(arrow.gameObject);
         Monsters.Clear();
         Array.Clear(Loadout, 0, Loadout.Length);
         Array.Clear(held, 0, held.Length);

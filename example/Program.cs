@@ -28,6 +28,9 @@ while ((input = System.Console.ReadLine()) != null)
             Host.Skin = uint.Parse(words[1]);
             System.Console.WriteLine("skin " + Host.Skin);
             break;
+        case "display" when words.Length > 1:
+            System.Console.WriteLine("display skin " + words[1] + ": " + Host.ShowDisplay(int.Parse(words[1])) + " visual active");
+            break;
         case "spawn":
             System.Console.WriteLine("spawned " + Host.Spawn().name);
             break;

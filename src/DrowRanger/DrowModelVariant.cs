@@ -20,6 +20,7 @@ namespace DotaHero.DrowRanger
         {
             bool second = index == 1 && arcana;
             normal.SetActive(!second); if (arcana) arcana.SetActive(second);
+            var rig = GetComponent<DotaItemDisplays.ItemDisplayRig>(); if (rig) rig.Apply(index);
             var active = second ? arcana : normal;
             var animator = active.GetComponent<Animator>();
             var cm = GetComponent<CharacterModel>();

@@ -10,6 +10,7 @@
 //     float <prop> <v> | int <prop> <v> | color <prop> r g b [a] | vector <prop> x y z w | texture <prop> <asset>
 //     keyword <KEYWORD> | queue <n>
 //   mesh <path>                            an empty Mesh
+//   controller <path>                      an empty RuntimeAnimatorController (no states or layers)
 //   prefab <path>                          a GameObject asset (the root, named after the file); then:
 //     go <child/path> [key=value...]       a child object (parents are created as needed). "." is the root.
 //                                          keys: pos=x,y,z  rot=x,y,z (euler degrees)  scale=x,y,z  active=0|1
@@ -54,7 +55,7 @@ namespace UnityEngine
                 switch (tok[0].ToLowerInvariant())
                 {
                     case "bundle": if (tok.Length > 1) b.name = tok[1]; break;
-                    case "texture": case "sprite": case "material": case "mesh": case "prefab":
+                    case "texture": case "sprite": case "material": case "mesh": case "controller": case "prefab":
                         if (tok.Length < 2) { Debug.LogError($"{path}:{ln}: asset without a path"); break; }
                         cur = new Entry { kind = tok[0].ToLowerInvariant(), path = tok[1] }; cur.lines.Add(tok); b.entries.Add(cur); break;
                     default: Debug.LogError($"{path}:{ln}: unknown asset kind '{tok[0]}'"); break;
@@ -134,6 +135,7 @@ namespace UnityEngine
                         var tex = new Texture2D(IntAt(h, 2, 4), IntAt(h, 3, 4)) { name = nm };
                         e.main = Sprite.Create(tex, new Rect(0, 0, tex.width, tex.height), new Vector2(0.5f, 0.5f)); e.main.name = nm; e.subs.Add(tex); break;
                     case "mesh": e.main = new Mesh { name = nm }; break;
+                    case "controller": e.main = new RuntimeAnimatorController { name = nm }; break;
                     case "material": e.main = BuildMaterial(e, nm); break;
                     case "prefab": e.main = BuildPrefab(e, nm); break;
                 }

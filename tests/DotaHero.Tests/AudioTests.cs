@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -7,7 +8,10 @@ using System.Runtime.InteropServices;
 using System.Text;
 using System.Threading;
 using DotaHero.DrowRanger;
+using RoR2;
 using Xunit;
+using Quaternion = UnityEngine.Quaternion;
+using Vector3 = UnityEngine.Vector3;
 
 namespace DotaHero.Tests;
 
@@ -138,5 +142,121 @@ public class AudioTests
             UnsetNativeEnv("DROW_WINMM_OUT");
             File.Delete(path);
         }
+    }
+}
+
+[Collection("game")]
+public class AudioInGameTests
+{
+    const BindingFlags Any = BindingFlags.NonPublic | BindingFlags.Static | BindingFlags.Instance;
+    static object Get(Type type, string field, object from = null) => type.GetField(field, Any).GetValue(from);
+    static DrowPcmOutput Output => (DrowPcmOutput)Get(typeof(DrowAudio), "output");
+    static Dictionary<string, float[]> Clips => (Dictionary<string, float[]>)Get(typeof(DrowAudio), "clips");
+    static List<DrowPcmOutput.Voice> Voices(DrowPcmOutput output) => (List<DrowPcmOutput.Voice>)Get(typeof(DrowPcmOutput), "voices", output);
+
+    public AudioInGameTests()
+    {
+        Host.Reset();
+        Host.Camera.transform.position = Vector3.zero;
+        Host.Camera.transform.rotation = Quaternion.identity;
+    }
+
+    // A steady tone put into the plug-in's clip table, played at (x, 0, z) before the scene camera
+    // and mixed for one frame; returns each ear's gain as the output heard it.
+    static (float left, float right) Heard(float x, float z, float volume = 1f)
+    {
+        Clips["test_tone"] = Enumerable.Repeat(0.5f, 44100).ToArray();
+        try
+        {
+            var voice = DrowAudio.Play("test_tone", new Vector3(x, 0f, z), volume);
+            var pcm = new short[2];
+            Output.Mix(pcm);
+            voice.Stop();
+            return (pcm[0] / 16383.5f, pcm[1] / 16383.5f);
+        }
+        finally { Clips.Remove("test_tone"); }
+    }
+
+    [Fact]
+    public void PlayedSoundsFadeWithDistanceAndPanToTheirSide()
+    {
+        var near = Heard(0f, 4f); var mid = Heard(0f, 20f); var far = Heard(0f, 50f);
+        Assert.Equal(near.left, near.right);
+        Assert.True(near.left > mid.left && mid.left > far.left && far.left > 0f, $"{near} {mid} {far}");
+        Assert.Equal((0f, 0f), Heard(0f, 75f));
+        var right = Heard(10f, 0f);
+        Assert.Equal(0f, right.left);
+        Assert.True(right.right > 0f);
+        Assert.Equal((right.right, 0f), Heard(-10f, 0f));
+    }
+
+    [Fact]
+    public void ConfigVolumeAndGameVolumeConvarsScaleTheGainAndZeroSilences()
+    {
+        var config = DrowRangerConfig.SoundVolume;
+        float before = config.Value;
+        var console = RoR2.Console.instance;
+        try
+        {
+            config.Value = 1f;
+            float full = Heard(0f, 10f).left;
+            config.Value = 0.5f;
+            Assert.Equal(full / 2, Heard(0f, 10f).left, 1e-3f);
+            config.Value = 0f;
+            Assert.Equal((0f, 0f), Heard(0f, 10f));
+            config.Value = 1f;
+            // Convars are re-read every 0.25 s of unscaled time.
+            console.FindConVar("volume_sfx").SetString("50");
+            Host.Wait(0.3f);
+            Assert.Equal(full / 2, Heard(0f, 10f).left, 1e-3f);
+            UnityEngine.Application.isFocused = false;
+            Host.Wait(0.3f);
+            Assert.Equal(0f, Heard(0f, 10f).left);
+            console.FindConVar("audio_focused_only").SetString("0");
+            Host.Wait(0.3f);
+            Assert.Equal(full / 2, Heard(0f, 10f).left, 1e-3f);
+        }
+        finally
+        {
+            config.Value = before;
+            UnityEngine.Application.isFocused = true;
+            console.FindConVar("volume_sfx").SetString("100");
+            console.FindConVar("audio_focused_only").SetString("1");
+            Host.Wait(0.3f);
+        }
+    }
+
+    // The voice cues the output was given while the world ran, oldest first; the test holds the
+    // mixer's lock meanwhile, so no voice finishes and leaves the output before it is read.
+    static string[] VoiceCues(Action run)
+    {
+        var output = Output;
+        lock (typeof(DrowPcmOutput).GetField("gate", Any).GetValue(output))
+        {
+            var before = Voices(output).ToList();
+            run();
+            var names = Clips.ToDictionary(c => c.Value, c => c.Key);
+            return Voices(output).Except(before).Select(v => names[v.samples])
+                .Where(n => n is "attack_arc_layer" or "arc_reload" or "arcana_hud_death").ToArray();
+        }
+    }
+
+    [Fact]
+    public void ArcanaVoicePlaysAttackThenReloadAndTheDeathCueOnce()
+    {
+        Host.Skin = 1;
+        var player = Host.Spawn();
+        Host.Enemy(20f);
+        Assert.Equal(new[] { "attack_arc_layer", "arc_reload" }, VoiceCues(() => { Host.Hold("primary", 0f); Host.Wait(1f); }));
+        Assert.Equal(new[] { "arcana_hud_death" },
+            VoiceCues(() => { player.healthComponent.TakeDamage(new DamageInfo { damage = 1e6f }); Host.Wait(1f); }));
+    }
+
+    [Fact]
+    public void DefaultSkinHasNoVoiceCues()
+    {
+        Host.Spawn();
+        Host.Enemy(20f);
+        Assert.Empty(VoiceCues(() => { Host.Hold("primary", 0f); Host.Wait(1f); }));
     }
 }

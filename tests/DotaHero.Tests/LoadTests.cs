@@ -42,6 +42,24 @@ public class LoadTests
     }
 
     [Fact]
+    public void ProcNotesGoIntoLookingGlassTablesInTheCurrentLanguage()
+    {
+        var skills = LookingGlass.ItemStatsNameSpace.ProcCoefficientData.skills;
+        var notes = LookingGlass.ItemStatsNameSpace.ProcCoefficientData.skillsAdditional;
+        Assert.Equal(2f, skills["DROWRANGER_WINTER_NAME"]);
+        Assert.Contains("piercing up to 5 enemies", notes["DROWRANGER_WINTER_NAME"]);
+        Assert.Equal(-1f, skills["DROWRANGER_PIKE_NAME"]);
+        Assert.False(notes.ContainsKey("DROWRANGER_PIKE_NAME"));
+        try
+        {
+            Language.SetCurrentLanguage("zh-CN");
+            Assert.Contains("最多贯穿 5 名敌人", notes["DROWRANGER_WINTER_NAME"]);
+        }
+        finally { Language.SetCurrentLanguage("en"); }
+        Assert.Contains("piercing up to 5 enemies", notes["DROWRANGER_WINTER_NAME"]);
+    }
+
+    [Fact]
     public void AMissingBundleLeavesNothingRegistered()
     {
         string output = GameFixture.RunExample("", GameFixture.NewGameDir(), "--no-bundle");

@@ -73,7 +73,8 @@ namespace RoR2
         private void Start()
         {
             var model = GetComponent<CharacterModel>();
-            ApplySkin(model && model.body ? (int)model.body.skinIndex : 0);
+            // Only a body's model applies a skin by itself; character select applies the display's skin.
+            if (model && model.body) ApplySkin((int)model.body.skinIndex);
         }
 
         public void ApplySkin(int skinIndex)

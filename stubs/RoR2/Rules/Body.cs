@@ -279,13 +279,13 @@ namespace RoR2
             var kcm = GetComponent<KinematicCharacterMotor>();
             float speed = body ? body.moveSpeed : 7f;
             Vector3 wish = new Vector3(moveDirection.x, 0f, moveDirection.z) * speed;
+            if (kcm && kcm.mustUngroundTimer > 0f) { kcm.mustUngroundTimer -= dt; isGrounded = false; }
             if (isGrounded) { velocity.x = wish.x; velocity.z = wish.z; }
             else if (!disableAirControlUntilCollision)
             {
                 velocity.x = Mathf.Lerp(velocity.x, wish.x, airControl * 10f * dt);
                 velocity.z = Mathf.Lerp(velocity.z, wish.z, airControl * 10f * dt);
             }
-            if (kcm && kcm.mustUngroundTimer > 0f) { kcm.mustUngroundTimer -= dt; isGrounded = false; }
             if (!isGrounded) velocity += Physics.gravity * dt;
             Vector3 old = transform.position, pos = old + velocity * dt;
             float half = capsuleHeight * 0.5f, top = Mathf.Max(old.y, pos.y) + half;

@@ -205,7 +205,9 @@ namespace RoR2
         public static bool HasEffectiveAuthority(NetworkIdentity identity) =>
             identity ? identity.hasAuthority || NetworkServer.active && identity.clientAuthorityOwner == null : NetworkServer.active;
 
-        public static bool CheckRoll(float percentChance) =>
+        // Tests set rollOverride to force a roll's result (it receives the percent chance).
+        public static Func<float, bool> rollOverride;
+        public static bool CheckRoll(float percentChance) => rollOverride != null ? rollOverride(percentChance) :
             percentChance > 0f && (percentChance >= 100f || UnityEngine.Random.value * 100f < percentChance);
         public static float ConvertAmplificationPercentageIntoReductionPercentage(float amplificationPercentage) =>
             (1f - 100f / (100f + amplificationPercentage)) * 100f;
