@@ -17,7 +17,6 @@ namespace MonoMod.Cil
         public delegate void Manipulator(ILContext il);
 
         public MethodDefinition Method { get; }
-        public Mono.Cecil.Cil.MethodBody Body => Method.Body;
         public Collection<Instruction> Instrs => Method.Body.Instructions;
         public ModuleDefinition Module => Method.Module;
         // Cecil references made by Emit from reflection members, mapped back to those members.
@@ -56,7 +55,6 @@ namespace MonoMod.Cil
             set { index = Math.Max(0, Math.Min(value, Instrs.Count)); skipNext = false; labelsFrom = null; }
         }
         public Instruction Next => index < Instrs.Count ? Instrs[index] : null;
-        public Instruction Prev => index > 0 ? Instrs[index - 1] : null;
 
         public bool TryGotoNext(MoveType moveType, params Func<Instruction, bool>[] predicates)
         {
@@ -73,11 +71,6 @@ namespace MonoMod.Cil
             }
             return false;
         }
-
-        public bool TryGotoNext(params Func<Instruction, bool>[] predicates) => TryGotoNext(MoveType.Before, predicates);
-
-        public ILCursor GotoNext(MoveType moveType, params Func<Instruction, bool>[] predicates) =>
-            TryGotoNext(moveType, predicates) ? this : throw new KeyNotFoundException("ILCursor: pattern not found in " + Context.Method.FullName);
 
         public ILCursor Emit(OpCode opcode) => Insert(Instruction.Create(opcode));
 
@@ -103,7 +96,7 @@ namespace MonoMod.Cil
             bool isVoid = invoke.ReturnType == typeof(void);
             if (!isVoid) types.Add(invoke.ReturnType);
             var m = typeof(ILDelegates).GetMethod((isVoid ? "A" : "F") + (types.Count - (isVoid ? 0 : 1)))
-                ?? throw new NotSupportedException("EmitDelegate: too many parameters");
+                ?? throw new NotSupportedException("EmitDelegate: no invoker for this signature");
             if (types.Count > 0) m = m.MakeGenericMethod(types.ToArray());
             Emit(OpCodes.Ldc_I4, ILDelegates.Store(cb));
             return Emit(OpCodes.Call, m);
@@ -140,16 +133,7 @@ namespace MonoMod.Cil
             catch (TargetInvocationException e) { ExceptionDispatchInfo.Capture(e.InnerException).Throw(); throw; }
         }
 
-        public static R F0<R>(int id) => Get(id) is Func<R> f ? f() : (R)Call(id);
-        public static R F1<T1, R>(T1 a, int id) => Get(id) is Func<T1, R> f ? f(a) : (R)Call(id, a);
         public static R F2<T1, T2, R>(T1 a, T2 b, int id) => Get(id) is Func<T1, T2, R> f ? f(a, b) : (R)Call(id, a, b);
-        public static R F3<T1, T2, T3, R>(T1 a, T2 b, T3 c, int id) => Get(id) is Func<T1, T2, T3, R> f ? f(a, b, c) : (R)Call(id, a, b, c);
-        public static R F4<T1, T2, T3, T4, R>(T1 a, T2 b, T3 c, T4 d, int id) => Get(id) is Func<T1, T2, T3, T4, R> f ? f(a, b, c, d) : (R)Call(id, a, b, c, d);
-        public static void A0(int id) { if (Get(id) is Action f) f(); else Call(id); }
-        public static void A1<T1>(T1 a, int id) { if (Get(id) is Action<T1> f) f(a); else Call(id, a); }
-        public static void A2<T1, T2>(T1 a, T2 b, int id) { if (Get(id) is Action<T1, T2> f) f(a, b); else Call(id, a, b); }
-        public static void A3<T1, T2, T3>(T1 a, T2 b, T3 c, int id) { if (Get(id) is Action<T1, T2, T3> f) f(a, b, c); else Call(id, a, b, c); }
-        public static void A4<T1, T2, T3, T4>(T1 a, T2 b, T3 c, T4 d, int id) { if (Get(id) is Action<T1, T2, T3, T4> f) f(a, b, c, d); else Call(id, a, b, c, d); }
     }
 
     public static class ILPatternMatchingExt

@@ -13,16 +13,12 @@ namespace UnityEngine.ResourceManagement.AsyncOperations
 
     public partial struct AsyncOperationHandle<TObject> : IEnumerator
     {
-        internal sealed class Op { public TObject result; public AsyncOperationStatus status; public Exception error; public bool yielded; }
+        internal sealed class Op { public TObject result; public AsyncOperationStatus status; public bool yielded; }
         readonly Op op;
-        internal AsyncOperationHandle(TObject result, AsyncOperationStatus status, Exception error) { op = new Op { result = result, status = status, error = error }; }
-        public bool IsValid() => op != null;
-        public bool IsDone => op != null;
+        internal AsyncOperationHandle(TObject result, AsyncOperationStatus status) { op = new Op { result = result, status = status }; }
         public AsyncOperationStatus Status => op?.status ?? AsyncOperationStatus.None;
         public TObject Result => op != null ? op.result : default;
         public TObject WaitForCompletion() => Result;
-        public event Action<AsyncOperationHandle<TObject>> Completed { add { value?.Invoke(this); } remove { } }
-        public System.Threading.Tasks.Task<TObject> Task => System.Threading.Tasks.Task.FromResult(Result);
         object IEnumerator.Current => null;
         bool IEnumerator.MoveNext() { if (op == null || op.yielded) return false; op.yielded = true; return true; }
         void IEnumerator.Reset() { }
@@ -44,10 +40,10 @@ namespace UnityEngine.AddressableAssets
             Object obj = null; Exception err = null;
             try { obj = Resolve(k); }
             catch (Exception e) { err = e; }
-            if (obj is TObject t && obj) return new AsyncOperationHandle<TObject>(t, AsyncOperationStatus.Succeeded, null);
+            if (obj is TObject t && obj) return new AsyncOperationHandle<TObject>(t, AsyncOperationStatus.Succeeded);
             err = err ?? new Exception(obj == null ? "InvalidKeyException: No Location found for Key=" + k : "Asset at key " + k + " is a " + obj.GetType().Name + ", not " + typeof(TObject).Name);
             Debug.LogError(err.Message);
-            return new AsyncOperationHandle<TObject>(default, AsyncOperationStatus.Failed, err);
+            return new AsyncOperationHandle<TObject>(default, AsyncOperationStatus.Failed);
         }
 
         static Object Resolve(string key)

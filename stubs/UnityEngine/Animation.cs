@@ -5,7 +5,7 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public enum AnimatorUpdateMode { Normal, AnimatePhysics, UnscaledTime }
+    public enum AnimatorUpdateMode { Normal }
     public enum GradientMode { Blend, Fixed }
 
 
@@ -35,7 +35,6 @@ namespace UnityEngine
         readonly HashSet<int> triggers = new HashSet<int>();
         readonly List<float> layers = new List<float> { 1f };
         readonly Dictionary<int, AnimatorStateInfo> states = new Dictionary<int, AnimatorStateInfo>();
-        readonly HashSet<int> knownStates = new HashSet<int>();
         // Calls recorded in order, e.g. "Play:Idle", "SetTrigger:#hash", "CrossFadeInFixedTime:Run".
         [NonSerialized] public readonly List<string> calls = new List<string>();
 
@@ -43,7 +42,6 @@ namespace UnityEngine
         {
             unchecked { uint h = 2166136261; foreach (char c in name ?? "") { h ^= c; h *= 16777619; } return (int)h; }
         }
-        public void AddState(string name) => knownStates.Add(StringToHash(name));
         public void SetFloat(string n, float v) => SetFloat(StringToHash(n), v);
         public void SetFloat(int id, float v) => floats[id] = v;
         public void SetFloat(string n, float v, float dampTime, float deltaTime) => SetFloat(n, v);
@@ -62,9 +60,8 @@ namespace UnityEngine
         public void SetTrigger(int id) { triggers.Add(id); calls.Add("SetTrigger:#" + id); }
         public void ResetTrigger(string n) => triggers.Remove(StringToHash(n));
         public void ResetTrigger(int id) => triggers.Remove(id);
-        public float GetLayerWeight(int layer) => layer < layers.Count ? layers[layer] : 0f;
         public void SetLayerWeight(int layer, float w) { while (layers.Count <= layer) layers.Add(0f); layers[layer] = w; }
-        public bool HasState(int layer, int stateId) => knownStates.Contains(stateId);
+        public bool HasState(int layer, int stateId) => false;
         void Enter(string kind, string state, int layer, float t)
         {
             calls.Add(kind + ":" + state);

@@ -37,7 +37,6 @@ namespace UnityEngine
     {
         sealed class Entry { public string kind, path; public List<string[]> lines = new List<string[]>(); public Object main; public List<Object> subs = new List<Object>(); public bool built; }
         readonly List<Entry> entries = new List<Entry>();
-        static readonly List<AssetBundle> all = new List<AssetBundle>();
         static readonly CultureInfo Inv = CultureInfo.InvariantCulture;
 
         public static AssetBundle LoadFromFile(string path)
@@ -61,14 +60,7 @@ namespace UnityEngine
                     default: Debug.LogError($"{path}:{ln}: unknown asset kind '{tok[0]}'"); break;
                 }
             }
-            all.Add(b);
             return b;
-        }
-        public void Unload(bool unloadAllLoadedObjects)
-        {
-            all.Remove(this);
-            if (unloadAllLoadedObjects) foreach (var e in entries) { if (e.main) World.DestroyNow(e.main); foreach (var s in e.subs) if (s) World.DestroyNow(s); }
-            destroyed = true;
         }
 
         static string[] Split(string line)

@@ -4,7 +4,7 @@ using System;
 namespace UnityEngine
 {
     public enum LogType { Error, Assert, Warning, Log, Exception }
-    public enum RuntimePlatform { OSXEditor = 0, OSXPlayer = 1, WindowsPlayer = 2, WindowsEditor = 7, LinuxPlayer = 13, LinuxEditor = 16 }
+    public enum RuntimePlatform { WindowsPlayer = 2 }
 
     public static partial class Debug
     {
@@ -32,7 +32,6 @@ namespace UnityEngine
         public static RuntimePlatform platform { get; set; } = RuntimePlatform.WindowsPlayer;
         public static bool isBatchMode { get; set; }
         public static bool isFocused { get; set; } = true;
-        public static string dataPath { get; set; } = AppDomain.CurrentDomain.BaseDirectory;
     }
 
 }

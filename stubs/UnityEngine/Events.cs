@@ -6,11 +6,9 @@ namespace UnityEngine.Events
 {
     public delegate void UnityAction();
     public delegate void UnityAction<T0>(T0 arg0);
-    public delegate void UnityAction<T0, T1>(T0 arg0, T1 arg1);
 
     public abstract partial class UnityEventBase
     {
-        public int GetPersistentEventCount() => 0;
         public virtual void RemoveAllListeners() { }
     }
 

@@ -142,6 +142,5 @@ namespace UnityEngine
         public Coroutine StartCoroutine(IEnumerator routine) => World.StartCoroutine(this, routine);
         public void StopCoroutine(Coroutine routine) => World.StopCoroutine(this, routine, null);
         public void StopCoroutine(IEnumerator routine) => World.StopCoroutine(this, null, routine);
-        public void StopAllCoroutines() => World.StopCoroutine(this, null, null);
     }
 }

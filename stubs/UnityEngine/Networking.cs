@@ -58,7 +58,6 @@ namespace UnityEngine.Networking
         public void Write(string v) { w.Write(v != null); if (v != null) w.Write(v); }
         public void Write(byte[] buffer, int count) { w.Write(buffer, 0, count); }
         public void Write(byte[] buffer, int offset, int count) { w.Write(buffer, offset, count); }
-        public void WriteBytesAndSize(byte[] buffer, int count) { w.Write((ushort)(buffer == null ? 0 : count)); if (buffer != null) w.Write(buffer, 0, count); }
         public void WritePackedUInt32(uint v) { while (v >= 0x80) { w.Write((byte)(v | 0x80)); v >>= 7; } w.Write((byte)v); }
         public void Write(Vector2 v) { w.Write(v.x); w.Write(v.y); }
         public void Write(Vector3 v) { w.Write(v.x); w.Write(v.y); w.Write(v.z); }
@@ -101,12 +100,11 @@ namespace UnityEngine.Networking
         public uint ReadPackedUInt32() { uint v = 0; int s = 0; byte b; do { b = r.ReadByte(); v |= (uint)(b & 0x7f) << s; s += 7; } while ((b & 0x80) != 0); return v; }
         public Vector3 ReadVector3() => new Vector3(r.ReadSingle(), r.ReadSingle(), r.ReadSingle());
         public NetworkInstanceId ReadNetworkId() => new NetworkInstanceId(ReadPackedUInt32());
-        public GameObject ReadGameObject() => ClientScene.FindLocalObject(ReadNetworkId());
     }
 
 
 
-    public partial class NetworkConnection { public int connectionId { get; set; } }
+    public partial class NetworkConnection { }
 
     public partial class NetworkIdentity : MonoBehaviour
     {

@@ -49,7 +49,6 @@ namespace UnityEngine
         public static void Destroy(Object obj) => World.ScheduleDestroy(obj, 0f);
         public static void Destroy(Object obj, float t) => World.ScheduleDestroy(obj, t);
         public static void DestroyImmediate(Object obj) => World.DestroyNow(obj);
-        public static void DestroyImmediate(Object obj, bool allowDestroyingAssets) => World.DestroyNow(obj);
         public static void DontDestroyOnLoad(Object target) { }
 
         public static T FindObjectOfType<T>() where T : Object { foreach (var o in World.FindAll(typeof(T), false)) return (T)o; return null; }

@@ -5,18 +5,17 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public enum ParticleSystemSimulationSpace { Local, World, Custom }
-    public enum ParticleSystemScalingMode { Hierarchy, Local, Shape }
+    public enum ParticleSystemSimulationSpace { Local, World }
+    public enum ParticleSystemScalingMode { Hierarchy, Local }
     public enum ParticleSystemStopBehavior { StopEmittingAndClear, StopEmitting }
-    public enum ParticleSystemStopAction { None, Disable, Destroy, Callback }
-    public enum ParticleSystemShapeType { Sphere = 0, Hemisphere = 2, Cone = 4, Box = 5, Mesh = 6, ConeVolume = 7, Circle = 10, SingleSidedEdge = 12, MeshRenderer = 13, SkinnedMeshRenderer = 14, BoxShell = 15, BoxEdge = 16, Donut = 17, Rectangle = 18, Sprite = 19, SpriteRenderer = 20 }
+    public enum ParticleSystemStopAction { None, Disable, Destroy }
+    public enum ParticleSystemShapeType { Sphere = 0, Cone = 4, Box = 5, Mesh = 6, Circle = 10, MeshRenderer = 13, SkinnedMeshRenderer = 14, Sprite = 19 }
     public enum ParticleSystemCurveMode { Constant, Curve, TwoCurves, TwoConstants }
-    public enum ParticleSystemGradientMode { Color, Gradient, TwoColors, TwoGradients, RandomColor }
+    public enum ParticleSystemGradientMode { Color, Gradient, TwoColors, TwoGradients }
     public enum ParticleSystemRenderMode { Billboard, Stretch, HorizontalBillboard, VerticalBillboard, Mesh, None }
     public enum ParticleSystemRenderSpace { View, World, Local, Facing, Velocity }
     public enum ParticleSystemCollisionType { Planes, World }
     public enum ParticleSystemCollisionMode { Collision3D, Collision2D }
-    public enum ParticleSystemCollisionQuality { High, Medium, Low }
 
     public partial class ParticleSystem : Component
     {
@@ -78,38 +77,33 @@ namespace UnityEngine
 
         public partial struct Particle
         {
-            public Vector3 position, velocity, axisOfRotation, angularVelocity3D, rotation3D, startSize3D;
-            public float remainingLifetime, startLifetime, rotation, angularVelocity, startSize;
+            public Vector3 position, velocity;
+            public float remainingLifetime, startLifetime, startSize;
             public Color32 startColor;
             public uint randomSeed;
         }
 
         public partial struct EmitParams
         {
-            internal bool hasPos, hasVel, hasSize, hasLife, hasColor, hasSeed;
+            internal bool hasPos, hasVel, hasLife, hasSeed;
             internal uint seed;
             public uint randomSeed { get => seed; set { seed = value; hasSeed = true; } }
-            internal Vector3 pos, vel; internal float size, life; internal Color32 col;
+            internal Vector3 pos, vel; internal float life;
             public Vector3 position { get => pos; set { pos = value; hasPos = true; } }
             public Vector3 velocity { get => vel; set { vel = value; hasVel = true; } }
-            public float startSize { get => size; set { size = value; hasSize = true; } }
             public float startLifetime { get => life; set { life = value; hasLife = true; } }
-            public Color32 startColor { get => col; set { col = value; hasColor = true; } }
-            public float rotation { get; set; }
-            public Vector3 rotation3D { get; set; }
         }
 
         // All module values of one system (copied by Instantiate).
         [Serializable]
         internal class Data
         {
-            public float duration = 5f, gravity, simulationSpeed = 1f, rateMul = 1f, shapeRadius = 1f, shapeAngle = 25f, shapeArc = 360f, radiusThickness = 1f, lengthScale = 2f, velocityScale, cameraVelocityScale, normalDirection = 1f, minKillSpeed;
-            public bool loop = true, playOnAwake = true, prewarm, useUnscaledTime, emissionOn = true, shapeOn = true, colOn, sizeOn, velOn, forceOn, noiseOn, collisionOn, rotOn, trailsOn, limitOn, textureSheetOn, alignToDirection, randomizeDirection;
-            public int maxParticles = 1000, emitterVelocityMode;
+            public float duration = 5f, gravity, simulationSpeed = 1f, shapeRadius = 1f, shapeAngle = 25f, radiusThickness = 1f, lengthScale = 2f, velocityScale, cameraVelocityScale;
+            public bool loop = true, playOnAwake = true, prewarm, useUnscaledTime, emissionOn = true, shapeOn = true, colOn, sizeOn, velOn, forceOn, collisionOn, alignToDirection;
+            public int maxParticles = 1000;
             public MinMaxCurve startDelay = 0f, startLifetime = 5f, startSpeed = 5f, startSize = 1f, startRotation = 0f, rateOverTime = 10f, rateOverDistance = 0f;
-            public MinMaxCurve sizeOverLifetime = 1f, velX = 0f, velY = 0f, velZ = 0f, velOrbitalX = 0f, velOrbitalY = 0f, velOrbitalZ = 0f, velRadial = 0f, speedModifier = 1f, forceX = 0f, forceY = 0f, forceZ = 0f, rotZ = 0f;
-            public MinMaxCurve noiseStrength = 1f, noiseFrequency = 0.5f, noiseScrollSpeed = 0f, limitSpeed = 1f;
-            public MinMaxGradient startColor = Color.white, colorOverLifetime = Color.white, trailColor = Color.white;
+            public MinMaxCurve sizeOverLifetime = 1f, velX = 0f, velY = 0f, velZ = 0f, speedModifier = 1f, forceX = 0f, forceY = 0f, forceZ = 0f;
+            public MinMaxGradient startColor = Color.white, colorOverLifetime = Color.white;
             public ParticleSystemSimulationSpace simulationSpace;
             public ParticleSystemScalingMode scalingMode = ParticleSystemScalingMode.Local;
             public ParticleSystemStopAction stopAction;
@@ -117,8 +111,7 @@ namespace UnityEngine
             public ParticleSystemSimulationSpace velSpace, forceSpace;
             public ParticleSystemCollisionType collisionType;
             public ParticleSystemCollisionMode collisionMode;
-            public ParticleSystemCollisionQuality collisionQuality;
-            public float dampen, bounce = 1f, lifetimeLoss, collisionRadiusScale = 1f, trailRatio = 1f, trailLifetime = 1f, trailMinVertexDistance = 0.2f, limitDampen = 1f;
+            public float dampen, bounce = 1f, lifetimeLoss;
             public LayerMask collidesWith = -1;
             public Vector3 shapePosition, shapeRotation, shapeScale = Vector3.one;
             public Burst[] bursts = new Burst[0];
@@ -161,9 +154,8 @@ namespace UnityEngine
             for (int i = 0; i < count && particles.Count < d.maxParticles; i++)
             {
                 Emit(1); var x = particles[particles.Count - 1];
-                if (p.hasPos) x.position = p.pos; if (p.hasVel) x.velocity = p.vel; if (p.hasSize) x.startSize = p.size;
+                if (p.hasPos) x.position = p.pos; if (p.hasVel) x.velocity = p.vel;
                 if (p.hasLife) { x.startLifetime = p.life; x.remainingLifetime = p.life; }
-                if (p.hasColor) x.startColor = p.col;
                 if (p.hasSeed) x.randomSeed = p.seed;
                 particles[particles.Count - 1] = x;
             }

@@ -6,13 +6,13 @@ using UnityEngine.Rendering;
 
 namespace UnityEngine.Rendering
 {
-    public enum ShadowCastingMode { Off, On, TwoSided, ShadowsOnly }
+    public enum ShadowCastingMode { Off, On }
     public enum BlendMode { Zero, One, DstColor, SrcColor, OneMinusDstColor, SrcAlpha, OneMinusSrcColor, DstAlpha, OneMinusDstAlpha, SrcAlphaSaturate, OneMinusSrcAlpha }
 }
 
 namespace UnityEngine
 {
-    public enum LineAlignment { View, TransformZ }
+    public enum LineAlignment { View }
 
     public partial class Renderer : Component
     {
@@ -40,7 +40,6 @@ namespace UnityEngine
         }
         [NonSerialized] MaterialPropertyBlock block;
         public void SetPropertyBlock(MaterialPropertyBlock properties) => block = properties?.Copy();
-        public void SetPropertyBlock(MaterialPropertyBlock properties, int materialIndex) => block = properties?.Copy();
         public void GetPropertyBlock(MaterialPropertyBlock dest) { dest.Clear(); if (block != null) dest.CopyFrom(block); }
     }
     public partial class MeshRenderer : Renderer { }
@@ -103,35 +102,12 @@ namespace UnityEngine
     }
 
 
-    public partial class Camera : Behaviour
-    {
-        static Camera mainCam;
-        public static Camera main { get { if (mainCam == null) foreach (var c in World.FindAll(typeof(Camera), false)) if (((Camera)c).go.CompareTag("MainCamera")) return mainCam = (Camera)c; return mainCam; } set => mainCam = value; }
-        public float fieldOfView { get; set; } = 60f;
-        public float aspect { get; set; } = 16f / 9f;
-        public int cullingMask { get; set; } = -1;
-        public float depth { get; set; }
-        public Vector3 WorldToViewportPoint(Vector3 p)
-        {
-            Vector3 l = transform.InverseTransformPoint(p);
-            float t = (float)Math.Tan(fieldOfView * 0.5f * Mathf.Deg2Rad);
-            if (Math.Abs(l.z) < 1e-6f) return new Vector3(0.5f, 0.5f, l.z);
-            return new Vector3(0.5f + l.x / (l.z * t * aspect) * 0.5f, 0.5f + l.y / (l.z * t) * 0.5f, l.z);
-        }
-        public Ray ViewportPointToRay(Vector3 v)
-        {
-            float t = (float)Math.Tan(fieldOfView * 0.5f * Mathf.Deg2Rad);
-            Vector3 d = new Vector3((v.x - 0.5f) * 2f * t * aspect, (v.y - 0.5f) * 2f * t, 1f);
-            return new Ray(transform.position, transform.TransformDirection(d));
-        }
-    }
+    public partial class Camera : Behaviour { }
 
     public partial class Mesh : Object
     {
         public Mesh() { name = ""; }
         public Vector3[] vertices { get; set; } = new Vector3[0];
-        public Vector3[] normals { get; set; } = new Vector3[0];
-        public Vector2[] uv { get; set; } = new Vector2[0];
         public Color[] colors { get; set; } = new Color[0];
         public int[] triangles { get; set; } = new int[0];
         public Matrix4x4[] bindposes { get; set; } = new Matrix4x4[0];
@@ -142,12 +118,11 @@ namespace UnityEngine
         public void SetTriangles(int[] t, int submesh) => triangles = t;
         public void SetTriangles(List<int> t, int submesh) => triangles = t.ToArray();
     }
-    public partial struct BoneWeight { public int boneIndex0, boneIndex1, boneIndex2, boneIndex3; public float weight0, weight1, weight2, weight3; }
+    public partial struct BoneWeight { public int boneIndex0; public float weight0; }
 
     public partial class Shader : Object
     {
         static readonly Dictionary<string, Shader> shaders = new Dictionary<string, Shader>(StringComparer.OrdinalIgnoreCase);
-        static readonly Dictionary<string, int> ids = new Dictionary<string, int>();
         public Shader() { }
         public Shader(string name) { this.name = name; }
         // Shaders are found by name; a name never seen before gives a new shader of that name.
@@ -157,8 +132,6 @@ namespace UnityEngine
             lock (shaders) { if (!shaders.TryGetValue(name, out var s) || !s) shaders[name] = s = new Shader(name); return s; }
         }
         public static void Register(Shader s) { lock (shaders) shaders[s.name] = s; }
-        public static int PropertyToID(string name) { lock (ids) { if (!ids.TryGetValue(name, out int id)) ids[name] = id = ids.Count + 1; return id; } }
-        internal static string IDToName(int id) { lock (ids) foreach (var kv in ids) if (kv.Value == id) return kv.Key; return "#" + id; }
         public static void EnableKeyword(string k) { }
         public static void DisableKeyword(string k) { }
         public int renderQueue { get; set; } = 2000;
@@ -223,37 +196,22 @@ namespace UnityEngine
         public Shader shader { get => sh; set => sh = value; }
         public int renderQueue { get => queue >= 0 ? queue : sh != null ? sh.renderQueue : 2000; set => queue = value; }
         public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
-        public Texture mainTexture { get => GetTexture("_MainTex"); set => SetTexture("_MainTex", value); }
-        public string[] shaderKeywords { get { var a = new string[p.keywords.Count]; p.keywords.CopyTo(a); return a; } set { p.keywords = new HashSet<string>(value ?? new string[0]); } }
-        static string N(int id) => Shader.IDToName(id);
 
         public bool HasProperty(string n) => p.floats.ContainsKey(n) || p.vectors.ContainsKey(n) || p.textures.ContainsKey(n);
-        public bool HasProperty(int id) => HasProperty(N(id));
         public float GetFloat(string n) => p.floats.TryGetValue(n, out var v) ? v : 0f;
-        public float GetFloat(int id) => GetFloat(N(id));
         public void SetFloat(string n, float v) => p.floats[n] = v;
-        public void SetFloat(int id, float v) => SetFloat(N(id), v);
         public int GetInt(string n) => (int)GetFloat(n);
-        public int GetInt(int id) => (int)GetFloat(id);
         public void SetInt(string n, int v) => SetFloat(n, v);
-        public void SetInt(int id, int v) => SetFloat(id, v);
         public int GetInteger(string n) => GetInt(n);
         public void SetInteger(string n, int v) => SetInt(n, v);
         public Color GetColor(string n) => p.vectors.TryGetValue(n, out var v) ? (Color)v : Color.clear;
-        public Color GetColor(int id) => GetColor(N(id));
         public void SetColor(string n, Color c) => p.vectors[n] = c;
-        public void SetColor(int id, Color c) => SetColor(N(id), c);
         public Vector4 GetVector(string n) => p.vectors.TryGetValue(n, out var v) ? v : Vector4.zero;
-        public Vector4 GetVector(int id) => GetVector(N(id));
         public void SetVector(string n, Vector4 v) => p.vectors[n] = v;
-        public void SetVector(int id, Vector4 v) => SetVector(N(id), v);
         public Texture GetTexture(string n) => p.textures.TryGetValue(n, out var t) ? t : null;
-        public Texture GetTexture(int id) => GetTexture(N(id));
         public void SetTexture(string n, Texture t) => p.textures[n] = t;
-        public void SetTexture(int id, Texture t) => SetTexture(N(id), t);
         public void EnableKeyword(string k) => p.keywords.Add(k);
         public void DisableKeyword(string k) => p.keywords.Remove(k);
-        public bool IsKeywordEnabled(string k) => p.keywords.Contains(k);
         public void CopyPropertiesFromMaterial(Material m) { p = m.p.Copy(); }
         public void Lerp(Material a, Material b, float t)
         {
@@ -274,18 +232,12 @@ namespace UnityEngine
             foreach (var kv in o.p.textures) p.textures[kv.Key] = kv.Value;
         }
         public void SetFloat(string n, float v) => p.floats[n] = v;
-        public void SetFloat(int id, float v) => p.floats[Shader.IDToName(id)] = v;
         public float GetFloat(string n) => p.floats.TryGetValue(n, out var v) ? v : 0f;
-        public float GetFloat(int id) => GetFloat(Shader.IDToName(id));
         public void SetColor(string n, Color c) => p.vectors[n] = c;
-        public void SetColor(int id, Color c) => p.vectors[Shader.IDToName(id)] = c;
         public Color GetColor(string n) => p.vectors.TryGetValue(n, out var v) ? (Color)v : Color.clear;
-        public Color GetColor(int id) => GetColor(Shader.IDToName(id));
         public void SetVector(string n, Vector4 v) => p.vectors[n] = v;
-        public void SetVector(int id, Vector4 v) => p.vectors[Shader.IDToName(id)] = v;
         public Vector4 GetVector(string n) => p.vectors.TryGetValue(n, out var v) ? v : Vector4.zero;
         public void SetTexture(string n, Texture t) => p.textures[n] = t;
-        public void SetTexture(int id, Texture t) => p.textures[Shader.IDToName(id)] = t;
         public Texture GetTexture(string n) => p.textures.TryGetValue(n, out var t) ? t : null;
     }
 }

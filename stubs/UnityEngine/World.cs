@@ -10,15 +10,12 @@ namespace UnityEngine
 {
     public static partial class Time
     {
-        internal static float timeF, fixedTimeF, deltaF = 0.02f, unscaledTimeF, unscaledDeltaF = 0.02f, realtimeF;
+        internal static float timeF, fixedTimeF, deltaF = 0.02f, unscaledTimeF;
         internal static bool inFixed;
         public static float time => inFixed ? fixedTimeF : timeF;
-        public static float fixedTime => fixedTimeF;
         public static float deltaTime => inFixed ? fixedDeltaTime : deltaF;
         public static float fixedDeltaTime { get; set; } = 0.02f;
         public static float unscaledTime => unscaledTimeF;
-        public static float unscaledDeltaTime => unscaledDeltaF;
-        public static float realtimeSinceStartup => realtimeF;
         public static float timeScale { get; set; } = 1f;
         public static int frameCount { get; internal set; }
     }
@@ -35,7 +32,6 @@ namespace UnityEngine
         internal Coroutine waitFor;
         internal int lastFrame = -1;
         internal bool done;
-        internal string invokeName;
     }
 
     public static partial class World
@@ -51,8 +47,6 @@ namespace UnityEngine
         internal static int assetScope, silent;
         static float fixedAccum;
         public static bool InStep { get; private set; }
-        // Exceptions thrown by messages and coroutines (logged as the engine does, and kept here for the host).
-        public static readonly List<Exception> Errors = new List<Exception>();
         // Extra per-fixed-step work (e.g. the game stand-in's motors) run after FixedUpdate.
         public static event Action onFixedStep;
 
@@ -62,24 +56,14 @@ namespace UnityEngine
         public static IDisposable AssetScope() { assetScope++; return new ScopeEnd(); }
         sealed class ScopeEnd : IDisposable { bool d; public void Dispose() { if (!d) { d = true; assetScope--; } } }
         public static T LoadAsAsset<T>(Func<T> load) { using (AssetScope()) return load(); }
-        // Turns a scene root into an asset (prefab) or back.
-        public static void MarkAsset(GameObject go, bool isAsset = true)
-        {
-            var r = go.transform.root.gameObject;
-            if (r.asset == isAsset) return;
-            r.asset = isAsset;
-            if (isAsset) roots.Remove(r); else if (!roots.Contains(r)) roots.Add(r);
-            Refresh(r);
-        }
-        public static bool IsAsset(GameObject go) => go != null && !go.inScene;
 
         // Clears the scene and the clock (for tests).
         public static void Reset()
         {
             foreach (var r in roots.ToArray()) DestroyNow(r);
             roots.Clear(); liveBehaviours.Clear(); pendingStart.Clear(); coroutines.Clear(); pendingDestroy.Clear(); delayedDestroy.Clear();
-            Errors.Clear(); fixedAccum = 0;
-            Time.timeF = Time.fixedTimeF = Time.unscaledTimeF = Time.realtimeF = 0; Time.frameCount = 0;
+            fixedAccum = 0;
+            Time.timeF = Time.fixedTimeF = Time.unscaledTimeF = 0; Time.frameCount = 0;
         }
 
         public static void Step(float seconds)
@@ -106,7 +90,7 @@ namespace UnityEngine
                     }
                     finally { Time.inFixed = false; }
                 }
-                Time.timeF += dt; Time.deltaF = dt; Time.unscaledTimeF += seconds; Time.unscaledDeltaF = seconds; Time.realtimeF += seconds;
+                Time.timeF += dt; Time.deltaF = dt; Time.unscaledTimeF += seconds;
                 Time.frameCount++;
                 RunStarts();
                 foreach (var mb in Ordered()) if (mb.live) CallMessage(mb, "Update");
@@ -222,7 +206,7 @@ namespace UnityEngine
             }
             catch (TargetInvocationException ex) { Report(ex.InnerException ?? ex); }
         }
-        internal static void Report(Exception ex) { Errors.Add(ex); Debug.LogException(ex); }
+        internal static void Report(Exception ex) => Debug.LogException(ex);
 
         // --- coroutines ---------------------------------------------------------------------------------------------
         internal static Coroutine StartCoroutine(MonoBehaviour owner, IEnumerator routine)
@@ -238,16 +222,6 @@ namespace UnityEngine
         {
             foreach (var c in coroutines.ToArray())
                 if (c.owner == (object)owner && (co == null && routine == null || c == co || c.rootRoutine == routine)) { c.done = true; coroutines.Remove(c); }
-        }
-        internal static void CancelInvokes(MonoBehaviour owner, string name)
-        {
-            foreach (var c in coroutines.ToArray())
-                if (c.owner == (object)owner && c.invokeName != null && (name == null || c.invokeName == name)) { c.done = true; coroutines.Remove(c); }
-        }
-        internal static IEnumerator InvokeLater(MonoBehaviour mb, string name, float delay, float repeat)
-        {
-            if (delay > 0) yield return new WaitForSeconds(delay); else yield return null;
-            do { CallMessage(mb, name); if (repeat >= 0) yield return new WaitForSeconds(Math.Max(repeat, 0.0001f)); } while (repeat >= 0);
         }
         static void TickCoroutines()
         {

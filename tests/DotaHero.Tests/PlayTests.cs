@@ -181,6 +181,12 @@ public class PlayTests : IDisposable
         Assert.Equal(butterfly, hit.rejected);
         Assert.Equal(butterfly ? 0f : 10f, Lost(player), 3);
         if (butterfly) Assert.Equal(DrowBalance.BlockChance(0, true) * 100f, chance, 2);
+        // Tougher Times and Butterfly share one roll.
+        player.inventory.GiveItem(RoR2Content.Items.Bear, 2);
+        hit = new DamageInfo { damage = 10f, attacker = hit.attacker, position = player.corePosition };
+        player.healthComponent.TakeDamage(hit);
+        Assert.True(hit.rejected);
+        Assert.Equal(DrowBalance.BlockChance(2, butterfly) * 100f, chance, 2);
     }
 
     [Fact]

@@ -32,10 +32,7 @@ namespace RoR2
         public Transform cameraPivotTransform;
     }
 
-    public partial class HuntressTracker : MonoBehaviour
-    {
-        public float maxTrackingDistance = 60f;
-    }
+    public partial class HuntressTracker : MonoBehaviour { }
 
     public static partial class TrajectoryAimAssist
     {

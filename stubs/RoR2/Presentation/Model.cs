@@ -172,7 +172,7 @@ namespace RoR2
     public enum ItemDisplayRuleType { ParentedPrefab, LimbMask }
 
     [Flags]
-    public enum LimbFlags { None = 0, Head = 1, RightArm = 2, LeftArm = 4, RightCalf = 8, LeftCalf = 16 }
+    public enum LimbFlags { None = 0, LeftCalf = 16 }
 
     [Serializable]
     public struct ItemDisplayRule

@@ -156,7 +156,6 @@ namespace RoR2.Projectile
         public NetworkSoundEventDef enemyHitSound;
         public string hitSoundString;
         public string enemyHitSoundString;
-        public bool destroyOnWorld = true;
     }
 
     public partial class ProjectileSteerTowardTarget : MonoBehaviour { }

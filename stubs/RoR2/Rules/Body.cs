@@ -184,7 +184,7 @@ namespace RoR2
     {
         public BuffIndex buffIndex = BuffIndex.None;
         public Color buffColor = Color.white;
-        public bool canStack, isDebuff, isCooldown, isHidden;
+        public bool canStack, isDebuff, isHidden;
         public Sprite iconSprite;
     }
 
@@ -193,11 +193,6 @@ namespace RoR2
         private static BuffDef[] buffDefs = Array.Empty<BuffDef>();
         public static int buffCount => buffDefs.Length;
         public static BuffDef GetBuffDef(BuffIndex index) => index >= 0 && (int)index < buffDefs.Length ? buffDefs[(int)index] : null;
-        public static BuffIndex FindBuffIndex(string name)
-        {
-            foreach (var d in buffDefs) if (d && d.name == name) return d.buffIndex;
-            return BuffIndex.None;
-        }
 
         internal static void SetBuffDefs(BuffDef[] defs)
         {
@@ -224,7 +219,6 @@ namespace RoR2
         {
             public bool down, wasDown, hasPressBeenClaimed;
             public bool justPressed => down && !wasDown;
-            public bool justReleased => !down && wasDown;
             public void PushState(bool newState)
             {
                 if (newState && !down) hasPressBeenClaimed = false;

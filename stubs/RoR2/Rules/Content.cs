@@ -28,10 +28,7 @@ namespace RoR2
         public string cachedName, nameToken;
     }
 
-    public class NetworkSoundEventDef : ScriptableObject
-    {
-        public string eventName;
-    }
+    public class NetworkSoundEventDef : ScriptableObject { }
 
     // One language's token table. FindLanguageByName creates the language on first use, so token
     // sources (the LanguageAPI stand-in) can fill any language; the host switches with SetCurrentLanguage.
@@ -65,7 +62,6 @@ namespace RoR2
         }
 
         public void SetStringByToken(string token, string value) => strings[token] = value;
-        public bool TokenIsRegistered(string token) => strings.ContainsKey(token);
         public string GetLocalizedStringByToken(string token) =>
             strings.TryGetValue(token, out var s) || this != english && english.strings.TryGetValue(token, out s) ? s : token;
 

@@ -80,7 +80,7 @@ namespace RoR2
     [Flags]
     public enum DamageType : uint
     {
-        Generic = 0, NonLethal = 1, BypassArmor = 2, BypassBlock = 4, Stun1s = 8, WeakPointHit = 16
+        Generic = 0, NonLethal = 1, BypassArmor = 2, BypassBlock = 4, WeakPointHit = 16
     }
 
     [Flags] public enum DamageTypeExtended : ulong { Generic = 0 }
@@ -88,7 +88,7 @@ namespace RoR2
     [Flags]
     public enum DamageSource : uint
     {
-        NoneSpecified = 0, Primary = 1, Secondary = 2, Utility = 4, Special = 8, Equipment = 16, Hazard = 32
+        NoneSpecified = 0, Primary = 1, Secondary = 2, Utility = 4, Special = 8
     }
 
     public enum DamageColorIndex : byte { Default, Item, WeakPoint, Sniper }
@@ -159,7 +159,7 @@ namespace RoR2
 
     public partial class HurtBox : MonoBehaviour
     {
-        public enum DamageModifier { Normal, SniperTarget, Weak, Barrier }
+        public enum DamageModifier { Normal, SniperTarget }
         public HealthComponent healthComponent;
         public HurtBoxGroup hurtBoxGroup;
         public DamageModifier damageModifier;
@@ -178,7 +178,7 @@ namespace RoR2
     {
         public EntityStateMachine targetStateMachine;
         public EntityStateMachine[] idleStateMachine = Array.Empty<EntityStateMachine>();
-        public bool canBeStunned = true, canBeHitStunned = true, canBeFrozen = true;
+        public bool canBeStunned = true;
 
         public void SetStun(float duration)
         {
@@ -217,7 +217,6 @@ namespace RoR2
     {
         public int intVal;
         public LayerMask mask => 1 << intVal;
-        public static readonly LayerIndex defaultLayer = new LayerIndex { intVal = 0 };
         public static readonly LayerIndex world = new LayerIndex { intVal = 11 };
         public static readonly LayerIndex projectile = new LayerIndex { intVal = 14 };
         public static readonly LayerIndex entityPrecise = new LayerIndex { intVal = 22 };

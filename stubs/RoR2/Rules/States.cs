@@ -69,7 +69,6 @@ namespace EntityStates
         public virtual void OnSerialize(NetworkWriter writer) { }
         public virtual void OnDeserialize(NetworkReader reader) { }
 
-        protected Transform GetModelTransform() { var l = modelLocator; return l ? l.modelTransform : null; }
         protected Animator GetModelAnimator()
         {
             var l = modelLocator;
@@ -247,7 +246,6 @@ namespace RoR2
 
         public void SetNextStateToMain() => SetNextState(mainStateType.Instantiate() ?? new Idle());
         public bool HasPendingState() => next != null;
-        public bool IsInMainState() => current != null && current.GetType() == mainStateType.stateType;
 
         public bool CanInterruptState(InterruptPriority priority)
         {
@@ -296,10 +294,8 @@ namespace RoR2
 
         public SkillFamily skillFamily => _skillFamily;
         public SkillDef skillDef => current;
-        public SkillDef baseSkill => current;
         public int maxStock => current ? current.baseMaxStock : 0;
         public float finalRechargeInterval => current ? current.baseRechargeInterval : 0f;
-        public float cooldownRemaining => stock >= maxStock ? 0f : Mathf.Max(0f, finalRechargeInterval - rechargeStopwatch);
         public bool mustKeyPress => current && current.mustKeyPress;
         public CharacterBody characterBody => GetComponent<CharacterBody>();
         public EntityStateMachine stateMachine => current ? EntityStateMachine.FindByCustomName(gameObject, current.activationStateMachineName) : null;
