@@ -1,7 +1,6 @@
 using System.IO;
 using System.Linq;
 using RoR2;
-using RoR2.ContentManagement;
 using Xunit;
 
 namespace DotaHero.Tests;
@@ -9,8 +8,6 @@ namespace DotaHero.Tests;
 [Collection("game")]
 public class LoadTests
 {
-    static ReadOnlyContentPack Pack => ContentManager.allLoadedContentPacks.First(p => p.identifier == Host.PluginGuid);
-
     [Fact]
     public void TheLoadedPlugInRegistersTheSurvivorWithItsContent()
     {
@@ -24,10 +21,10 @@ public class LoadTests
             .Select(s => string.Join(",", s.skillFamily.variants.Select(v => v.skillDef.skillName))).ToArray();
         Assert.Equal(new[] { "DrowFrostArrow,DrowHypothermia", "DrowMultishot", "DrowGust,DrowGlacier",
             "DrowMarksmanship,DrowWinterStrike", "DrowPike,DrowButterfly,DrowDaedalus" }, families);
-        Assert.Equal(8, Pack.projectilePrefabs.Count());
-        Assert.Equal(5, Pack.buffDefs.Count());
-        Assert.Contains(Pack.networkedObjectPrefabs, p => p.name == "DrowGlacierNetwork" && p.GetComponent<UnityEngine.Networking.NetworkIdentity>());
-        Assert.All(Pack.buffDefs, b => Assert.True(b.buffIndex != BuffIndex.None));
+        Assert.Equal(8, Host.Pack.projectilePrefabs.Count());
+        Assert.Equal(5, Host.Pack.buffDefs.Count());
+        Assert.Contains(Host.Pack.networkedObjectPrefabs, p => p.name == "DrowGlacierNetwork" && p.GetComponent<UnityEngine.Networking.NetworkIdentity>());
+        Assert.All(Host.Pack.buffDefs, b => Assert.True(b.buffIndex != BuffIndex.None));
     }
 
     [Fact]
