@@ -16,7 +16,7 @@ public static class Host
 {
     public const string PluginGuid = "local.dotahero";
 
-    public static void Start(string gameDir, bool withBundle = true)
+    public static void Start(string gameDir, bool withBundle = true, bool withLookingGlass = true)
     {
         string app = System.AppContext.BaseDirectory;
         string plugins = Path.Combine(gameDir, "BepInEx", "plugins", "DotaHero");
@@ -26,20 +26,24 @@ public static class Host
         Paths.PluginPath = Path.Combine(gameDir, "BepInEx", "plugins");
         Directory.CreateDirectory(Paths.ConfigPath);
         File.Copy(Path.Combine(app, "DotaHero.dll"), Path.Combine(plugins, "DotaHero.dll"), true);
-        string bundle = Path.Combine(plugins, "AssetBundles", "dotahero");
-        if (File.Exists(bundle)) File.Delete(bundle);
-        if (withBundle)
+        // A file from the build goes into the game folder, or is taken out of it when it is left out.
+        void Lay(string from, string to, bool wanted)
         {
-            Directory.CreateDirectory(Path.GetDirectoryName(bundle));
-            File.Copy(Path.Combine(app, "AssetBundles", "dotahero"), bundle);
+            if (File.Exists(to)) File.Delete(to);
+            if (!wanted) return;
+            Directory.CreateDirectory(Path.GetDirectoryName(to));
+            File.Copy(Path.Combine(app, from), to);
         }
+        Lay(Path.Combine("AssetBundles", "dotahero"), Path.Combine(plugins, "AssetBundles", "dotahero"), withBundle);
+        // The optional tooltip mod sits beside the plug-in, in its own folder.
+        Lay("LookingGlass.dll", Path.Combine(Paths.PluginPath, "LookingGlass", "LookingGlass.dll"), withLookingGlass);
 
         NetworkServer.active = true;
         GameAssets.Register();
         new GameObject("Console").AddComponent<RoR2.Console>();
         Camera = new GameObject("SceneCamera").AddComponent<Camera>();
         new GameObject("CameraRig").AddComponent<CameraRigController>().sceneCam = Camera;
-        Chainloader.LoadPlugins(new[] { Path.Combine(app, "R2API.dll"), Path.Combine(app, "LookingGlass.dll"), Path.Combine(plugins, "DotaHero.dll") });
+        Chainloader.LoadPlugins(new[] { Path.Combine(app, "R2API.dll") }.Concat(Directory.GetFiles(Paths.PluginPath, "*.dll", SearchOption.AllDirectories)));
         ContentManager.LoadContent();
     }
 

@@ -3,10 +3,11 @@
 using System;
 using System.Globalization;
 using System.IO;
+using LookingGlass.ItemStatsNameSpace;
 using RoR2;
 
 string gameDir = Path.GetFullPath(args.Length > 0 && !args[0].StartsWith("--") ? args[0] : Path.Combine(Path.GetTempPath(), "DotaHeroGame"));
-Host.Start(gameDir, Array.IndexOf(args, "--no-bundle") < 0);
+Host.Start(gameDir, Array.IndexOf(args, "--no-bundle") < 0, Array.IndexOf(args, "--no-lookingglass") < 0);
 foreach (var line in Host.Describe()) System.Console.WriteLine(line);
 
 string input;
@@ -49,6 +50,12 @@ while ((input = System.Console.ReadLine()) != null)
             break;
         case "status":
             foreach (var line in Host.Status()) System.Console.WriteLine(line);
+            break;
+        case "notes":
+            if (ProcCoefficientData.skills.Count == 0) System.Console.WriteLine("no tooltip notes");
+            foreach (var (name, proc) in ProcCoefficientData.skills)
+                System.Console.WriteLine(name + ": proc " + proc.ToString(CultureInfo.InvariantCulture)
+                    + (ProcCoefficientData.skillsAdditional.TryGetValue(name, out var note) ? note.Replace("\n", " | ") : ""));
             break;
         default:
             System.Console.WriteLine("unknown command: " + input);

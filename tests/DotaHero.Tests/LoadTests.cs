@@ -1,5 +1,9 @@
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using BepInEx.Bootstrap;
+using DotaHero.DrowRanger;
+using LookingGlass.ItemStatsNameSpace;
 using RoR2;
 using Xunit;
 
@@ -41,19 +45,50 @@ public class LoadTests
     [Fact]
     public void ProcNotesGoIntoLookingGlassTablesInTheCurrentLanguage()
     {
-        var skills = LookingGlass.ItemStatsNameSpace.ProcCoefficientData.skills;
-        var notes = LookingGlass.ItemStatsNameSpace.ProcCoefficientData.skillsAdditional;
-        Assert.Equal(2f, skills["DROWRANGER_WINTER_NAME"]);
+        var skills = ProcCoefficientData.skills;
+        var notes = ProcCoefficientData.skillsAdditional;
+        var procs = new Dictionary<string, float> { ["PRIMARY"] = 1, ["HYPOTHERMIA"] = 1, ["SECONDARY"] = 1, ["UTILITY"] = 0, ["GLACIER"] = 0,
+            ["SPECIAL"] = -1, ["WINTER"] = 2, ["PIKE"] = -1, ["BUTTERFLY"] = -1, ["DAEDALUS"] = -1 };
+        Assert.Equal(procs.ToDictionary(p => "DROWRANGER_" + p.Key + "_NAME", p => p.Value), skills.Where(e => e.Key.StartsWith("DROWRANGER_")));
+        Assert.Equal(7, notes.Keys.Count(k => k.StartsWith("DROWRANGER_")));
         Assert.Contains("piercing up to 5 enemies", notes["DROWRANGER_WINTER_NAME"]);
-        Assert.Equal(-1f, skills["DROWRANGER_PIKE_NAME"]);
-        Assert.False(notes.ContainsKey("DROWRANGER_PIKE_NAME"));
+        notes["DROWRANGER_PIKE_NAME"] = "\nan older note";
         try
         {
             Language.SetCurrentLanguage("zh-CN");
             Assert.Contains("最多贯穿 5 名敌人", notes["DROWRANGER_WINTER_NAME"]);
+            Assert.False(notes.ContainsKey("DROWRANGER_PIKE_NAME"));
         }
         finally { Language.SetCurrentLanguage("en"); }
         Assert.Contains("piercing up to 5 enemies", notes["DROWRANGER_WINTER_NAME"]);
+    }
+
+    [Fact]
+    public void AfterThePlugInIsDestroyedALanguageChangeWritesNothing()
+    {
+        UnityEngine.Object.DestroyImmediate(Chainloader.PluginInfos[Host.PluginGuid].Instance);
+        ProcCoefficientData.skills.Clear();
+        ProcCoefficientData.skillsAdditional.Clear();
+        try
+        {
+            Language.SetCurrentLanguage("zh-CN");
+            Assert.Empty(ProcCoefficientData.skills);
+            Assert.Empty(ProcCoefficientData.skillsAdditional);
+        }
+        finally
+        {
+            Language.SetCurrentLanguage("en");
+            DrowLookingGlass.Init(); // the tables again for the other tests
+        }
+    }
+
+    [Fact]
+    public void WithoutLookingGlassThePlugInLoadsAndWritesNoNotes()
+    {
+        string output = GameFixture.RunExample("language zh-CN\nnotes\n", GameFixture.NewGameDir(), "--no-lookingglass");
+        Assert.DoesNotContain("LookingGlass", output);
+        Assert.Contains("name: 卓尔游侠", output);
+        Assert.Contains("no tooltip notes", output);
     }
 
     [Fact]
