@@ -8,7 +8,6 @@ namespace DotaHero.Modules
     internal static class Materials
     {
         private static Shader hotpoo;
-        private static readonly string[] textureNames = { "_MainTex", "_BumpMap", "_EmissionMap" };
 
         /// <summary>
         /// Keeps the game's standard shader; null leaves every material as it is.
@@ -18,13 +17,11 @@ namespace DotaHero.Modules
         internal static Material ConvertDefaultShaderToHopoo(Material material)
         {
             if (!hotpoo || !material || material.shader == hotpoo) return material;
-            var textures = new Texture[textureNames.Length];
-            for (int i = 0; i < textureNames.Length; i++)
-                if (material.HasProperty(textureNames[i])) textures[i] = material.GetTexture(textureNames[i]);
+            // The game's shader names the normal map _NormalTex.
+            Texture normal = material.HasProperty("_BumpMap") ? material.GetTexture("_BumpMap") : null;
             Color color = material.HasProperty("_Color") ? material.color : Color.white;
             material.shader = hotpoo;
-            for (int i = 0; i < textureNames.Length; i++)
-                if (textures[i]) material.SetTexture(textureNames[i], textures[i]);
+            if (normal) material.SetTexture("_NormalTex", normal);
             material.color = color;
             return material;
         }

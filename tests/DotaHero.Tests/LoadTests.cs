@@ -92,11 +92,14 @@ public class LoadTests
     }
 
     [Fact]
-    public void AMissingBundleLeavesNothingRegistered()
+    public void AMissingBundleLeavesNothingRegisteredAndLinesThatCannotRunSayWhy()
     {
-        string output = GameFixture.RunExample("", GameFixture.NewGameDir(), "--no-bundle");
+        string output = GameFixture.RunExample("spawn\ndisplay 0\nloadout primary Hypothermia\nskin x\npress relic\nenemy 5\n", GameFixture.NewGameDir(), "--no-bundle");
         Assert.Contains("Could not load asset bundle", output);
-        Assert.Contains("no survivor registered", output);
+        Assert.Equal(4, output.Split('\n').Count(l => l.Trim() == "no survivor registered"));
+        Assert.Contains("skin x: ", output);
+        Assert.Contains("press relic: no button for relic", output);
+        Assert.Contains("enemy LemurianBody(Clone) at 5 m", output);
     }
 
     [Fact]

@@ -69,6 +69,21 @@ public class PresentationTests
     }
 
     [Fact]
+    public void BundleMaterialsMoveOntoTheGameShaderHandingOnTheNormalMap()
+    {
+        var model = Host.Survivor.bodyPrefab.GetComponent<ModelLocator>().modelTransform;
+        var gameShader = model.GetComponentInChildren<SkinnedMeshRenderer>(true).sharedMaterial.shader;
+        Assert.Equal("Hopoo Games/Deferred/Standard", gameShader.name);
+        var normal = new Texture2D(4, 4);
+        var material = new Material(Shader.Find("Standard")) { color = Color.red };
+        material.SetTexture("_BumpMap", normal);
+        DotaHero.Modules.Materials.ConvertDefaultShaderToHopoo(material);
+        Assert.Same(gameShader, material.shader);
+        Assert.Same(normal, material.GetTexture("_NormalTex"));
+        Assert.Equal(Color.red, material.color);
+    }
+
+    [Fact]
     public void MarkedBodyGetsAFrostOverlayFollowingItsStacksUntilTheyLapse()
     {
         Host.Spawn();
