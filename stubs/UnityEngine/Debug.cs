@@ -8,21 +8,15 @@ namespace UnityEngine
 
     public static partial class Debug
     {
-        public static event Action<string, LogType> onLog;
         static void Write(LogType t, object m)
         {
             string s = m?.ToString() ?? "Null";
-            onLog?.Invoke(s, t);
             if (t == LogType.Log) Console.WriteLine(s); else Console.WriteLine("[" + t + "] " + s);
         }
         public static void Log(object message) => Write(LogType.Log, message);
-        public static void Log(object message, Object context) => Write(LogType.Log, message);
         public static void LogWarning(object message) => Write(LogType.Warning, message);
-        public static void LogWarning(object message, Object context) => Write(LogType.Warning, message);
         public static void LogError(object message) => Write(LogType.Error, message);
-        public static void LogError(object message, Object context) => Write(LogType.Error, message);
         public static void LogException(Exception exception) => Write(LogType.Exception, exception);
-        public static void LogException(Exception exception, Object context) => Write(LogType.Exception, exception);
         public static void Assert(bool condition) { if (!condition) Write(LogType.Assert, "Assertion failed"); }
         public static void Assert(bool condition, object message) { if (!condition) Write(LogType.Assert, message); }
     }

@@ -27,7 +27,6 @@ namespace UnityEngine
         internal GameObject(GameObject cloneOf, bool unused) { tr = new Transform(); AttachComponent(tr); }
 
         public Transform transform => tr;
-        public GameObject gameObject => this;
         public bool activeSelf => activeSelfField;
         public bool activeInHierarchy => activeSelfField && (tr.parentT == null || tr.parentT.gameObject.activeInHierarchy);
         internal bool inScene { get { var t = tr; while (t.parentT != null) t = t.parentT; return !t.gameObject.asset && !destroyed; } }
@@ -39,7 +38,6 @@ namespace UnityEngine
             activeSelfField = value;
             World.Refresh(this);
         }
-        public bool CompareTag(string t) => tag == t;
 
         internal void AttachComponent(Component c) { c.go = this; components.Add(c); if (c is Collider col) World.colliders.Add(col); }
 
@@ -57,10 +55,7 @@ namespace UnityEngine
         static bool Alive(Component c) => !IsNull(c) && !c.pendingDestroy;
         public T GetComponent<T>() { foreach (var c in components) if (c is T t && Alive(c)) return t; return default; }
         public Component GetComponent(Type type) { foreach (var c in components) if (type.IsInstanceOfType(c) && Alive(c)) return c; return null; }
-        public Component GetComponent(string type) { foreach (var c in components) if (c.GetType().Name == type && Alive(c)) return c; return null; }
-        public bool TryGetComponent<T>(out T component) { component = GetComponent<T>(); return component != null; }
         public T[] GetComponents<T>() { var l = new List<T>(); GetComponents(l); return l.ToArray(); }
-        public Component[] GetComponents(Type type) { var l = new List<Component>(); foreach (var c in components) if (type.IsInstanceOfType(c) && Alive(c)) l.Add(c); return l.ToArray(); }
         public void GetComponents<T>(List<T> results) { results.Clear(); foreach (var c in components) if (c is T t && Alive(c)) results.Add(t); }
 
         public T GetComponentInChildren<T>() => GetComponentInChildren<T>(false);
@@ -71,16 +66,8 @@ namespace UnityEngine
             foreach (var ch in tr.children) { var r = ch.gameObject.GetComponentInChildren<T>(includeInactive); if (r != null) return r; }
             return default;
         }
-        public Component GetComponentInChildren(Type type, bool includeInactive = false)
-        {
-            if (!includeInactive && !activeInHierarchy) return null;
-            var s = GetComponent(type); if (s != null) return s;
-            foreach (var ch in tr.children) { var r = ch.gameObject.GetComponentInChildren(type, includeInactive); if (r != null) return r; }
-            return null;
-        }
         public T[] GetComponentsInChildren<T>() => GetComponentsInChildren<T>(false);
         public T[] GetComponentsInChildren<T>(bool includeInactive) { var l = new List<T>(); GetComponentsInChildren(includeInactive, l); return l.ToArray(); }
-        public void GetComponentsInChildren<T>(List<T> results) => GetComponentsInChildren(false, results);
         public void GetComponentsInChildren<T>(bool includeInactive, List<T> results) { results.Clear(); Collect(includeInactive, results); }
         void Collect<T>(bool includeInactive, List<T> results)
         {
@@ -89,7 +76,6 @@ namespace UnityEngine
             foreach (var c in components) if (c is T t && Alive(c)) results.Add(t);
             foreach (var ch in tr.children) ch.gameObject.Collect(includeInactive, results);
         }
-        public T GetComponentInParent<T>() => GetComponentInParent<T>(false);
         public T GetComponentInParent<T>(bool includeInactive)
         {
             for (var t = tr; t != null; t = t.parentT)
@@ -104,22 +90,15 @@ namespace UnityEngine
         [NonSerialized] internal GameObject go;
         public GameObject gameObject => go;
         public Transform transform => go?.transform;
-        public string tag { get => go.tag; set => go.tag = value; }
-        public bool CompareTag(string t) => go.tag == t;
         public override string name { get => go != null ? go.name : base.name; set { if (go != null) go.name = value; else base.name = value; } }
         public T GetComponent<T>() => go.GetComponent<T>();
         public Component GetComponent(Type type) => go.GetComponent(type);
-        public bool TryGetComponent<T>(out T component) => go.TryGetComponent(out component);
         public T[] GetComponents<T>() => go.GetComponents<T>();
-        public void GetComponents<T>(List<T> results) => go.GetComponents(results);
         public T GetComponentInChildren<T>() => go.GetComponentInChildren<T>(false);
         public T GetComponentInChildren<T>(bool includeInactive) => go.GetComponentInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>() => go.GetComponentsInChildren<T>(false);
         public T[] GetComponentsInChildren<T>(bool includeInactive) => go.GetComponentsInChildren<T>(includeInactive);
-        public void GetComponentsInChildren<T>(List<T> results) => go.GetComponentsInChildren(false, results);
-        public void GetComponentsInChildren<T>(bool includeInactive, List<T> results) => go.GetComponentsInChildren(includeInactive, results);
         public T GetComponentInParent<T>() => go.GetComponentInParent<T>(false);
-        public T GetComponentInParent<T>(bool includeInactive) => go.GetComponentInParent<T>(includeInactive);
         internal virtual void OnEngineDestroy() { }
         [NonSerialized] internal bool engineLive;
         internal virtual void OnEngineLive(bool live) { }
@@ -140,7 +119,5 @@ namespace UnityEngine
     {
         [NonSerialized] internal bool awoken, live, started, startQueued;
         public Coroutine StartCoroutine(IEnumerator routine) => World.StartCoroutine(this, routine);
-        public void StopCoroutine(Coroutine routine) => World.StopCoroutine(this, routine, null);
-        public void StopCoroutine(IEnumerator routine) => World.StopCoroutine(this, null, routine);
     }
 }

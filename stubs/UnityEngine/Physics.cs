@@ -7,7 +7,6 @@ using System.Collections.Generic;
 namespace UnityEngine
 {
     public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
-    public enum ForceMode { Force = 0, Acceleration = 5, Impulse = 1 }
     public enum CollisionDetectionMode { Discrete, Continuous, ContinuousDynamic, ContinuousSpeculative }
     [Flags] public enum RigidbodyConstraints { None = 0, FreezePositionX = 2, FreezePositionY = 4, FreezePositionZ = 8, FreezeRotation = 112 }
 
@@ -17,17 +16,13 @@ namespace UnityEngine
         public Vector3 normal { get; set; }
         public float distance { get; set; }
         public Collider collider { get; internal set; }
-        public Transform transform => collider != null ? collider.transform : null;
-        public Rigidbody rigidbody => collider != null ? collider.attachedRigidbody : null;
     }
 
 
     public abstract partial class Collider : Component
     {
         internal bool enabledField = true;
-        public bool enabled { get => enabledField; set => enabledField = value; }
         public bool isTrigger { get; set; }
-        public Rigidbody attachedRigidbody => go?.GetComponentInParent<Rigidbody>(true);
         internal bool Live => !destroyed && enabledField && go != null && go.live;
         internal static float MaxAbs(Vector3 v) => Math.Max(Math.Abs(v.x), Math.Max(Math.Abs(v.y), Math.Abs(v.z)));
         internal static Vector3 Abs(Vector3 v) => new Vector3(Math.Abs(v.x), Math.Abs(v.y), Math.Abs(v.z));
@@ -35,14 +30,7 @@ namespace UnityEngine
         internal abstract Vector3 Closest(Vector3 p);
         // Ray (unit dir) against the shape grown by r; false when the origin starts inside (dist 0 reported via inside).
         internal abstract bool Cast(Vector3 o, Vector3 d, float r, out float dist, out bool inside);
-        public abstract Bounds bounds { get; }
         public Vector3 ClosestPoint(Vector3 position) => Closest(position);
-        public bool Raycast(Ray ray, out RaycastHit hit, float maxDistance)
-        {
-            hit = default;
-            if (!Cast(ray.origin, ray.direction, 0, out float t, out bool inside) || inside || t > maxDistance) return false;
-            hit = Physics.MakeHit(this, ray.origin, ray.direction, t, 0); return true;
-        }
         internal virtual Vector3 Normal(Vector3 surface, Vector3 from) { var n = from - surface; return n.sqrMagnitude > 1e-12f ? n.normalized : Vector3.up; }
     }
 
@@ -52,7 +40,6 @@ namespace UnityEngine
         public float radius { get; set; } = 0.5f;
         internal Vector3 C => transform.TransformPoint(center);
         internal float R => radius * MaxAbs(transform.lossyScale);
-        public override Bounds bounds => new Bounds(C, Vector3.one * R * 2f);
         internal override Vector3 Closest(Vector3 p) { Vector3 c = C, d = p - c; float r = R; return d.sqrMagnitude <= r * r ? p : c + d.normalized * r; }
         internal override bool Cast(Vector3 o, Vector3 d, float r, out float dist, out bool inside) => Physics.RaySphere(o, d, C, R + r, out dist, out inside);
         internal override Vector3 Normal(Vector3 s, Vector3 from) => (s - C).normalized;
@@ -72,7 +59,6 @@ namespace UnityEngine
             Vector3 c = transform.TransformPoint(center), w = transform.rotation * ax;
             a = c - w * half; b = c + w * half;
         }
-        public override Bounds bounds { get { Segment(out var a, out var b, out var r); var bb = new Bounds(a, Vector3.one * r * 2); bb.Encapsulate(new Bounds(b, Vector3.one * r * 2)); return bb; } }
         internal override Vector3 Closest(Vector3 p)
         {
             Segment(out var a, out var b, out var r); Vector3 q = Physics.ClosestOnSegment(a, b, p), d = p - q;
@@ -90,15 +76,6 @@ namespace UnityEngine
         public Vector3 center { get; set; }
         public Vector3 size { get; set; } = Vector3.one;
         internal void Box(out Vector3 c, out Quaternion rot, out Vector3 half) { c = transform.TransformPoint(center); rot = transform.rotation; half = Vector3.Scale(size * 0.5f, Abs(transform.lossyScale)); }
-        public override Bounds bounds
-        {
-            get
-            {
-                Box(out var c, out var q, out var h);
-                Vector3 e = Abs(q * new Vector3(h.x, 0, 0)) + Abs(q * new Vector3(0, h.y, 0)) + Abs(q * new Vector3(0, 0, h.z));
-                return new Bounds(c, e * 2);
-            }
-        }
         internal override Vector3 Closest(Vector3 p) { Box(out var c, out var q, out var h); return Physics.ClosestOnBox(c, q, h, p); }
         internal override bool Cast(Vector3 o, Vector3 d, float r, out float dist, out bool inside)
         {
@@ -116,27 +93,12 @@ namespace UnityEngine
     {
         public Vector3 velocity { get; set; }
         public Vector3 angularVelocity { get; set; }
-        public float mass { get; set; } = 1f;
         public float drag { get; set; }
         public bool useGravity { get; set; } = true;
         public bool isKinematic { get; set; }
         public bool freezeRotation { get; set; }
         public CollisionDetectionMode collisionDetectionMode { get; set; }
         public RigidbodyConstraints constraints { get; set; }
-        public Vector3 position { get => transform.position; set => transform.position = value; }
-        public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }
-        public void AddForce(Vector3 f) => AddForce(f, ForceMode.Force);
-        public void AddForce(Vector3 f, ForceMode mode)
-        {
-            if (isKinematic) return;
-            switch (mode)
-            {
-                case ForceMode.Force: velocity += f / Math.Max(mass, 1e-6f) * Time.fixedDeltaTime; break;
-                case ForceMode.Acceleration: velocity += f * Time.fixedDeltaTime; break;
-                case ForceMode.Impulse: velocity += f / Math.Max(mass, 1e-6f); break;
-                default: velocity += f; break;
-            }
-        }
         internal void Integrate(float dt)
         {
             if (isKinematic || destroyed || !go.live) return;
@@ -179,12 +141,8 @@ namespace UnityEngine
             return new RaycastHit { collider = c, distance = t, point = p, normal = r > 0 ? c.Normal(p, at) : c.Normal(p, o) };
         }
 
-        public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
-            => Raycast(origin, direction, out _, maxDistance, layerMask, q);
         public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
             => Cast(origin, direction, 0f, out hitInfo, maxDistance, layerMask, q);
-        public static bool Raycast(Ray ray, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
-            => Raycast(ray.origin, ray.direction, out _, maxDistance, layerMask, q);
         public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
             => Raycast(ray.origin, ray.direction, out hitInfo, maxDistance, layerMask, q);
         public static bool Linecast(Vector3 start, Vector3 end, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
@@ -193,10 +151,6 @@ namespace UnityEngine
         {
             Vector3 d = end - start; return Raycast(start, d, out hitInfo, d.magnitude, layerMask, q);
         }
-        public static bool SphereCast(Vector3 origin, float radius, Vector3 direction, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
-            => Cast(origin, direction, radius, out hitInfo, maxDistance, layerMask, q);
-        public static bool SphereCast(Ray ray, float radius, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
-            => Cast(ray.origin, ray.direction, radius, out hitInfo, maxDistance, layerMask, q);
 
         static bool Cast(Vector3 o, Vector3 dir, float r, out RaycastHit hit, float max, int mask, QueryTriggerInteraction q)
         {
@@ -224,8 +178,6 @@ namespace UnityEngine
             => CastAll(ray.origin, ray.direction, 0f, maxDistance, layerMask, q);
         public static RaycastHit[] SphereCastAll(Vector3 origin, float radius, Vector3 direction, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
             => CastAll(origin, direction, radius, maxDistance, layerMask, q);
-        public static RaycastHit[] SphereCastAll(Ray ray, float radius, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
-            => CastAll(ray.origin, ray.direction, radius, maxDistance, layerMask, q);
 
         public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask = AllLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
         {

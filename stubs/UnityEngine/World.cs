@@ -57,15 +57,6 @@ namespace UnityEngine
         sealed class ScopeEnd : IDisposable { bool d; public void Dispose() { if (!d) { d = true; assetScope--; } } }
         public static T LoadAsAsset<T>(Func<T> load) { using (AssetScope()) return load(); }
 
-        // Clears the scene and the clock (for tests).
-        public static void Reset()
-        {
-            foreach (var r in roots.ToArray()) DestroyNow(r);
-            roots.Clear(); liveBehaviours.Clear(); pendingStart.Clear(); coroutines.Clear(); pendingDestroy.Clear(); delayedDestroy.Clear();
-            fixedAccum = 0;
-            Time.timeF = Time.fixedTimeF = Time.unscaledTimeF = 0; Time.frameCount = 0;
-        }
-
         public static void Step(float seconds)
         {
             if (InStep) throw new InvalidOperationException("World.Step is not re-entrant");
