@@ -1,12 +1,11 @@
 // Stand-in for the Unity engine's animation types (plain): Animator records parameters and calls (read back by
-// Get*), AnimationCurve evaluates linearly between keys, Gradient evaluates its colour and alpha keys.
+// Get*), AnimationCurve and Gradient hold their keys.
 using System;
 using System.Collections.Generic;
 
 namespace UnityEngine
 {
     public enum AnimatorUpdateMode { Normal }
-    public enum GradientMode { Blend, Fixed }
 
 
     public partial class RuntimeAnimatorController : Object { }
@@ -15,9 +14,6 @@ namespace UnityEngine
     public partial struct AnimatorStateInfo
     {
         internal int hash; internal float normTime, len;
-        public float normalizedTime => normTime;
-        public float length => len;
-        public bool loop => false;
         public bool IsName(string name) => Animator.StringToHash(name) == hash || hash == Animator.StringToHash(name.Substring(name.LastIndexOf('.') + 1));
     }
 
@@ -30,7 +26,6 @@ namespace UnityEngine
         public AnimatorUpdateMode updateMode { get; set; }
         public int layerCount { get => Math.Max(1, layers.Count); set { while (layers.Count < value) layers.Add(1f); } }
         readonly Dictionary<int, float> floats = new Dictionary<int, float>();
-        readonly Dictionary<int, int> ints = new Dictionary<int, int>();
         readonly Dictionary<int, bool> bools = new Dictionary<int, bool>();
         readonly HashSet<int> triggers = new HashSet<int>();
         readonly List<float> layers = new List<float> { 1f };
@@ -44,22 +39,11 @@ namespace UnityEngine
         }
         public void SetFloat(string n, float v) => SetFloat(StringToHash(n), v);
         public void SetFloat(int id, float v) => floats[id] = v;
-        public void SetFloat(string n, float v, float dampTime, float deltaTime) => SetFloat(n, v);
-        public void SetFloat(int id, float v, float dampTime, float deltaTime) => SetFloat(id, v);
         public float GetFloat(string n) => GetFloat(StringToHash(n));
         public float GetFloat(int id) => floats.TryGetValue(id, out var v) ? v : 0f;
-        public void SetInteger(string n, int v) => ints[StringToHash(n)] = v;
-        public void SetInteger(int id, int v) => ints[id] = v;
-        public int GetInteger(string n) => ints.TryGetValue(StringToHash(n), out var v) ? v : 0;
-        public int GetInteger(int id) => ints.TryGetValue(id, out var v) ? v : 0;
         public void SetBool(string n, bool v) => bools[StringToHash(n)] = v;
-        public void SetBool(int id, bool v) => bools[id] = v;
         public bool GetBool(string n) => bools.TryGetValue(StringToHash(n), out var v) && v;
-        public bool GetBool(int id) => bools.TryGetValue(id, out var v) && v;
         public void SetTrigger(string n) { triggers.Add(StringToHash(n)); calls.Add("SetTrigger:" + n); }
-        public void SetTrigger(int id) { triggers.Add(id); calls.Add("SetTrigger:#" + id); }
-        public void ResetTrigger(string n) => triggers.Remove(StringToHash(n));
-        public void ResetTrigger(int id) => triggers.Remove(id);
         public void SetLayerWeight(int layer, float w) { while (layers.Count <= layer) layers.Add(0f); layers[layer] = w; }
         public bool HasState(int layer, int stateId) => false;
         void Enter(string kind, string state, int layer, float t)
@@ -95,18 +79,7 @@ namespace UnityEngine
         public AnimationCurve() { }
         public AnimationCurve(params Keyframe[] keys) { this.keys = keys; }
         public Keyframe[] keys { get => k.ToArray(); set { k = new List<Keyframe>(value ?? new Keyframe[0]); k.Sort((a, b) => a.time.CompareTo(b.time)); } }
-        public int length => k.Count;
-        public Keyframe this[int i] => k[i];
-        public float Evaluate(float t)
-        {
-            if (k.Count == 0) return 0f;
-            if (t <= k[0].time) return k[0].value;
-            for (int i = 1; i < k.Count; i++)
-                if (t <= k[i].time) { float span = k[i].time - k[i - 1].time; return span <= 0 ? k[i].value : Mathf.LerpUnclamped(k[i - 1].value, k[i].value, (t - k[i - 1].time) / span); }
-            return k[k.Count - 1].value;
-        }
         public static AnimationCurve Linear(float ts, float vs, float te, float ve) { float s = te != ts ? (ve - vs) / (te - ts) : 0; return new AnimationCurve(new Keyframe(ts, vs, 0, s), new Keyframe(te, ve, s, 0)); }
-        public static AnimationCurve Constant(float ts, float te, float v) => new AnimationCurve(new Keyframe(ts, v), new Keyframe(te, v));
     }
 
     [Serializable] public partial struct GradientColorKey { public Color color; public float time; public GradientColorKey(Color col, float time) { color = col; this.time = time; } }
@@ -117,30 +90,8 @@ namespace UnityEngine
     {
         GradientColorKey[] ck = { new GradientColorKey(Color.white, 0), new GradientColorKey(Color.white, 1) };
         GradientAlphaKey[] ak = { new GradientAlphaKey(1, 0), new GradientAlphaKey(1, 1) };
-        public GradientMode mode { get; set; }
-        public GradientColorKey[] colorKeys { get => (GradientColorKey[])ck.Clone(); set => ck = Sorted(value); }
-        public GradientAlphaKey[] alphaKeys { get => (GradientAlphaKey[])ak.Clone(); set => ak = Sorted(value); }
         public void SetKeys(GradientColorKey[] colorKeys, GradientAlphaKey[] alphaKeys) { ck = Sorted(colorKeys); ak = Sorted(alphaKeys); }
         static GradientColorKey[] Sorted(GradientColorKey[] a) { var c = (GradientColorKey[])(a ?? new GradientColorKey[0]).Clone(); Array.Sort(c, (x, y) => x.time.CompareTo(y.time)); return c; }
         static GradientAlphaKey[] Sorted(GradientAlphaKey[] a) { var c = (GradientAlphaKey[])(a ?? new GradientAlphaKey[0]).Clone(); Array.Sort(c, (x, y) => x.time.CompareTo(y.time)); return c; }
-        public Color Evaluate(float t)
-        {
-            Color c = Color.white; float a = 1f;
-            if (ck.Length > 0)
-            {
-                c = ck[0].color;
-                for (int i = 1; i < ck.Length; i++)
-                    if (t >= ck[i].time) c = ck[i].color;
-                    else { if (t > ck[i - 1].time) c = mode == GradientMode.Fixed ? ck[i].color : Color.Lerp(ck[i - 1].color, ck[i].color, (t - ck[i - 1].time) / (ck[i].time - ck[i - 1].time)); break; }
-            }
-            if (ak.Length > 0)
-            {
-                a = ak[0].alpha;
-                for (int i = 1; i < ak.Length; i++)
-                    if (t >= ak[i].time) a = ak[i].alpha;
-                    else { if (t > ak[i - 1].time) a = mode == GradientMode.Fixed ? ak[i].alpha : Mathf.Lerp(ak[i - 1].alpha, ak[i].alpha, (t - ak[i - 1].time) / (ak[i].time - ak[i - 1].time)); break; }
-            }
-            c.a = a; return c;
-        }
     }
 }

@@ -1,21 +1,16 @@
-// Stand-in for the Unity engine's ParticleSystem (plain): module values are stored on the system, Play/Stop/Clear
-// set its state, Emit/GetParticles/SetParticles work over a plain particle list, nothing is simulated or drawn.
+// Stand-in for the Unity engine's ParticleSystem (plain): module values are stored on the system, Play/Stop set
+// its state, Emit/GetParticles/SetParticles work over a plain particle list, nothing is simulated or drawn.
 using System;
 using System.Collections.Generic;
 
 namespace UnityEngine
 {
     public enum ParticleSystemSimulationSpace { Local, World }
-    public enum ParticleSystemScalingMode { Hierarchy, Local }
     public enum ParticleSystemStopBehavior { StopEmittingAndClear, StopEmitting }
-    public enum ParticleSystemStopAction { None, Disable, Destroy }
     public enum ParticleSystemShapeType { Sphere = 0, Cone = 4, Box = 5, Mesh = 6, Circle = 10, MeshRenderer = 13, SkinnedMeshRenderer = 14, Sprite = 19 }
     public enum ParticleSystemCurveMode { Constant, Curve, TwoCurves, TwoConstants }
     public enum ParticleSystemGradientMode { Color, Gradient, TwoColors, TwoGradients }
     public enum ParticleSystemRenderMode { Billboard, Stretch, HorizontalBillboard, VerticalBillboard, Mesh, None }
-    public enum ParticleSystemRenderSpace { View, World, Local, Facing, Velocity }
-    public enum ParticleSystemCollisionType { Planes, World }
-    public enum ParticleSystemCollisionMode { Collision3D, Collision2D }
 
     public partial class ParticleSystem : Component
     {
@@ -29,19 +24,6 @@ namespace UnityEngine
             public MinMaxCurve(float min, float max) : this() { mode = ParticleSystemCurveMode.TwoConstants; constantMin = min; constantMax = max; curveMultiplier = 1; }
             public MinMaxCurve(float multiplier, AnimationCurve curve) : this() { mode = ParticleSystemCurveMode.Curve; curveMultiplier = multiplier; curveMax = curve; constantMax = multiplier; }
             public MinMaxCurve(float multiplier, AnimationCurve min, AnimationCurve max) : this() { mode = ParticleSystemCurveMode.TwoCurves; curveMultiplier = multiplier; curveMin = min; curveMax = max; constantMax = multiplier; }
-            public float constant { get => constantMax; set { constantMax = value; constantMin = value; } }
-            public AnimationCurve curve { get => curveMax; set => curveMax = value; }
-            public float Evaluate(float t) => Evaluate(t, 1f);
-            public float Evaluate(float t, float lerp)
-            {
-                switch (mode)
-                {
-                    case ParticleSystemCurveMode.Constant: return constantMax;
-                    case ParticleSystemCurveMode.TwoConstants: return Mathf.Lerp(constantMin, constantMax, lerp);
-                    case ParticleSystemCurveMode.Curve: return (curveMax?.Evaluate(t) ?? 0f) * curveMultiplier;
-                    default: return Mathf.Lerp(curveMin?.Evaluate(t) ?? 0f, curveMax?.Evaluate(t) ?? 0f, lerp) * curveMultiplier;
-                }
-            }
             public static implicit operator MinMaxCurve(float c) => new MinMaxCurve(c);
         }
 
@@ -55,9 +37,6 @@ namespace UnityEngine
             public MinMaxGradient(Color min, Color max) : this() { mode = ParticleSystemGradientMode.TwoColors; colorMin = min; colorMax = max; }
             public MinMaxGradient(Gradient g) : this() { mode = ParticleSystemGradientMode.Gradient; gradientMax = g; }
             public MinMaxGradient(Gradient min, Gradient max) : this() { mode = ParticleSystemGradientMode.TwoGradients; gradientMin = min; gradientMax = max; }
-            public Color color { get => colorMax; set { colorMax = value; colorMin = value; } }
-            public Gradient gradient { get => gradientMax; set => gradientMax = value; }
-            public Color Evaluate(float t) => mode == ParticleSystemGradientMode.Gradient || mode == ParticleSystemGradientMode.TwoGradients ? gradientMax?.Evaluate(t) ?? Color.white : colorMax;
             public static implicit operator MinMaxGradient(Color c) => new MinMaxGradient(c);
             public static implicit operator MinMaxGradient(Gradient g) => new MinMaxGradient(g);
         }
@@ -98,34 +77,25 @@ namespace UnityEngine
         [Serializable]
         internal class Data
         {
-            public float duration = 5f, gravity, simulationSpeed = 1f, shapeRadius = 1f, shapeAngle = 25f, radiusThickness = 1f, lengthScale = 2f, velocityScale, cameraVelocityScale;
-            public bool loop = true, playOnAwake = true, prewarm, useUnscaledTime, emissionOn = true, shapeOn = true, colOn, sizeOn, velOn, forceOn, collisionOn, alignToDirection;
+            public float duration = 5f, gravity, shapeRadius = 1f, shapeAngle = 25f;
+            public bool loop = true, playOnAwake = true, colOn, sizeOn, velOn, forceOn, collisionOn;
             public int maxParticles = 1000;
-            public MinMaxCurve startDelay = 0f, startLifetime = 5f, startSpeed = 5f, startSize = 1f, startRotation = 0f, rateOverTime = 10f, rateOverDistance = 0f;
-            public MinMaxCurve sizeOverLifetime = 1f, velX = 0f, velY = 0f, velZ = 0f, speedModifier = 1f, forceX = 0f, forceY = 0f, forceZ = 0f;
+            public MinMaxCurve startLifetime = 5f, startSpeed = 5f, startSize = 1f, startRotation = 0f, rateOverTime = 10f, rateOverDistance = 0f;
+            public MinMaxCurve sizeOverLifetime = 1f, velY = 0f, velZ = 0f, forceY = 0f;
             public MinMaxGradient startColor = Color.white, colorOverLifetime = Color.white;
             public ParticleSystemSimulationSpace simulationSpace;
-            public ParticleSystemScalingMode scalingMode = ParticleSystemScalingMode.Local;
-            public ParticleSystemStopAction stopAction;
             public ParticleSystemShapeType shapeType = ParticleSystemShapeType.Cone;
             public ParticleSystemSimulationSpace velSpace, forceSpace;
-            public ParticleSystemCollisionType collisionType;
-            public ParticleSystemCollisionMode collisionMode;
-            public float dampen, bounce = 1f, lifetimeLoss;
             public LayerMask collidesWith = -1;
             public Vector3 shapePosition, shapeRotation, shapeScale = Vector3.one;
             public Burst[] bursts = new Burst[0];
-            public Transform customSimulationSpace;
-            public bool sendCollisionMessages, separateAxes;
         }
         internal Data d = new Data();
         [NonSerialized] readonly List<Particle> particles = new List<Particle>();
         [NonSerialized] bool playing, emitting, started;
-        [NonSerialized] float t;
 
         internal override void OnEngineLive(bool live) { if (live) { if (d.playOnAwake && !playing) Play(false); } else { playing = false; emitting = false; particles.Clear(); } }
         public bool isPlaying => playing;
-        public float time { get => t; set => t = value; }
         public bool useAutoRandomSeed { get; set; } = true;
         public uint randomSeed { get; set; }
 
@@ -139,9 +109,6 @@ namespace UnityEngine
             if (stopBehavior == ParticleSystemStopBehavior.StopEmittingAndClear) particles.Clear();
             if (withChildren) foreach (var c in Children()) c.Stop(false, stopBehavior);
         }
-        public void Clear() => Clear(true);
-        public void Clear(bool withChildren) { particles.Clear(); if (withChildren) foreach (var c in Children()) c.Clear(false); }
-        public void Simulate(float t, bool withChildren = true, bool restart = true, bool fixedTimeStep = true) { if (restart) this.t = 0; this.t += t; }
         IEnumerable<ParticleSystem> Children() { foreach (var c in GetComponentsInChildren<ParticleSystem>(true)) if (c != this) yield return c; }
 
         public void Emit(int count)
@@ -161,8 +128,6 @@ namespace UnityEngine
             }
         }
         public int GetParticles(Particle[] buffer) { int n = Math.Min(buffer.Length, particles.Count); particles.CopyTo(0, buffer, 0, n); return n; }
-        public int GetParticles(Particle[] buffer, int size) { int n = Math.Min(Math.Min(buffer.Length, size), particles.Count); particles.CopyTo(0, buffer, 0, n); return n; }
-        public void SetParticles(Particle[] buffer) => SetParticles(buffer, buffer.Length);
         public void SetParticles(Particle[] buffer, int size) { particles.Clear(); for (int i = 0; i < Math.Min(size, buffer.Length); i++) particles.Add(buffer[i]); }
 
         public MainModule main => new MainModule(this);
@@ -179,9 +144,6 @@ namespace UnityEngine
             readonly Data d; internal MainModule(ParticleSystem s) { d = s.d; }
             public float duration { get => d.duration; set => d.duration = value; }
             public bool loop { get => d.loop; set => d.loop = value; }
-            public bool prewarm { get => d.prewarm; set => d.prewarm = value; }
-            public bool playOnAwake { get => d.playOnAwake; set => d.playOnAwake = value; }
-            public MinMaxCurve startDelay { get => d.startDelay; set => d.startDelay = value; }
             public MinMaxCurve startLifetime { get => d.startLifetime; set => d.startLifetime = value; }
             public MinMaxCurve startSpeed { get => d.startSpeed; set => d.startSpeed = value; }
             public MinMaxCurve startSize { get => d.startSize; set => d.startSize = value; }
@@ -189,35 +151,25 @@ namespace UnityEngine
             public MinMaxGradient startColor { get => d.startColor; set => d.startColor = value; }
             public MinMaxCurve gravityModifier { get => d.gravity; set => d.gravity = value.constantMax; }
             public ParticleSystemSimulationSpace simulationSpace { get => d.simulationSpace; set => d.simulationSpace = value; }
-            public Transform customSimulationSpace { get => d.customSimulationSpace; set => d.customSimulationSpace = value; }
-            public float simulationSpeed { get => d.simulationSpeed; set => d.simulationSpeed = value; }
-            public bool useUnscaledTime { get => d.useUnscaledTime; set => d.useUnscaledTime = value; }
-            public ParticleSystemScalingMode scalingMode { get => d.scalingMode; set => d.scalingMode = value; }
             public int maxParticles { get => d.maxParticles; set => d.maxParticles = value; }
-            public ParticleSystemStopAction stopAction { get => d.stopAction; set => d.stopAction = value; }
         }
         public partial struct EmissionModule
         {
             readonly Data d; internal EmissionModule(ParticleSystem s) { d = s.d; }
-            public bool enabled { get => d.emissionOn; set => d.emissionOn = value; }
             public MinMaxCurve rateOverTime { get => d.rateOverTime; set => d.rateOverTime = value; }
             public MinMaxCurve rateOverDistance { get => d.rateOverDistance; set => d.rateOverDistance = value; }
             public int burstCount { get => d.bursts.Length; set => Array.Resize(ref d.bursts, Math.Max(0, value)); }
             public void SetBursts(Burst[] bursts) => d.bursts = (Burst[])bursts.Clone();
-            public void SetBursts(Burst[] bursts, int size) { d.bursts = new Burst[size]; Array.Copy(bursts, d.bursts, size); }
         }
         public partial struct ShapeModule
         {
             readonly Data d; internal ShapeModule(ParticleSystem s) { d = s.d; }
-            public bool enabled { get => d.shapeOn; set => d.shapeOn = value; }
             public ParticleSystemShapeType shapeType { get => d.shapeType; set => d.shapeType = value; }
             public float radius { get => d.shapeRadius; set => d.shapeRadius = value; }
-            public float radiusThickness { get => d.radiusThickness; set => d.radiusThickness = value; }
             public float angle { get => d.shapeAngle; set => d.shapeAngle = value; }
             public Vector3 position { get => d.shapePosition; set => d.shapePosition = value; }
             public Vector3 rotation { get => d.shapeRotation; set => d.shapeRotation = value; }
             public Vector3 scale { get => d.shapeScale; set => d.shapeScale = value; }
-            public bool alignToDirection { get => d.alignToDirection; set => d.alignToDirection = value; }
         }
         public partial struct ColorOverLifetimeModule
         {
@@ -230,48 +182,34 @@ namespace UnityEngine
             readonly Data d; internal SizeOverLifetimeModule(ParticleSystem s) { d = s.d; }
             public bool enabled { get => d.sizeOn; set => d.sizeOn = value; }
             public MinMaxCurve size { get => d.sizeOverLifetime; set => d.sizeOverLifetime = value; }
-            public bool separateAxes { get => d.separateAxes; set => d.separateAxes = value; }
         }
         public partial struct VelocityOverLifetimeModule
         {
             readonly Data d; internal VelocityOverLifetimeModule(ParticleSystem s) { d = s.d; }
             public bool enabled { get => d.velOn; set => d.velOn = value; }
-            public MinMaxCurve x { get => d.velX; set => d.velX = value; }
             public MinMaxCurve y { get => d.velY; set => d.velY = value; }
             public MinMaxCurve z { get => d.velZ; set => d.velZ = value; }
-            public MinMaxCurve speedModifier { get => d.speedModifier; set => d.speedModifier = value; }
             public ParticleSystemSimulationSpace space { get => d.velSpace; set => d.velSpace = value; }
         }
         public partial struct ForceOverLifetimeModule
         {
             readonly Data d; internal ForceOverLifetimeModule(ParticleSystem s) { d = s.d; }
             public bool enabled { get => d.forceOn; set => d.forceOn = value; }
-            public MinMaxCurve x { get => d.forceX; set => d.forceX = value; }
             public MinMaxCurve y { get => d.forceY; set => d.forceY = value; }
-            public MinMaxCurve z { get => d.forceZ; set => d.forceZ = value; }
             public ParticleSystemSimulationSpace space { get => d.forceSpace; set => d.forceSpace = value; }
         }
         public partial struct CollisionModule
         {
             readonly Data d; internal CollisionModule(ParticleSystem s) { d = s.d; }
             public bool enabled { get => d.collisionOn; set => d.collisionOn = value; }
-            public ParticleSystemCollisionType type { get => d.collisionType; set => d.collisionType = value; }
-            public ParticleSystemCollisionMode mode { get => d.collisionMode; set => d.collisionMode = value; }
             public LayerMask collidesWith { get => d.collidesWith; set => d.collidesWith = value; }
-            public MinMaxCurve dampen { get => d.dampen; set => d.dampen = value.constantMax; }
-            public MinMaxCurve bounce { get => d.bounce; set => d.bounce = value.constantMax; }
-            public MinMaxCurve lifetimeLoss { get => d.lifetimeLoss; set => d.lifetimeLoss = value.constantMax; }
-            public bool sendCollisionMessages { get => d.sendCollisionMessages; set => d.sendCollisionMessages = value; }
         }
     }
 
     public partial class ParticleSystemRenderer : Renderer
     {
         public ParticleSystemRenderMode renderMode { get; set; }
-        public ParticleSystemRenderSpace alignment { get; set; }
         public float lengthScale { get; set; } = 2f;
         public float velocityScale { get; set; }
-        public float cameraVelocityScale { get; set; }
-        public Mesh mesh { get; set; }
     }
 }

@@ -19,25 +19,9 @@ namespace UnityEngine
         public bool enabled { get; set; } = true;
         public ShadowCastingMode shadowCastingMode { get; set; } = ShadowCastingMode.On;
         public bool receiveShadows { get; set; } = true;
-        public Bounds bounds => new Bounds(transform.position, Vector3.one);
         Material[] mats = new Material[0];
-        [NonSerialized] bool instanced;
         public Material sharedMaterial { get => mats.Length > 0 ? mats[0] : null; set { if (mats.Length == 0) mats = new Material[1]; else mats = (Material[])mats.Clone(); mats[0] = value; } }
         public Material[] sharedMaterials { get => (Material[])mats.Clone(); set => mats = value != null ? (Material[])value.Clone() : new Material[0]; }
-        // Instance materials: the first access copies the shared ones for this renderer only.
-        public Material material
-        {
-            get { Instance(); return sharedMaterial; }
-            set { sharedMaterial = value; instanced = true; }
-        }
-        public Material[] materials { get { Instance(); return sharedMaterials; } set { sharedMaterials = value; instanced = true; } }
-        void Instance()
-        {
-            if (instanced) return; instanced = true;
-            var n = new Material[mats.Length];
-            for (int i = 0; i < n.Length; i++) n[i] = mats[i] != null ? new Material(mats[i]) { name = mats[i].name + " (Instance)" } : null;
-            mats = n;
-        }
         [NonSerialized] MaterialPropertyBlock block;
         public void SetPropertyBlock(MaterialPropertyBlock properties) => block = properties?.Copy();
         public void GetPropertyBlock(MaterialPropertyBlock dest) { dest.Clear(); if (block != null) dest.CopyFrom(block); }
@@ -46,7 +30,6 @@ namespace UnityEngine
     public partial class MeshFilter : Component
     {
         public Mesh sharedMesh { get; set; }
-        public Mesh mesh { get => sharedMesh; set => sharedMesh = value; }
     }
     public partial class SkinnedMeshRenderer : Renderer
     {
@@ -64,27 +47,17 @@ namespace UnityEngine
         public float endWidth { get; set; } = 1f;
         public float widthMultiplier { get; set; } = 1f;
         public AnimationCurve widthCurve { get; set; } = new AnimationCurve(new Keyframe(0, 1));
-        public Color startColor { get; set; } = Color.white;
-        public Color endColor { get; set; } = Color.white;
         public Gradient colorGradient { get; set; } = new Gradient();
-        public int numCapVertices { get; set; }
-        public int numCornerVertices { get; set; }
-        public LineAlignment alignment { get; set; }
         public int positionCount { get => points.Length; set => Array.Resize(ref points, Math.Max(0, value)); }
         public void SetPosition(int index, Vector3 p) => points[index] = p;
         public Vector3 GetPosition(int index) => points[index];
-        public int GetPositions(Vector3[] ps) { int n = Math.Min(ps.Length, points.Length); Array.Copy(points, ps, n); return n; }
     }
 
     public partial class TrailRenderer : Renderer
     {
         public float time { get; set; } = 5f;
-        public float startWidth { get; set; } = 1f;
-        public float endWidth { get; set; } = 1f;
         public float widthMultiplier { get; set; } = 1f;
         public AnimationCurve widthCurve { get; set; } = new AnimationCurve(new Keyframe(0, 1));
-        public Color startColor { get; set; } = Color.white;
-        public Color endColor { get; set; } = Color.white;
         public Gradient colorGradient { get; set; } = new Gradient();
         public float minVertexDistance { get; set; } = 0.1f;
         public bool emitting { get; set; } = true;
@@ -96,7 +69,6 @@ namespace UnityEngine
         void Prune() { pts.RemoveAll(x => Time.time - x.t > time); }
         public int positionCount { get { Prune(); return pts.Count; } }
         public Vector3 GetPosition(int index) { Prune(); return pts[index].p; }
-        public int GetPositions(Vector3[] ps) { Prune(); int n = Math.Min(ps.Length, pts.Count); for (int i = 0; i < n; i++) ps[i] = pts[i].p; return n; }
         public void Clear() => pts.Clear();
         public void AddPosition(Vector3 p) => pts.Add((p, Time.time));
     }
@@ -108,15 +80,8 @@ namespace UnityEngine
     {
         public Mesh() { name = ""; }
         public Vector3[] vertices { get; set; } = new Vector3[0];
-        public Color[] colors { get; set; } = new Color[0];
-        public int[] triangles { get; set; } = new int[0];
         public Matrix4x4[] bindposes { get; set; } = new Matrix4x4[0];
         public BoneWeight[] boneWeights { get; set; } = new BoneWeight[0];
-        Bounds? b;
-        public Bounds bounds { get { if (b.HasValue) return b.Value; return Calc(); } set => b = value; }
-        Bounds Calc() { if (vertices.Length == 0) return new Bounds(); var r = new Bounds(vertices[0], Vector3.zero); foreach (var v in vertices) r.Encapsulate(v); return r; }
-        public void SetTriangles(int[] t, int submesh) => triangles = t;
-        public void SetTriangles(List<int> t, int submesh) => triangles = t.ToArray();
     }
     public partial struct BoneWeight { public int boneIndex0; public float weight0; }
 
@@ -131,9 +96,6 @@ namespace UnityEngine
             if (string.IsNullOrEmpty(name)) return null;
             lock (shaders) { if (!shaders.TryGetValue(name, out var s) || !s) shaders[name] = s = new Shader(name); return s; }
         }
-        public static void Register(Shader s) { lock (shaders) shaders[s.name] = s; }
-        public static void EnableKeyword(string k) { }
-        public static void DisableKeyword(string k) { }
         public int renderQueue { get; set; } = 2000;
     }
 
@@ -145,17 +107,11 @@ namespace UnityEngine
     public partial class Texture2D : Texture
     {
                 public Texture2D(int width, int height) { this.width = width; this.height = height; }
-        public void Apply() { }
-        public void Apply(bool updateMipmaps, bool makeNoLongerReadable = false) { }
     }
     public partial struct Rect
     {
         public float x, y, width, height;
         public Rect(float x, float y, float width, float height) { this.x = x; this.y = y; this.width = width; this.height = height; }
-        public Vector2 position => new Vector2(x, y);
-        public Vector2 size => new Vector2(width, height);
-        public Vector2 center => new Vector2(x + width / 2, y + height / 2);
-        public bool Contains(Vector2 p) => p.x >= x && p.y >= y && p.x < x + width && p.y < y + height;
     }
     public partial class Sprite : Object
     {
@@ -163,7 +119,6 @@ namespace UnityEngine
         public Rect rect { get; private set; }
         public Vector2 pivot { get; private set; }
         public float pixelsPerUnit { get; private set; } = 100f;
-        public Bounds bounds => new Bounds(Vector3.zero, new Vector3(rect.width / pixelsPerUnit, rect.height / pixelsPerUnit, 0));
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => Create(texture, rect, pivot, 100f);
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit)
             => new Sprite { texture = texture, rect = rect, pivot = pivot, pixelsPerUnit = pixelsPerUnit, name = texture != null ? texture.name : "" };
@@ -183,7 +138,7 @@ namespace UnityEngine
                 var p = new Props
                 {
                     floats = new Dictionary<string, float>(floats), vectors = new Dictionary<string, Vector4>(vectors),
-                    keywords = new HashSet<string>(keywords)
+                    textures = new Dictionary<string, Texture>(textures), keywords = new HashSet<string>(keywords)
                 };
                 return p;
             }
@@ -200,24 +155,14 @@ namespace UnityEngine
         public bool HasProperty(string n) => p.floats.ContainsKey(n) || p.vectors.ContainsKey(n) || p.textures.ContainsKey(n);
         public float GetFloat(string n) => p.floats.TryGetValue(n, out var v) ? v : 0f;
         public void SetFloat(string n, float v) => p.floats[n] = v;
-        public int GetInt(string n) => (int)GetFloat(n);
         public void SetInt(string n, int v) => SetFloat(n, v);
-        public int GetInteger(string n) => GetInt(n);
-        public void SetInteger(string n, int v) => SetInt(n, v);
         public Color GetColor(string n) => p.vectors.TryGetValue(n, out var v) ? (Color)v : Color.clear;
         public void SetColor(string n, Color c) => p.vectors[n] = c;
-        public Vector4 GetVector(string n) => p.vectors.TryGetValue(n, out var v) ? v : Vector4.zero;
         public void SetVector(string n, Vector4 v) => p.vectors[n] = v;
         public Texture GetTexture(string n) => p.textures.TryGetValue(n, out var t) ? t : null;
         public void SetTexture(string n, Texture t) => p.textures[n] = t;
         public void EnableKeyword(string k) => p.keywords.Add(k);
-        public void DisableKeyword(string k) => p.keywords.Remove(k);
         public void CopyPropertiesFromMaterial(Material m) { p = m.p.Copy(); }
-        public void Lerp(Material a, Material b, float t)
-        {
-            foreach (var kv in a.p.floats) if (b.p.floats.TryGetValue(kv.Key, out var v)) p.floats[kv.Key] = Mathf.Lerp(kv.Value, v, t);
-            foreach (var kv in a.p.vectors) if (b.p.vectors.TryGetValue(kv.Key, out var v)) p.vectors[kv.Key] = Vector4.Lerp(kv.Value, v, t);
-        }
     }
 
     public sealed partial class MaterialPropertyBlock
@@ -232,12 +177,5 @@ namespace UnityEngine
             foreach (var kv in o.p.textures) p.textures[kv.Key] = kv.Value;
         }
         public void SetFloat(string n, float v) => p.floats[n] = v;
-        public float GetFloat(string n) => p.floats.TryGetValue(n, out var v) ? v : 0f;
-        public void SetColor(string n, Color c) => p.vectors[n] = c;
-        public Color GetColor(string n) => p.vectors.TryGetValue(n, out var v) ? (Color)v : Color.clear;
-        public void SetVector(string n, Vector4 v) => p.vectors[n] = v;
-        public Vector4 GetVector(string n) => p.vectors.TryGetValue(n, out var v) ? v : Vector4.zero;
-        public void SetTexture(string n, Texture t) => p.textures[n] = t;
-        public Texture GetTexture(string n) => p.textures.TryGetValue(n, out var t) ? t : null;
     }
 }
