@@ -59,9 +59,6 @@ namespace UnityEngine.AddressableAssets
             lock (catalog) loaded[key] = r;
             return r;
         }
-
-        public static void Release<TObject>(AsyncOperationHandle<TObject> handle) { }
-        public static void Release<TObject>(TObject obj) { }
     }
 
     [Serializable]
@@ -72,7 +69,6 @@ namespace UnityEngine.AddressableAssets
         [SerializeField] string m_AssetGUID;
         public string AssetGUID => m_AssetGUID;
         public override string ToString() => "[" + m_AssetGUID + "]";
-        public AsyncOperationHandle<T> LoadAssetAsync<T>() => Addressables.LoadAssetAsync<T>(AssetGUID);
         public bool RuntimeKeyIsValid() => !string.IsNullOrEmpty(AssetGUID);
     }
 
@@ -80,6 +76,5 @@ namespace UnityEngine.AddressableAssets
     public partial class AssetReferenceT<TObject> : AssetReference where TObject : Object
     {
         public AssetReferenceT(string guid) : base(guid) { }
-        public AsyncOperationHandle<TObject> LoadAssetAsync() => Addressables.LoadAssetAsync<TObject>(AssetGUID);
     }
 }

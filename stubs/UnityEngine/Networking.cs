@@ -1,6 +1,6 @@
 // Stand-in for UnityEngine.Networking (UNet) in one process: NetworkWriter/NetworkReader over a real byte buffer,
 // NetworkInstanceId, NetworkIdentity (netId given by NetworkServer.Spawn), NetworkServer (active set by the host,
-// Spawn/Destroy/FindLocalObject), ClientScene.FindLocalObject, NetworkBehaviour with plain settable role flags.
+// Spawn/Destroy/FindLocalObject), ClientScene.FindLocalObject, NetworkBehaviour with the start and destroy callbacks.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -15,10 +15,6 @@ namespace UnityEngine.Networking
         public NetworkInstanceId(uint value) { v = value; }
         public uint Value => v;
         public bool IsEmpty() => v == 0;
-        public static NetworkInstanceId Invalid => new NetworkInstanceId(uint.MaxValue);
-        internal static NetworkInstanceId Zero => new NetworkInstanceId(0);
-        public static bool operator ==(NetworkInstanceId a, NetworkInstanceId b) => a.v == b.v;
-        public static bool operator !=(NetworkInstanceId a, NetworkInstanceId b) => a.v != b.v;
         public bool Equals(NetworkInstanceId o) => v == o.v;
         public override bool Equals(object o) => o is NetworkInstanceId n && n.v == v;
         public override int GetHashCode() => (int)v;
@@ -29,7 +25,6 @@ namespace UnityEngine.Networking
     public partial struct NetworkHash128
     {
         public string id;
-        public bool IsValid() => !string.IsNullOrEmpty(id);
         public static NetworkHash128 Parse(string text) => new NetworkHash128 { id = text };
         public override string ToString() => id ?? "";
     }
@@ -40,37 +35,13 @@ namespace UnityEngine.Networking
         readonly BinaryWriter w;
         public NetworkWriter() { w = new BinaryWriter(ms, Encoding.UTF8); }
         public NetworkWriter(byte[] buffer) : this() { w.Write(buffer); }
-        public short Position => (short)ms.Position;
         public byte[] ToArray() => ms.ToArray();
-        public void SeekZero() { ms.Position = 0; ms.SetLength(0); }
         public void Write(byte v) => w.Write(v);
-        public void Write(sbyte v) => w.Write(v);
-        public void Write(bool v) => w.Write(v);
-        public void Write(short v) => w.Write(v);
-        public void Write(ushort v) => w.Write(v);
         public void Write(int v) => w.Write(v);
         public void Write(uint v) => w.Write(v);
-        public void Write(long v) => w.Write(v);
-        public void Write(ulong v) => w.Write(v);
-        public void Write(float v) => w.Write(v);
-        public void Write(double v) => w.Write(v);
-        public void Write(char v) => w.Write(v);
-        public void Write(string v) { w.Write(v != null); if (v != null) w.Write(v); }
-        public void Write(byte[] buffer, int count) { w.Write(buffer, 0, count); }
-        public void Write(byte[] buffer, int offset, int count) { w.Write(buffer, offset, count); }
         public void WritePackedUInt32(uint v) { while (v >= 0x80) { w.Write((byte)(v | 0x80)); v >>= 7; } w.Write((byte)v); }
-        public void Write(Vector2 v) { w.Write(v.x); w.Write(v.y); }
         public void Write(Vector3 v) { w.Write(v.x); w.Write(v.y); w.Write(v.z); }
-        public void Write(Vector4 v) { w.Write(v.x); w.Write(v.y); w.Write(v.z); w.Write(v.w); }
-        public void Write(Quaternion v) { w.Write(v.x); w.Write(v.y); w.Write(v.z); w.Write(v.w); }
-        public void Write(Color v) { w.Write(v.r); w.Write(v.g); w.Write(v.b); w.Write(v.a); }
-        public void Write(Color32 v) { w.Write(v.r); w.Write(v.g); w.Write(v.b); w.Write(v.a); }
-        public void Write(Ray v) { Write(v.origin); Write(v.direction); }
         public void Write(NetworkInstanceId v) => WritePackedUInt32(v.Value);
-        public void Write(NetworkHash128 v) => Write(v.id);
-        public void Write(NetworkIdentity v) => WritePackedUInt32(v ? v.netId.Value : 0);
-        public void Write(Transform v) => Write(v ? v.GetComponent<NetworkIdentity>() : null);
-        public void Write(GameObject v) => Write(v ? v.GetComponent<NetworkIdentity>() : null);
     }
 
     public partial class NetworkReader
@@ -80,23 +51,9 @@ namespace UnityEngine.Networking
         public NetworkReader() : this(new byte[0]) { }
         public NetworkReader(byte[] buffer) { ms = new MemoryStream(buffer ?? new byte[0], false); r = new BinaryReader(ms, Encoding.UTF8); }
         public NetworkReader(NetworkWriter writer) : this(writer.ToArray()) { }
-        public uint Position => (uint)ms.Position;
-        public int Length => (int)ms.Length;
-        public void SeekZero() => ms.Position = 0;
         public byte ReadByte() => r.ReadByte();
-        public sbyte ReadSByte() => r.ReadSByte();
-        public bool ReadBoolean() => r.ReadBoolean();
-        public short ReadInt16() => r.ReadInt16();
-        public ushort ReadUInt16() => r.ReadUInt16();
         public int ReadInt32() => r.ReadInt32();
         public uint ReadUInt32() => r.ReadUInt32();
-        public long ReadInt64() => r.ReadInt64();
-        public ulong ReadUInt64() => r.ReadUInt64();
-        public float ReadSingle() => r.ReadSingle();
-        public double ReadDouble() => r.ReadDouble();
-        public char ReadChar() => r.ReadChar();
-        public string ReadString() => r.ReadBoolean() ? r.ReadString() : null;
-        public byte[] ReadBytes(int count) { var b = r.ReadBytes(count); if (b.Length < count) throw new EndOfStreamException(); return b; }
         public uint ReadPackedUInt32() { uint v = 0; int s = 0; byte b; do { b = r.ReadByte(); v |= (uint)(b & 0x7f) << s; s += 7; } while ((b & 0x80) != 0); return v; }
         public Vector3 ReadVector3() => new Vector3(r.ReadSingle(), r.ReadSingle(), r.ReadSingle());
         public NetworkInstanceId ReadNetworkId() => new NetworkInstanceId(ReadPackedUInt32());
@@ -112,24 +69,13 @@ namespace UnityEngine.Networking
         [NonSerialized] internal NetworkInstanceId id;
         public NetworkInstanceId netId => id;
         public NetworkHash128 assetId { get; set; }
-        [NonSerialized] bool? isServerOverride;
-        public bool isServer { get => isServerOverride ?? (NetworkServer.active && !id.IsEmpty()); set => isServerOverride = value; }
         [NonSerialized] public bool hasAuthorityValue = true;
         public bool hasAuthority { get => hasAuthorityValue; set => hasAuthorityValue = value; }
-        public bool isLocalPlayer { get; set; }
         internal override void OnEngineDestroy() { if (!id.IsEmpty()) NetworkServer.Unregister(id); }
     }
 
     public partial class NetworkBehaviour : MonoBehaviour
     {
-        [NonSerialized] bool? isServerV, hasAuthorityV, isLocalPlayerV;
-        public NetworkIdentity netIdentity => GetComponent<NetworkIdentity>();
-        public NetworkInstanceId netId => netIdentity ? netIdentity.netId : NetworkInstanceId.Zero;
-        public bool isServer { get => isServerV ?? (netIdentity ? netIdentity.isServer : NetworkServer.active); set => isServerV = value; }
-        public bool hasAuthority { get => hasAuthorityV ?? (!netIdentity || netIdentity.hasAuthority); set => hasAuthorityV = value; }
-        public bool isLocalPlayer { get => isLocalPlayerV ?? (netIdentity && netIdentity.isLocalPlayer); set => isLocalPlayerV = value; }
-        public virtual bool OnSerialize(NetworkWriter writer, bool initialState) => false;
-        public virtual void OnDeserialize(NetworkReader reader, bool initialState) { }
         public virtual void OnStartServer() { }
         public virtual void OnStartClient() { }
         public virtual void OnNetworkDestroy() { }
@@ -161,12 +107,10 @@ namespace UnityEngine.Networking
         }
         internal static void Unregister(NetworkInstanceId id) => objects.Remove(id);
         public static GameObject FindLocalObject(NetworkInstanceId netId) => objects.TryGetValue(netId, out var ni) && ni ? ni.gameObject : null;
-        public static void Reset() { objects.Clear(); nextId = 1; act = false; }
     }
 
     public static partial class ClientScene
     {
-        public static bool ready { get; set; } = true;
         public static GameObject FindLocalObject(NetworkInstanceId netId) => NetworkServer.FindLocalObject(netId);
     }
 
