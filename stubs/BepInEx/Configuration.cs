@@ -11,10 +11,8 @@ namespace BepInEx.Configuration
 {
     public abstract class AcceptableValueBase
     {
-        protected AcceptableValueBase(Type valueType) { ValueType = valueType; }
-        public Type ValueType { get; }
+        protected AcceptableValueBase(Type valueType) { }
         public abstract object Clamp(object value);
-        public abstract bool IsValid(object value);
         public abstract string ToDescriptionString();
     }
 
@@ -32,7 +30,6 @@ namespace BepInEx.Configuration
             var v = (T)value;
             return v.CompareTo(MinValue) < 0 ? MinValue : v.CompareTo(MaxValue) > 0 ? MaxValue : v;
         }
-        public override bool IsValid(object value) => value is T v && v.CompareTo(MinValue) >= 0 && v.CompareTo(MaxValue) <= 0;
         public override string ToDescriptionString() =>
             "# Acceptable value range: From " + ConfigFile.Write(MinValue) + " to " + ConfigFile.Write(MaxValue);
     }
@@ -41,11 +38,10 @@ namespace BepInEx.Configuration
     {
         public ConfigDescription(string description, AcceptableValueBase acceptableValues = null, params object[] tags)
         {
-            Description = description ?? ""; AcceptableValues = acceptableValues; Tags = tags ?? new object[0];
+            Description = description ?? ""; AcceptableValues = acceptableValues;
         }
         public string Description { get; }
         public AcceptableValueBase AcceptableValues { get; }
-        public object[] Tags { get; }
         public static ConfigDescription Empty { get; } = new ConfigDescription("");
     }
 
@@ -87,7 +83,6 @@ namespace BepInEx.Configuration
         {
             value = (T)Clamp(defaultValue);
         }
-        public event EventHandler SettingChanged;
         public T Value
         {
             get => value;
@@ -96,7 +91,6 @@ namespace BepInEx.Configuration
                 value = (T)Clamp(value);
                 if (Equals(this.value, value)) return;
                 this.value = value;
-                SettingChanged?.Invoke(this, EventArgs.Empty);
                 ConfigFile.OnSettingChanged();
             }
         }

@@ -15,7 +15,6 @@ namespace RoR2
         public static readonly ReadOnlyCollection<CameraRigController> readOnlyInstancesList = instances.AsReadOnly();
 
         public Camera sceneCam;
-        public CharacterBody targetBody;
 
         private void OnEnable() => instances.Add(this);
         private void OnDisable() => instances.Remove(this);

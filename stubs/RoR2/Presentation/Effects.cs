@@ -11,7 +11,6 @@ namespace RoR2
         public Quaternion rotation = Quaternion.identity;
         public float scale = 1f;
         public Color color = Color.white;
-        public GameObject rootObject;
 
         public EffectData Clone() => (EffectData)MemberwiseClone();
     }
@@ -74,10 +73,4 @@ namespace RoR2
             }
         }
     }
-}
-
-namespace On.RoR2
-{
-    // The On-hook class for EffectManager; the plug-in only names it.
-    public static class EffectManager { }
 }

@@ -15,7 +15,6 @@ namespace RoR2.Projectile
         public Vector3 position;
         public Quaternion rotation;
         public GameObject owner;
-        public GameObject target;
         public float damage;
         public float force;
         public bool crit;
@@ -125,7 +124,6 @@ namespace RoR2.Projectile
         public float desiredForwardSpeed;
         public float lifetime = 5f;
         public bool enableVelocityOverLifetime;
-        public AnimationCurve velocityOverLifetime;
         public bool oscillate;
         public float stopwatch;
 

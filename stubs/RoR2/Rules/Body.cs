@@ -153,7 +153,6 @@ namespace RoR2
         public void AddBuff(BuffIndex index) => SetBuffCount(index, GetBuffCount(index) + 1);
         public void AddBuff(BuffDef def) { if (def) AddBuff(def.buffIndex); }
         public void RemoveBuff(BuffIndex index) => SetBuffCount(index, GetBuffCount(index) - 1);
-        public void RemoveBuff(BuffDef def) { if (def) RemoveBuff(def.buffIndex); }
 
         public void AddTimedBuff(BuffDef def, float duration)
         {

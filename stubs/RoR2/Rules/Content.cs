@@ -20,13 +20,9 @@ namespace RoR2
         public string cachedName, displayNameToken, descriptionToken, outroFlavorToken, mainEndingEscapeFailureFlavorToken;
         public float desiredSortPosition;
         public UnlockableDef unlockableDef;
-        public bool hidden;
     }
 
-    public class UnlockableDef : ScriptableObject
-    {
-        public string cachedName, nameToken;
-    }
+    public class UnlockableDef : ScriptableObject { }
 
     public class NetworkSoundEventDef : ScriptableObject { }
 
@@ -76,10 +72,8 @@ namespace RoR2.ContentManagement
     {
         private readonly List<T> items = new List<T>();
         public int Count => items.Count;
-        public int Length => items.Count;
         public T this[int index] => items[index];
         public void Add(T[] newItems) => items.AddRange(newItems);
-        public void Clear() => items.Clear();
         public void CopyFrom(NamedAssetCollection<T> other) { items.Clear(); items.AddRange(other.items); }
         public IEnumerator<T> GetEnumerator() => items.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => items.GetEnumerator();
@@ -123,18 +117,11 @@ namespace RoR2.ContentManagement
         private readonly ContentPack pack;
         public ReadOnlyContentPack(ContentPack pack) => this.pack = pack;
         public string identifier => pack.identifier;
-        public IReadOnlyList<GameObject> bodyPrefabs => pack.bodyPrefabs;
-        public IReadOnlyList<GameObject> masterPrefabs => pack.masterPrefabs;
         public IReadOnlyList<GameObject> projectilePrefabs => pack.projectilePrefabs;
         public IReadOnlyList<GameObject> networkedObjectPrefabs => pack.networkedObjectPrefabs;
         public IReadOnlyList<SurvivorDef> survivorDefs => pack.survivorDefs;
-        public IReadOnlyList<UnlockableDef> unlockableDefs => pack.unlockableDefs;
-        public IReadOnlyList<SkillDef> skillDefs => pack.skillDefs;
-        public IReadOnlyList<SkillFamily> skillFamilies => pack.skillFamilies;
-        public IReadOnlyList<Type> entityStateTypes => pack.entityStateTypes;
         public IReadOnlyList<BuffDef> buffDefs => pack.buffDefs;
         public IReadOnlyList<EffectDef> effectDefs => pack.effectDefs;
-        public IReadOnlyList<NetworkSoundEventDef> networkSoundEventDefs => pack.networkSoundEventDefs;
     }
 
     public interface IContentPackProvider
@@ -227,6 +214,5 @@ namespace HG
         public T this[int index] => src[index];
         public IEnumerator<T> GetEnumerator() => ((IEnumerable<T>)(src ?? Array.Empty<T>())).GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
-        public static implicit operator ReadOnlyArray<T>(T[] src) => new ReadOnlyArray<T>(src);
     }
 }

@@ -105,14 +105,14 @@ namespace RoR2
         public static implicit operator DamageTypeCombo(DamageType type) => new DamageTypeCombo(type, DamageTypeExtended.Generic, DamageSource.NoneSpecified);
     }
 
-    public struct ProcChainMask { public uint mask; }
+    public struct ProcChainMask { }
 
     public class DamageInfo
     {
         public float damage, procCoefficient = 1f;
         public bool crit, rejected;
         public GameObject attacker, inflictor;
-        public Vector3 position, force;
+        public Vector3 position;
         public ProcChainMask procChainMask;
         public DamageTypeCombo damageType;
         public DamageColorIndex damageColorIndex;

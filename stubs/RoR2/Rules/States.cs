@@ -52,7 +52,6 @@ namespace EntityStates
         public Transform transform => outer ? outer.transform : null;
         protected bool isAuthority => Util.HasEffectiveAuthority(gameObject);
         protected CharacterBody characterBody => GetComponent<CharacterBody>();
-        protected HealthComponent healthComponent => GetComponent<HealthComponent>();
         protected InputBankTest inputBank => GetComponent<InputBankTest>();
         protected SkillLocator skillLocator => GetComponent<SkillLocator>();
         protected CharacterMotor characterMotor => GetComponent<CharacterMotor>();
@@ -272,8 +271,6 @@ namespace RoR2
         public struct PassiveSkill
         {
             public bool enabled;
-            public string skillNameToken, skillDescriptionToken;
-            public Sprite icon;
         }
 
         public GenericSkill primary, secondary, utility, special;
@@ -397,7 +394,6 @@ namespace RoR2.Skills
         public struct Variant
         {
             public SkillDef skillDef;
-            public UnlockableDef unlockableDef;
             public ViewablesCatalog.Node viewableNode;
         }
 
