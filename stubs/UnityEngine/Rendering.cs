@@ -124,7 +124,7 @@ namespace UnityEngine
             => new Sprite { texture = texture, rect = rect, pivot = pivot, pixelsPerUnit = pixelsPerUnit, name = texture != null ? texture.name : "" };
     }
 
-    // A material's named properties (floats, colours/vectors, textures, ints), keywords and render queue.
+    // A material's named properties (floats, colours/vectors, textures) and render queue.
     public partial class Material : Object
     {
         [Serializable] internal class Props
@@ -132,13 +132,12 @@ namespace UnityEngine
             public Dictionary<string, float> floats = new Dictionary<string, float>();
             public Dictionary<string, Vector4> vectors = new Dictionary<string, Vector4>();
             public Dictionary<string, Texture> textures = new Dictionary<string, Texture>();
-            public HashSet<string> keywords = new HashSet<string>();
             public Props Copy()
             {
                 var p = new Props
                 {
                     floats = new Dictionary<string, float>(floats), vectors = new Dictionary<string, Vector4>(vectors),
-                    textures = new Dictionary<string, Texture>(textures), keywords = new HashSet<string>(keywords)
+                    textures = new Dictionary<string, Texture>(textures)
                 };
                 return p;
             }
@@ -155,13 +154,10 @@ namespace UnityEngine
         public bool HasProperty(string n) => p.floats.ContainsKey(n) || p.vectors.ContainsKey(n) || p.textures.ContainsKey(n);
         public float GetFloat(string n) => p.floats.TryGetValue(n, out var v) ? v : 0f;
         public void SetFloat(string n, float v) => p.floats[n] = v;
-        public void SetInt(string n, int v) => SetFloat(n, v);
         public Color GetColor(string n) => p.vectors.TryGetValue(n, out var v) ? (Color)v : Color.clear;
         public void SetColor(string n, Color c) => p.vectors[n] = c;
-        public void SetVector(string n, Vector4 v) => p.vectors[n] = v;
         public Texture GetTexture(string n) => p.textures.TryGetValue(n, out var t) ? t : null;
         public void SetTexture(string n, Texture t) => p.textures[n] = t;
-        public void EnableKeyword(string k) => p.keywords.Add(k);
         public void CopyPropertiesFromMaterial(Material m) { p = m.p.Copy(); }
     }
 

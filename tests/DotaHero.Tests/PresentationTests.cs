@@ -95,6 +95,7 @@ public class PresentationTests
         Assert.InRange(stacks, 2, 10);
         var overlay = Assert.Single(model.temporaryOverlays);
         Assert.Equal(stacks / 10f, overlay.materialInstance.GetFloat("_Strength"), 4);
+        Assert.Equal("texIsFrozenNormal", overlay.materialInstance.GetTexture("_BumpMap").name);
         Host.Wait(3.5f);
         Assert.Equal(0, enemy.GetBuffCount(DrowRangerBuffs.FrostArrows));
         Assert.Empty(model.temporaryOverlays);
