@@ -229,12 +229,7 @@ namespace UnityEngine
                 return a;
             }
             if (v.StartsWith("@")) return LoadAsset(v.Substring(1), t);
-            if (v.StartsWith("&"))
-            {
-                var g = Path(root, v.Substring(1), false);
-                if (g == null) return null;
-                return g.transform;
-            }
+            if (v.StartsWith("&")) return Path(root, v.Substring(1), false)?.transform;
             if (t == typeof(bool)) return v.Equals("true", StringComparison.OrdinalIgnoreCase);
             if (t == typeof(int)) return int.Parse(v, Inv);
             if (t == typeof(Vector3)) return Vec(v);
