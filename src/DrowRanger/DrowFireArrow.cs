@@ -27,7 +27,7 @@ public class DrowFireArrow : BaseSkillState
         characterBody.SetAimTimer(2f);
         characterBody.isSprinting = false;
         // Scales the animation to the attack length, for example 0.42 / 0.25 = 1.68.
-        DrowLoadout.Of(characterBody).AttackPlaybackRate = 0.42f / duration;
+        DrowLoadout.Of(characterBody)?.AttackPlaybackRate = 0.42f / duration;
         var animator = GetModelAnimator();
         DrowAnimationTiming.BeginAttack(animator, duration);
     }

@@ -12,7 +12,7 @@ namespace DotaHero.DrowRanger {
             base.OnEnter();
             // Placement runs only on the server; a failure flags the loadout for refund.
             if (NetworkServer.active && !DrowGlacier.TryPlace(characterBody)) {
-                DrowLoadout.Of(characterBody).refundGlacier = true;
+                DrowLoadout.Of(characterBody)?.refundGlacier = true;
             }
         }
 

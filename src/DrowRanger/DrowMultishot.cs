@@ -24,13 +24,12 @@ public class DrowMultishot : BaseSkillState
         base.OnEnter();
         duration = DrowBalance.VolleyDuration(attackSpeedStat);
         loadout = DrowLoadout.Of(characterBody);
-        // Only this call is null-guarded; the lines below need a loadout to exist.
         loadout?.SetVolley(true);
-        loadout.VolleyPlaybackRate = 1.6f / duration;
+        if (loadout) loadout.VolleyPlaybackRate = 1.6f / duration;
         // The id is drawn on the authority and reaches other peers through OnSerialize.
-        if (isAuthority)
+        if (isAuthority && loadout)
             castId = loadout.NextCast();
-        if (NetworkServer.active)
+        if (NetworkServer.active && loadout)
             loadout.BeginShot(castId, DrowArrowKind.Multishot, duration);
         characterBody.SetAimTimer(2f);
         characterBody.isSprinting = false;

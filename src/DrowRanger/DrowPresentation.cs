@@ -97,7 +97,7 @@ internal static class DrowPresentation
         {
             throw new System.InvalidOperationException("Inherited arrow address still active");
         }
-        Log.Info($"Projectile {arrow.name}: custom ghost={ghost.name}, vanilla address cleared, impact={impactEffect.name}.");
+        Log.Info($"Projectile {arrow.name}: custom ghost={ghost.name}, vanilla address cleared, impact={(impactEffect ? impactEffect.name : null)}.");
     }
 
     static GameObject CreateAura(bool arcana)

@@ -85,7 +85,8 @@ namespace DotaHero.DrowRanger
             // This runs after both visuals are attached, so the renderer scan and both skins cover
             // them.
             model = SetupModel(modelRoot, clone);
-            DotaItemDisplays.ItemDisplaySetup.Install(model, defaultVisual, visual,
+            // Without a display donor the body is built with no item displays.
+            if (displayDonor) DotaItemDisplays.ItemDisplaySetup.Install(model, defaultVisual, visual,
                 displayDonor.GetComponent<ModelLocator>().modelTransform.GetComponent<CharacterModel>(), false, displaySkin);
 
             if (defaultVisual)

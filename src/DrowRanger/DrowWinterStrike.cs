@@ -26,10 +26,10 @@ public class DrowWinterStrike : BaseSkillState
         characterBody.SetAimTimer(duration + 1f);
         loadout = DrowLoadout.Of(characterBody);
         loadout?.SetWinter(true);
-        loadout.AttackPlaybackRate = 0.126f / duration;
-        if (isAuthority)
+        if (loadout) loadout.AttackPlaybackRate = 0.126f / duration;
+        if (isAuthority && loadout)
             castId = loadout.NextCast();
-        if (NetworkServer.active)
+        if (NetworkServer.active && loadout)
             loadout.BeginShot(castId, DrowArrowKind.Winter, duration);
         characterBody.isSprinting = false;
         var animator = GetModelAnimator();

@@ -140,6 +140,19 @@ public class PlayTests : IDisposable
     }
 
     [Fact]
+    public void SkillStatesOnABodyWithoutALoadoutRunToTheirEnd()
+    {
+        Play();
+        var weapon = EntityStateMachine.FindByCustomName(Enemy(10f).gameObject, "Weapon");
+        foreach (var state in new EntityStates.EntityState[] { new DrowFireArrow(), new DrowMultishot(), new DrowWinterStrike() })
+        {
+            weapon.SetState(state);
+            Host.Wait(2f);
+            Assert.NotSame(state, weapon.state);
+        }
+    }
+
+    [Fact]
     public void MarksmanshipsActiveMakesThePrimaryPierceArmor()
     {
         var player = Play("special", "Marksmanship");
