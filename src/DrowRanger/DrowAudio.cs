@@ -87,7 +87,7 @@ namespace DotaHero.DrowRanger
             var distance = delta.magnitude;
             // Fades linearly to silence at 70 units and falls off as 8/distance beyond 8 units. At
             // 35 units the gain is 0.5 × 8/35 ≈ 0.11 of base.
-            var gain = voice.gain * Volume * Mathf.Clamp01(1 - distance / (float)70) * Mathf.Min(1, 8 / Mathf.Max(1, distance));
+            var gain = voice.gain * Volume * Mathf.Clamp01(1 - distance / 70f) * Mathf.Min(1, 8 / Mathf.Max(1, distance));
             // Constant-power pan where -1 is fully left. A centred source gives each ear √0.5 ≈
             // 0.71.
             var side = Mathf.Clamp(Vector3.Dot(listener.right, delta.normalized), -1, 1);

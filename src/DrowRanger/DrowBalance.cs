@@ -11,7 +11,7 @@ namespace DotaHero.DrowRanger
         /// Every stack-based formula clamps stacks to 0–10.
         /// </summary>
         public static int Stacks(int n) => Math.Min(10, Math.Max(0, n));
-        public static float ProjectileSpeed(float baseSpeed, bool pike) => baseSpeed * (pike ? PiercingProc : 1);
+        public static float ProjectileSpeed(float baseSpeed, bool pike) => baseSpeed * (pike ? 1.5f : 1);
         /// <summary>
         /// Damage is full up to start and falls linearly to floor at end. A normal arrow at 60
         /// units gets 1 − 0.4 × 0.5 = 0.8.

@@ -81,7 +81,7 @@ namespace DotaHero.DrowRanger {
                     // start of the frame.
                     effectDamage *= DrowBalance.Falloff(travelled + sweepHit.distance, pike);
                 }
-                if (DrowCombat.Hit(health, owner, gameObject, sweepHit.point, effectDamage, projectileDamage.crit, kind == DrowArrowKind.Winter ? 2f : piercing ? 1.5f : 1f, hypothermia,
+                if (DrowCombat.Hit(health, owner, gameObject, sweepHit.point, effectDamage, projectileDamage.crit, kind == DrowArrowKind.Winter ? DrowBalance.WinterProc : piercing ? DrowBalance.PiercingProc : DrowBalance.ArrowProc, hypothermia,
                     kind == DrowArrowKind.Winter ? 10 : 1, piercing || kind == DrowArrowKind.Winter, controller.procChainMask,
                     kind == DrowArrowKind.Primary ? DamageSource.Primary : kind == DrowArrowKind.Multishot ? DamageSource.Secondary : DamageSource.Special,
                     sourceDamage, sourceTeam, hurtBox.damageModifier, arcana) && kind == DrowArrowKind.Primary && pike && owner) {

@@ -106,7 +106,7 @@ namespace DotaHero.DrowRanger {
             // The effect scales with the radius, so a radius of 12 draws at 12 / 8 = 1.5.
             DrowPresentation.Spawn(e.arcana ? DrowPresentation.ArcanaExplosion : DrowPresentation.Explosion, e.point, radius / 8f);
             HashSet<HealthComponent> hits = new HashSet<HealthComponent>();
-            foreach (Collider collider in Physics.OverlapSphere(e.point, radius, (int)LayerIndex.entityPrecise.mask, QueryTriggerInteraction.Collide)) {
+            foreach (Collider collider in Physics.OverlapSphere(e.point, radius, LayerIndex.entityPrecise.mask, QueryTriggerInteraction.Collide)) {
                 HurtBox hurtBox = collider.GetComponent<HurtBox>();
                 HealthComponent health = hurtBox ? hurtBox.healthComponent : null;
                 // The set stops a body with several hurtboxes from taking the burst more than
@@ -117,7 +117,7 @@ namespace DotaHero.DrowRanger {
                 // Damage is the source damage times ExplosionDamage(stacks). It never crits and
                 // carries an empty proc chain.
                 DrowCombat.Hit(health, e.owner, e.owner ? e.owner.gameObject : null, hurtBox.transform.position, e.damage * DrowBalance.ExplosionDamage(e.stacks),
-                    false, 0f, true, 1, false, default(ProcChainMask), DamageSource.NoneSpecified,
+                    false, DrowBalance.ExplosionProc, true, 1, false, default(ProcChainMask), DamageSource.NoneSpecified,
                     e.damage, e.team, HurtBox.DamageModifier.Normal, e.arcana);
             }
         }

@@ -46,7 +46,7 @@ namespace DotaHero.DrowRanger {
             owned[body] = glacier;
             HashSet<HealthComponent> pushed = new HashSet<HealthComponent>();
             // Enemies within 6 units of the body are pushed away from its core, each one once.
-            foreach (Collider collider in Physics.OverlapSphere(body.corePosition, 6f, (int)LayerIndex.entityPrecise.mask, QueryTriggerInteraction.Collide)) {
+            foreach (Collider collider in Physics.OverlapSphere(body.corePosition, 6f, LayerIndex.entityPrecise.mask, QueryTriggerInteraction.Collide)) {
                 HurtBox hurtBox = collider.GetComponent<HurtBox>();
                 HealthComponent health = hurtBox ? hurtBox.healthComponent : null;
                 if (health && health.body && health.body.teamComponent && health.body.teamComponent.teamIndex != body.teamComponent.teamIndex && pushed.Add(health))

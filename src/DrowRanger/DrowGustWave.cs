@@ -24,7 +24,7 @@ namespace DotaHero.DrowRanger {
             wave.direction = DrowGustGeometry.Direction(direction);
             wave.range = Mathf.Max(1f, DrowRangerConfig.GustRadius.Value);
             DrowPresentation.Spawn(owner.skinIndex == 1 ? DrowPresentation.ArcanaGust : DrowPresentation.Gust, wave.origin,
-                wave.range / 13f, Util.QuaternionSafeLookRotation(wave.direction));
+                wave.range / DrowGustGeometry.DefaultRange, Util.QuaternionSafeLookRotation(wave.direction));
         }
 
         private void FixedUpdate() {
@@ -53,7 +53,7 @@ namespace DotaHero.DrowRanger {
             }
             previous = next;
             // The gust lasts 0.7 seconds of fixed time.
-            if (age >= 0.7f) Destroy(gameObject);
+            if (age >= DrowGustGeometry.Duration) Destroy(gameObject);
         }
     }
 }

@@ -45,7 +45,7 @@ public class DrowMultishot : BaseSkillState
         characterBody.isSprinting = false;
         // Waves fire at 1/6, 1/2 and 5/6 of the duration; the loop catches up if one tick spans
         // several wave times.
-        while (waves < 3 && fixedAge >= duration * (0.16666667f + waves / 3f))
+        while (waves < 3 && fixedAge >= duration * (1f / 6f + waves / 3f))
         {
             waves++;
             FireWave();

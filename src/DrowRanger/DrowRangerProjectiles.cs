@@ -26,7 +26,7 @@ namespace DotaHero.DrowRanger
             var clone = PrefabAPI.InstantiateClone(source, name, true);
             clone.GetComponent<DrowFrostArrowProjectile>().kind = kind;
             clone.GetComponent<ProjectileController>().procCoefficient =
-                kind == DrowArrowKind.Winter ? 2f : 1f;
+                kind == DrowArrowKind.Winter ? DrowBalance.WinterProc : DrowBalance.ArrowProc;
             Content.AddProjectilePrefab(clone);
             return clone;
         }
@@ -83,7 +83,7 @@ namespace DotaHero.DrowRanger
             var ctrl = arrow.GetComponent<ProjectileController>();
             if (ctrl)
             {
-                ctrl.procCoefficient = 1f;
+                ctrl.procCoefficient = DrowBalance.ArrowProc;
             }
             var dmg = arrow.GetComponent<ProjectileDamage>();
             if (dmg) dmg.damageType = DamageType.Generic;
@@ -95,7 +95,7 @@ namespace DotaHero.DrowRanger
                 fa.piercing = true;
             }
             // Matches the 1.5 Marksmanship arrow proc listed in the proc notes.
-            piercingArrow.GetComponent<ProjectileController>().procCoefficient = 1.5f;
+            piercingArrow.GetComponent<ProjectileController>().procCoefficient = DrowBalance.PiercingProc;
             Content.AddProjectilePrefab(piercingArrow);
 
             // Arcana clones come from the base arrows and inherit their piercing flag and proc

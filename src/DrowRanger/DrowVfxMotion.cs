@@ -37,7 +37,7 @@ public sealed class DrowVfxMotion : MonoBehaviour {
         if (crystals) { var collision = crystals.collision; collision.collidesWith = groundMask; }
         SampleCrystalGlints(time);
         if (wind) {
-            wind.localPosition = Vector3.forward * DrowGustGeometry.Travel(time, 13f);
+            wind.localPosition = Vector3.forward * DrowGustGeometry.Travel(time, DrowGustGeometry.DefaultRange);
             if (ground && Physics.Raycast(new Ray(wind.position + Vector3.up * 2f, Vector3.down),
                     out var hit, 6f, groundMask, QueryTriggerInteraction.Ignore))
                 ground.position = hit.point + hit.normal * .035f;

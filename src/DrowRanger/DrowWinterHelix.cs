@@ -89,7 +89,7 @@ public sealed class DrowWinterHelix : MonoBehaviour {
         if (strands != null) for (var i = 0; i < strands.Length; i++) {
             var strand = strands[i]; if (!strand) continue; strand.emitting = false;
             // Places strands at 0, 120 and 240 degrees around the axis.
-            var phase = i * (float)System.Math.PI * 2f / 3f;
+            var phase = i * Mathf.PI * 2f / 3f;
             strand.transform.position = position + rotation * new Vector3(Mathf.Cos(phase) * Radius, Mathf.Sin(phase) * Radius, -2.24f);
         }
         ClearStrands();
