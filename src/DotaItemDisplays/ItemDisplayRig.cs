@@ -68,12 +68,12 @@ namespace DotaItemDisplays
                 Binding binding = new Binding { alias = alias, anchor = anchor, skins = new Pose[2] };
                 for (int s = 0; s < 2; s++)
                 {
-                    BindSkeleton T = target[s];
-                    Transform bone = Map(T, alias, sven, s == 1, out string sourceKey);
+                    BindSkeleton targetSkeleton = target[s];
+                    Transform bone = Map(targetSkeleton, alias, sven, s == 1, out string sourceKey);
                     // If the mapped origin is not a donor child, the anchor itself is used, which
                     // makes the offset below zero.
-                    Transform sourceBone = sourceAnchors.TryGetValue(sourceKey, out Transform sb)
-                        ? sb : sourceAnchor;
+                    Transform sourceBone = sourceAnchors.TryGetValue(sourceKey, out Transform origin)
+                        ? origin : sourceAnchor;
                     Matrix4x4 sourceMatrix = donor.Get(sourceAnchor);
                     // Only the translation of the anchor relative to its origin bone is kept,
                     // measured in donor bind space.
@@ -81,16 +81,16 @@ namespace DotaItemDisplays
                     // This is the target-to-donor height ratio. For example, a 2.0 target over a
                     // 1.6 donor gives 1.25. It is measured per skin, because the two models can
                     // differ.
-                    float boneScale = Height(T, T.Find("head"), T.Find("ankle_L"), T.Find("ankle_R")) / rigHeight;
+                    float boneScale = Height(targetSkeleton, targetSkeleton.Find("head"), targetSkeleton.Find("ankle_L"), targetSkeleton.Find("ankle_R")) / rigHeight;
                     // This value only enlarges the item, since offsets use boneScale alone.
                     // "HeadCenter" also matches the "Head" prefix.
                     float partScale = alias.StartsWith("Head", StringComparison.Ordinal)
                         ? (sven ? (s == 1 ? 1.15f : 1f) : 0.8f) : alias == "Chest" ? 1.1f : 1f;
                     float positionScale = boneScale * partScale;
-                    Matrix4x4 baseMatrix = T.Get(bone);
+                    Matrix4x4 baseMatrix = targetSkeleton.Get(bone);
                     // Limb-mounted items turn with their own limb; all others
                     // keep the donor's rotation.
-                    Quaternion frame = AnatomicalAlignment(alias, donor, sourceAnchors, T);
+                    Quaternion frame = AnatomicalAlignment(alias, donor, sourceAnchors, targetSkeleton);
                     // The donor offset is turned onto the target limb and then stretched. For
                     // example, an offset of (0, 0.1, 0) with boneScale 1.25 lands 0.125 above the
                     // bone.
@@ -101,7 +101,7 @@ namespace DotaItemDisplays
                             sven && s == 1 ? 0.04f : 0f);
                     if (alias == "Chest" || alias == "LeftJet")
                         scaledPosition += new Vector3(0f, sven ? -0.06f : -0.2f, -0.1f);
-                    if (sven && s == 1 && alias.StartsWith("UpperArm", System.StringComparison.Ordinal))
+                    if (sven && s == 1 && alias.StartsWith("UpperArm", StringComparison.Ordinal))
                         scaledPosition += new Vector3(Mathf.Sign(baseMatrix.m03) * 0.15f, 0.05f, 0f);
                     Matrix4x4 composed = Matrix4x4.TRS(scaledPosition,
                         frame * sourceMatrix.rotation, sourceMatrix.lossyScale * positionScale);

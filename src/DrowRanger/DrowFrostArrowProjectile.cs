@@ -100,10 +100,10 @@ namespace DotaHero.DrowRanger {
         }
 
         private void Impact(Vector3 point) {
-            bool p = piercing || kind == DrowArrowKind.Winter;
+            bool special = piercing || kind == DrowArrowKind.Winter;
             GameObject prefab = arcana
-                ? p ? DrowPresentation.ArcanaPiercingImpact : DrowPresentation.ArcanaImpact
-                : p ? DrowPresentation.PiercingImpact : DrowPresentation.Impact;
+                ? special ? DrowPresentation.ArcanaPiercingImpact : DrowPresentation.ArcanaImpact
+                : special ? DrowPresentation.PiercingImpact : DrowPresentation.Impact;
             // The Winter impact overrides the piercing impact chosen above.
             if (kind == DrowArrowKind.Winter) prefab = arcana ? DrowPresentation.ArcanaWinterImpact : DrowPresentation.WinterImpact;
             DrowPresentation.Spawn(prefab, point, 1f, Util.QuaternionSafeLookRotation(transform.forward));

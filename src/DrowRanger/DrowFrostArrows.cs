@@ -35,12 +35,12 @@ namespace DotaHero.DrowRanger {
             ApplySource(victim, attacker, hypothermia ?? DrowLoadout.Of(attacker)?.Hypothermia == true, count, attacker.damage, attacker.teamComponent.teamIndex, attacker.skinIndex == 1u);
         }
 
-        internal static void ApplySource(HealthComponent victim, CharacterBody attacker, bool hyp, int count, float damage, TeamIndex team, bool sourceArcana) {
+        internal static void ApplySource(HealthComponent victim, CharacterBody attacker, bool hypothermia, int count, float damage, TeamIndex team, bool sourceArcana) {
             // Only the server applies stacks. Dead or bodiless victims, or victims on the source
             // team, are ignored.
             if (!NetworkServer.active || !victim || !victim.alive || !victim.body || !victim.body.teamComponent || victim.body.teamComponent.teamIndex == team)
                 return;
-            BuffDef buff = hyp ? DrowRangerBuffs.Hypothermia : DrowRangerBuffs.FrostArrows;
+            BuffDef buff = hypothermia ? DrowRangerBuffs.Hypothermia : DrowRangerBuffs.FrostArrows;
             // Debuff immunity returns before a tracker is added to the victim.
             if (ImmuneToDebuffBehavior.OverrideDebuff(buff, victim.body)) return;
             DrowFrostArrows tracker = Tracker(victim.body);
@@ -49,7 +49,7 @@ namespace DotaHero.DrowRanger {
             victim.body.SetBuffCount(buff.buffIndex, DrowBalance.Stacks(victim.body.GetBuffCount(buff) + count));
             // Only hypothermia stores a source snapshot, because only hypothermia bursts on death.
             // Frost just refreshes its timer.
-            if (hyp) { tracker.hypothermiaUntil = Time.time + 7f; tracker.lastApplier = attacker; tracker.lastDamage = damage; tracker.lastTeam = team; tracker.hypothermiaArcana = sourceArcana; }
+            if (hypothermia) { tracker.hypothermiaUntil = Time.time + 7f; tracker.lastApplier = attacker; tracker.lastDamage = damage; tracker.lastTeam = team; tracker.hypothermiaArcana = sourceArcana; }
             else tracker.frostUntil = Time.time + 3f;
         }
 

@@ -104,8 +104,8 @@ internal static class DrowPresentation
     {
         // Unlike LoadEffect, this registers no EffectDef. The prefab is stored inactive, so its
         // instances start inactive.
-        var v=PrefabAPI.InstantiateClone(DotaHeroPlugin.bundle.LoadAsset<GameObject>("DrowMarksmanshipEffect"),arcana?"DrowArcanaActiveAura":"DrowActiveAura",false);
-        v.SetActive(false);DrowSourceVisual.MarksmanshipAura(v,arcana);return v;
+        var aura=PrefabAPI.InstantiateClone(DotaHeroPlugin.bundle.LoadAsset<GameObject>("DrowMarksmanshipEffect"),arcana?"DrowArcanaActiveAura":"DrowActiveAura",false);
+        aura.SetActive(false);DrowSourceVisual.MarksmanshipAura(aura,arcana);return aura;
     }
 
     static GameObject LoadEffect(string name, string sound, float volume, string source = null)
@@ -116,18 +116,18 @@ internal static class DrowPresentation
         // Returns null for a missing prefab. Spawn skips null effects, so only that visual is
         // lost.
         if (!original) { Log.Error("Missing presentation prefab: " + name); return null; }
-        var v = PrefabAPI.InstantiateClone(original, name + "Runtime", false);
-        DrowSourceVisual.Effect(v,name,name.Contains("Arcana"));
-        v.AddComponent<EffectComponent>().applyScale=true;
-        var a=v.AddComponent<VFXAttributes>();a.vfxPriority=VFXAttributes.VFXPriority.Always;a.DoNotPool=true;
+        var effect = PrefabAPI.InstantiateClone(original, name + "Runtime", false);
+        DrowSourceVisual.Effect(effect,name,name.Contains("Arcana"));
+        effect.AddComponent<EffectComponent>().applyScale=true;
+        var attributes=effect.AddComponent<VFXAttributes>();attributes.vfxPriority=VFXAttributes.VFXPriority.Always;attributes.DoNotPool=true;
         // This matches both the plain and the Arcana gust effect, which last 5 s. Every other
         // effect lasts 2.6 s.
-        v.AddComponent<DestroyOnTimer>().duration=name.Contains("GustEffect")?5f:2.6f;
-        v.AddComponent<DrowVfxMotion>().groundMask=LayerIndex.world.mask;
+        effect.AddComponent<DestroyOnTimer>().duration=name.Contains("GustEffect")?5f:2.6f;
+        effect.AddComponent<DrowVfxMotion>().groundMask=LayerIndex.world.mask;
         // No sound component is added when the sound is null or empty, so the volume goes unused.
-        if (!string.IsNullOrEmpty(sound)) { var s = v.AddComponent<DrowEffectSound>(); s.sound = sound; s.volume = volume; }
-        DotaHero.Modules.Content.CreateAndAddEffectDef(v);
-        return v;
+        if (!string.IsNullOrEmpty(sound)) { var effectSound = effect.AddComponent<DrowEffectSound>(); effectSound.sound = sound; effectSound.volume = volume; }
+        DotaHero.Modules.Content.CreateAndAddEffectDef(effect);
+        return effect;
     }
 
     public static void Spawn(GameObject effect, Vector3 position, float scale, Quaternion? rotation = null)

@@ -55,8 +55,8 @@ internal static class DrowRangerHooks
     static void Stats(CharacterBody body, RecalculateStatsAPI.StatHookEventArgs args)
     {
         if (!body) return;
-        int f = body.GetBuffCount(DrowRangerBuffs.FrostArrows);
-        if (f > 0) args.moveSpeedTotalMult *= DrowBalance.FrostMultiplier(f);
+        int frost = body.GetBuffCount(DrowRangerBuffs.FrostArrows);
+        if (frost > 0) args.moveSpeedTotalMult *= DrowBalance.FrostMultiplier(frost);
         if (body.HasBuff(DrowRangerBuffs.Gust)) args.moveSpeedMultAdd += .5f;
 
         var loadout = DrowLoadout.Of(body);

@@ -90,10 +90,7 @@ namespace DotaHero.DrowRanger
             Content.AddProjectilePrefab(arrow);
 
             piercingArrow = PrefabAPI.InstantiateClone(arrow, "DrowMarksmanshipArrow", true);
-            {
-                var fa = piercingArrow.GetComponent<DrowFrostArrowProjectile>();
-                fa.piercing = true;
-            }
+            piercingArrow.GetComponent<DrowFrostArrowProjectile>().piercing = true;
             // Matches the 1.5 Marksmanship arrow proc listed in the proc notes.
             piercingArrow.GetComponent<ProjectileController>().procCoefficient = DrowBalance.PiercingProc;
             Content.AddProjectilePrefab(piercingArrow);

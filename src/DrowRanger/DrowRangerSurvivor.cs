@@ -75,18 +75,18 @@ namespace DotaHero.DrowRanger
             // defaultVisual must be assigned before SetupModel, which reads it to find the wrist
             // bone and to add its animator driver.
             defaultVisual = AttachVisual(modelRoot.transform, DrowRangerAssets.modelPrefab, "Default");
-            // The names "Default" and "Arcana" are looked up by SetupDefaultSkin, so they cannot
+            // The names "Default" and "Arcana" are looked up by SetupSkins, so they cannot
             // change on their own.
-            var visual = AttachVisual(modelRoot.transform, DrowRangerAssets.arcanaPrefab, "Arcana");
-            visual.AddComponent<DrowAnimatorDriver>();
+            var arcanaVisual = AttachVisual(modelRoot.transform, DrowRangerAssets.arcanaPrefab, "Arcana");
+            arcanaVisual.AddComponent<DrowAnimatorDriver>();
             // Arcana starts hidden, and the skin activations decide which visual shows.
-            visual.SetActive(false);
+            arcanaVisual.SetActive(false);
             locator.modelTransform = modelRoot.transform;
             // This runs after both visuals are attached, so the renderer scan and both skins cover
             // them.
             model = SetupModel(modelRoot, clone);
             // Without a display donor the body is built with no item displays.
-            if (displayDonor) DotaItemDisplays.ItemDisplaySetup.Install(model, defaultVisual, visual,
+            if (displayDonor) DotaItemDisplays.ItemDisplaySetup.Install(model, defaultVisual, arcanaVisual,
                 displayDonor.GetComponent<ModelLocator>().modelTransform.GetComponent<CharacterModel>(), false, displaySkin);
 
             if (defaultVisual)
@@ -230,14 +230,14 @@ namespace DotaHero.DrowRanger
             hurtBoxGroup.hurtBoxes = new[] { mainBox, headBox };
             hurtBoxGroup.mainHurtBox = mainBox;
             hurtBoxGroup.bullseyeCount = 1;
-            SetupDefaultSkin(root, characterModel);
+            SetupSkins(root, characterModel);
             return characterModel;
         }
         /// <summary>
         /// Used for both the body and the display. The root must have direct children named exactly
         /// "Default" and "Arcana".
         /// </summary>
-        private static void SetupDefaultSkin(GameObject root, CharacterModel characterModel)
+        private static void SetupSkins(GameObject root, CharacterModel characterModel)
         {
             var skinController = root.AddComponent<ModelSkinController>();
             var variant = root.AddComponent<DrowModelVariant>();
@@ -319,15 +319,15 @@ namespace DotaHero.DrowRanger
             // The template is only a source for the clone and is removed once cloned.
             UnityEngine.Object.DestroyImmediate(display);
             clone.transform.localScale = Vector3.one * DrowRangerConfig.ModelScale.Value;
-            var animated = AttachVisual(clone.transform, DrowRangerAssets.modelPrefab, "Default");
-            var arcanaRenders = AttachVisual(clone.transform, DrowRangerAssets.arcanaPrefab, "Arcana");
-            foreach (var visual in new[] { animated, arcanaRenders })
+            var defaultDisplay = AttachVisual(clone.transform, DrowRangerAssets.modelPrefab, "Default");
+            var arcanaDisplay = AttachVisual(clone.transform, DrowRangerAssets.arcanaPrefab, "Arcana");
+            foreach (var visual in new[] { defaultDisplay, arcanaDisplay })
             {
                 visual.AddComponent<DrowDisplayAnimator>();
                 visual.AddComponent<DrowSecondaryMotion>();
             }
             // Arcana is hidden here as well, so the display opens on the default skin.
-            arcanaRenders.SetActive(false);
+            arcanaDisplay.SetActive(false);
             var characterModel = clone.AddComponent<CharacterModel>();
             var rendererInfos = new List<CharacterModel.RendererInfo>();
             foreach (var renderer in clone.GetComponentsInChildren<Renderer>(true))
@@ -347,7 +347,7 @@ namespace DotaHero.DrowRanger
             }
             characterModel.baseRendererInfos = rendererInfos.ToArray();
             characterModel.mainSkinnedMeshRenderer = clone.GetComponentInChildren<SkinnedMeshRenderer>(true);
-            SetupDefaultSkin(clone, characterModel);
+            SetupSkins(clone, characterModel);
             return clone;
         }
     }

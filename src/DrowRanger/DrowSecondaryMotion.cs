@@ -58,10 +58,10 @@ public sealed class DrowSecondaryMotion : MonoBehaviour {
         var relativeHead = head ? Quaternion.Inverse(transform.rotation) * head.rotation : Quaternion.identity;
         if (hasPreviousMotion) {
             acceleration = Vector3.Lerp(acceleration, Vector3.ClampMagnitude((localMotion - previousMotion) / delta, 45f), 1f - Mathf.Exp(-12f * delta));
-            var delta2 = relativeHead * Quaternion.Inverse(previousHead);
+            var headDelta = relativeHead * Quaternion.Inverse(previousHead);
             // Keeps w non-negative so the shortest rotation is measured.
-            if (delta2.w < 0f) delta2 = new Quaternion(-delta2.x, -delta2.y, -delta2.z, -delta2.w);
-            delta2.ToAngleAxis(out var angle, out var axis);
+            if (headDelta.w < 0f) headDelta = new Quaternion(-headDelta.x, -headDelta.y, -headDelta.z, -headDelta.w);
+            headDelta.ToAngleAxis(out var angle, out var axis);
             if (angle > 180f) angle -= 360f;
             var rate = angle < .0001f ? Vector2.zero : new Vector2(axis.x, axis.y) * angle / delta;
             headRate = Vector2.Lerp(headRate, Vector2.ClampMagnitude(rate, 90f), 1f - Mathf.Exp(-10f * delta));
@@ -76,28 +76,28 @@ public sealed class DrowSecondaryMotion : MonoBehaviour {
         foreach (var joint in joints) {
             var t = joint.bone; joint.basis = t.localRotation;
             float seconds = time * 3.7f - joint.depth * .82f + joint.phase; float strength = (4f + joint.depth * 2.2f) * activity * joint.amplitude;
-            var target2 = new Vector2(trail * (.4f + joint.depth * .08f) + Mathf.Sin(seconds) * strength, Mathf.Sin(seconds * .79f + joint.phase) * strength * .65f);
-            float smoothStep = .11f + joint.depth * .018f;
+            var jointTarget = new Vector2(trail * (.4f + joint.depth * .08f) + Mathf.Sin(seconds) * strength, Mathf.Sin(seconds * .79f + joint.phase) * strength * .65f);
+            float smoothTime = .11f + joint.depth * .018f;
             if (joint.hair) {
                 // Deeper hair bones swing less. Depth 2 gives a weight of 1/1.9.
                 float weight = 1f / (1f + joint.depth * .45f);
-                target2 = new Vector2(localMotion.z * .24f - localMotion.y * .16f - acceleration.y * .075f - headRate.x * .035f,
+                jointTarget = new Vector2(localMotion.z * .24f - localMotion.y * .16f - acceleration.y * .075f - headRate.x * .035f,
                     -localMotion.x * .20f - acceleration.x * .06f - headRate.y * .035f) * weight;
-                target2 = Vector2.ClampMagnitude(target2, 3.2f * weight);
-                smoothStep = .13f + joint.depth * .025f;
-                if (isDead) target2 = Vector2.zero;
+                jointTarget = Vector2.ClampMagnitude(jointTarget, 3.2f * weight);
+                smoothTime = .13f + joint.depth * .025f;
+                if (isDead) jointTarget = Vector2.zero;
             }
             if (joint.defaultCape) {
                 float baseAngle = joint.depth <= 2 ? -15f : 5f;
                 float capeSeconds = time * 4.8f - joint.depth * 1.35f + joint.phase * .45f;
                 float capeStrength = (7f + joint.depth * 3.5f) * activity;
-                target2.x = baseAngle + trail * .65f + Mathf.Sin(capeSeconds) * capeStrength;
-                target2.y = Mathf.Sin(capeSeconds * .83f + joint.phase * .35f) * capeStrength * .24f;
-                smoothStep = .10f + joint.depth * .025f;
-                if (isDead) target2 = Vector2.zero;
+                jointTarget.x = baseAngle + trail * .65f + Mathf.Sin(capeSeconds) * capeStrength;
+                jointTarget.y = Mathf.Sin(capeSeconds * .83f + joint.phase * .35f) * capeStrength * .24f;
+                smoothTime = .10f + joint.depth * .025f;
+                if (isDead) jointTarget = Vector2.zero;
             }
-            joint.angle.x = Mathf.SmoothDamp(joint.angle.x, target2.x, ref joint.speed.x, smoothStep, 100f, delta);
-            joint.angle.y = Mathf.SmoothDamp(joint.angle.y, target2.y, ref joint.speed.y, smoothStep, 100f, delta);
+            joint.angle.x = Mathf.SmoothDamp(joint.angle.x, jointTarget.x, ref joint.speed.x, smoothTime, 100f, delta);
+            joint.angle.y = Mathf.SmoothDamp(joint.angle.y, jointTarget.y, ref joint.speed.y, smoothTime, 100f, delta);
             // Offsets are applied about the root's axes on top of the animated pose.
             t.rotation = Quaternion.AngleAxis(joint.angle.x, transform.right) * Quaternion.AngleAxis(joint.angle.y, transform.up) * Quaternion.AngleAxis(joint.angle.y * .3f, transform.forward) * t.rotation;
         }

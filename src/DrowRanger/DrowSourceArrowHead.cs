@@ -60,8 +60,8 @@ namespace DotaHero.DrowRanger
                     float a = along * Mathf.PI * 2f + seconds*4f + i*Mathf.PI;
                     // Radius is zero at both ends and peaks at 0.15 midway, so each strand tapers
                     // from the arrowhead (z = -0.1) back to z = -1.8.
-                    float climb = Mathf.Sin(along * Mathf.PI) * .15f;
-                    strands[i].SetPosition(p,new Vector3(Mathf.Cos(a)*climb, Mathf.Sin(a)*climb,-.1f-along*1.7f));
+                    float radius = Mathf.Sin(along * Mathf.PI) * .15f;
+                    strands[i].SetPosition(p,new Vector3(Mathf.Cos(a)*radius, Mathf.Sin(a)*radius,-.1f-along*1.7f));
                 }
             }
         }

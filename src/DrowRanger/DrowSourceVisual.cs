@@ -46,8 +46,8 @@ namespace DotaHero.DrowRanger
             }
             // The extra head core and the arcana head are added only when the root itself carries
             // a LineRenderer, whose material they copy.
-            var line0 = root.GetComponent<LineRenderer>();
-            if (line0)
+            var rootLine = root.GetComponent<LineRenderer>();
+            if (rootLine)
             {
                 var core = new GameObject("SourceArrowHeadCore");
                 core.transform.SetParent(root.transform, false);
@@ -59,10 +59,10 @@ namespace DotaHero.DrowRanger
                 line.startWidth = piercing ? .23f : .09f; line.endWidth = .015f;
                 // A copy of the root line's material is made so tinting the core leaves the
                 // original line's colour untouched.
-                line.sharedMaterial = new Material(line0.sharedMaterial);
+                line.sharedMaterial = new Material(rootLine.sharedMaterial);
                 Tint(line.sharedMaterial, piercing && arcana ? new Color(1,.7f,.74f) : new Color(.76f,.94f,1), 2, 0);
                 line.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
-                if (arcana && !piercing) DrowSourceArrowHead.Attach(root, line0.sharedMaterial);
+                if (arcana && !piercing) DrowSourceArrowHead.Attach(root, rootLine.sharedMaterial);
             }
 
             var wake = Find(root, "FlightWake");
