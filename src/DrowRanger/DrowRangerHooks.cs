@@ -49,7 +49,7 @@ internal static class DrowRangerHooks
         // -20 and still raises the damage taken.
         c.EmitDelegate<Func<float, DamageInfo, float>>((armor, info) =>
             R2API.DamageAPI.HasModdedDamageType(info, DrowCombat.IgnorePositiveArmor) ? Mathf.Min(0f, armor) : armor);
-        Log.Info("[DesignV05] Native bear combined roll and positive-only armor patch installed.");
+        Log.Info("Native bear combined roll and positive-only armor patch installed.");
     }
 
     static void Stats(CharacterBody body, RecalculateStatsAPI.StatHookEventArgs args)

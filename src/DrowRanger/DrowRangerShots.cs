@@ -153,7 +153,7 @@ public static class DrowArrowReferenceVisual
             {
                 if (materials[index])
                 {
-                    materials[index] = new Material(materials[index]) { name = materials[index].name + "Reference029" };
+                    materials[index] = new Material(materials[index]) { name = materials[index].name + "Reference" };
                 }
             }
             renderer.sharedMaterials = materials;

@@ -189,7 +189,7 @@ namespace DotaHero.DrowRanger
         /// prefabs. Null slots are left as they are.
         /// </summary>
         static void Isolate(GameObject root)
-        {foreach(var r in root.GetComponentsInChildren<Renderer>(true)){var mats=r.sharedMaterials;for(var i=0;i<mats.Length;i++)if(mats[i])mats[i]=new Material(mats[i]){name=mats[i].name+"Source030"};r.sharedMaterials=mats;}}
+        {foreach(var r in root.GetComponentsInChildren<Renderer>(true)){var mats=r.sharedMaterials;for(var i=0;i<mats.Length;i++)if(mats[i])mats[i]=new Material(mats[i]){name=mats[i].name+"Source"};r.sharedMaterials=mats;}}
         /// <summary>
         /// Only properties the shader defines are set, so materials without _TintColor, _Brightness
         /// or _Glow are left unchanged rather than causing errors.

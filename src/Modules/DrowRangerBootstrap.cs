@@ -53,7 +53,7 @@ namespace DotaHero.Modules
             var shaderLoad = Addressables.LoadAssetAsync<Shader>(StandardShaderKey);
             yield return shaderLoad;
 
-            // Without the Huntress body nothing else is built. The proyectiles, crosshair,
+            // Without the Huntress body nothing else is built. The projectiles, crosshair,
             // survivor and glacier setup are all skipped.
             if (huntressBodyLoad.Status != AsyncOperationStatus.Succeeded || !huntressBodyLoad.Result)
             {
